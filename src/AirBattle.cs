@@ -173,9 +173,10 @@ namespace RadioStrike
         private static Plane Spawn(Vector3 you, int team, Vector3 anchor, bool low, Vector3 at, Vector3 heading)
         {
             // The F16 builder is tried first; only if it returns null is a random model picked,
-            // F18 for team 1 and F14, F15 or MiG29 otherwise.
+            // Raptor (F18-like) for team 1; otherwise the F14, F15 and MiG29 odds pick Flanker
+            // (split nacelles: F14, MiG29) or Raptor (F15).
             FighterModel.Parts parts = FighterModel.BuildF16(team == 1)
-                ?? FighterModel.Build(team == 1 ? FighterModel.Kind.F18 : (UnityEngine.Random.value < 0.4f ? FighterModel.Kind.F14 : (UnityEngine.Random.value < 0.6f ? FighterModel.Kind.F15 : FighterModel.Kind.MiG29)));
+                ?? FighterModel.Build(team == 1 ? FighterModel.Kind.Raptor : (UnityEngine.Random.value < 0.4f ? FighterModel.Kind.Flanker : (UnityEngine.Random.value < 0.6f ? FighterModel.Kind.Raptor : FighterModel.Kind.Flanker)));
             if (parts == null) return null;
             // Ground is probed from 2 km above the spawn point and never taken lower than the
             // player's floor, which is head height minus 1.7 m.

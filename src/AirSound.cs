@@ -35,7 +35,7 @@ namespace RadioStrike
         /// <param name="tMin">Global time at which the path starts; the source is placed there.</param>
         /// <param name="release">Release time in seconds.</param>
         public AirSound(PathFn path, float tMin, float release, AudioClip loop,
-                        float loopVolume, float soundSpeed = 343f, bool background = false)
+                        float loopVolume, float soundSpeed = 343f, bool background = false, bool estimateCaps = true)
         {
             _background = background;
 
@@ -137,5 +137,9 @@ namespace RadioStrike
         }
 
         public void Kill() { if (_proxy != null) Object.Destroy(_proxy); }
+
+        public void Update(float now) => throw new System.NotImplementedException("issue 10");
+
+        public static float Closest(PathFn path, float from, float to, Vector3 ear, out float dist) => throw new System.NotImplementedException("issue 10");
     }
 }

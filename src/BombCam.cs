@@ -162,7 +162,7 @@ internal static class BombCam
             var pos  = _bomb.position - dir * 2.75f + up * 0.78f;
             var rot  = Quaternion.LookRotation(dir, up) * Quaternion.Euler(7f, 0f, 0f);
             // Small Perlin wobble.
-            var n  = Mathf.PerlinNoise(now * 9f, 0.3f) - 0.5f,
+            float n  = Mathf.PerlinNoise(now * 9f, 0.3f) - 0.5f,
                 n2 = Mathf.PerlinNoise(0.7f, now * 9f) - 0.5f;
             go.SetPositionAndRotation(pos, rot * Quaternion.Euler(n * 0.8f, n2 * 0.8f, n * 0.6f));
             // Stores the unshaken pose so the post-impact hold starts from the steady view.

@@ -211,6 +211,8 @@ namespace RadioStrike
                 _heading = Mathf.Atan2(-dir.x, -dir.z) * Mathf.Rad2Deg;
                 Place(_pos, Quaternion.Euler(0f, _heading, 0f));
                 _leaveAfterLanding = false;
+                _hasDest = _arrived = _arrivedSaid = false;
+                _dest = Vector3.zero;
                 _ammo = CanSize;
 
                 int extra = Mathf.Clamp(Wingmen.Value, 0, 4);
@@ -2598,6 +2600,8 @@ namespace RadioStrike
             _aboard = false;
             _havePrev = false;
             _handlesRequested = false;
+            _hasDest = _arrived = _arrivedSaid = false;
+            _dest = Vector3.zero;
             _s = S.Off;
             while (Inbox.TryDequeue(out _)) { }
             foreach (var g in Grenades)

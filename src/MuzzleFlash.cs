@@ -224,7 +224,7 @@ internal sealed class MuzzleFlash {
 
     // Smoke material: the alpha-blended unlit colour shader with the soft billow sprite
     // (its vertex colours carry the colour and fade).
-    static Material PuffMat(){
+    internal static Material PuffMat(){
         if(_puffMat!=null)return _puffMat;
         var sh=Shader.Find("Sprites/Default");if(sh==null)return null;
         var tex=RadioStrike.Smoke.Texture();

@@ -354,7 +354,7 @@ namespace RadioStrike
                 // The rubber eye surround
                 try
                 {
-                    var vig = profile.Add(Il2CppType.Of<Vignette>(), true).Cast<Vignette>();
+                    var vig = profile.Add(Il2CppType.Of<UnityEngine.Rendering.Universal.Vignette>(), true).Cast<UnityEngine.Rendering.Universal.Vignette>();
                     vig.color.Override(Color.black);
                     vig.center.Override(new Vector2(0.5f, 0.5f));
                     vig.intensity.Override(0.52f);

@@ -367,13 +367,15 @@ namespace RadioStrike
             catch { }
         }
 
-        internal static void Notify(string title, string msg, NotificationType type, float seconds)
+        internal static void Notify(string title, string msg, NotificationType type, float duration)
         {
-            Notify(title, msg, type, seconds, false);
+            Notify(title, msg, type, duration, false);
         }
 
+        internal static void Notify(string t, string m, bool bad, float s) => Notify(t, m, bad ? NotificationType.Warning : NotificationType.Information, s);
+
         internal static void Notify(string title, string msg, NotificationType type,
-                                    float seconds, bool force)
+                                    float duration, bool force)
         {
             // Popups are dropped when the network state disallows them, unless forced. A failing
             // notifier is swallowed so feedback never breaks the input loop.
@@ -385,7 +387,7 @@ namespace RadioStrike
                     Title = new NotificationText(title),
                     Message = new NotificationText(msg),
                     ShowTitleOnPopup = true,
-                    PopupLength = seconds,
+                    PopupLength = duration,
                     Type = type
                 });
             }

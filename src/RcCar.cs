@@ -399,6 +399,7 @@ namespace RadioStrike
             // Our car's references are only dropped here, not destroyed, and the movement lock is
             // not restored.
             _car = null; _rb = null; _motor = null; _led = null;
+            if (_cam) { try { FpvGoggles.Close(); } catch { } }
             _driving = false; _cam = false; _endAt = -1f; _saved = false;
             _rr = null; _cr = null;
             _pendingBoom = false;

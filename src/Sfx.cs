@@ -17,7 +17,7 @@ internal static class Sfx
     /// A fixed seed makes the synthesis and the random choices repeat the same sequence on every
     /// run.
     /// </summary>
-    private static readonly Random Rng = new(1337);
+    private static readonly System.Random Rng = new(1337);
 
     private static AudioClip? _keyOn;
     private static AudioClip? _confirm;

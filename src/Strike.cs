@@ -205,7 +205,7 @@ internal sealed class Strike
         }
 
         // The guns' report, heard at the player from the side away from the target.
-        if (plan.Type == StrikeType.ArtilleryBarrage || plan.Type == StrikeType.Mortar)
+        if (plan.Type == StrikeType.Artillery || plan.Type == StrikeType.Mortar)
         {
             Transform head = BoneLib.Player.Head;
             Vector3 guns = head != null ? head.position : plan.Caller;
@@ -247,6 +247,7 @@ internal sealed class Strike
         Active.Clear();
         Jet.Clear();
         Bomber.Clear();
+        A10.Clear();
     }
 
     private void Step()

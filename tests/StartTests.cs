@@ -1,0 +1,21 @@
+using BoneLib.BoneMenu;
+using UnityEngine;
+using Xunit;
+
+namespace RadioStrike.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void ModStartsBuildsItsMenuAndRunsFrames()
+        {
+            TestHost.Fresh();
+            Assert.NotNull(Page.FindPath("Frontline/Airstrikes/Strike Type"));
+            TestHost.Do("set Frontline/Airstrikes/Strike Type Mortar", "press Frontline/Airstrikes/Cancel All Strikes", "run 2");
+            Assert.Equal(StrikeType.Mortar, Settings.CurrentStrike);
+            Assert.Contains("Check fire", TestHost.Notices);
+            Assert.True(Time.frameCount > 100);
+            Assert.DoesNotContain("Update error", TestHost.Output);
+        }
+    }
+}
