@@ -1,6 +1,5 @@
 // Stand-in for LabFusion: handlers, received messages and the network state the mod's message files use
 // (the lobby itself comes later).
-using System;
 using LabFusion.Network.Serialization;
 using MelonLoader;
 
