@@ -8,6 +8,7 @@ using BoneLib.BoneMenu;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.AI;
 using Il2CppSLZ.Marrow.PuppetMasta;
+using LabFusion.Network;
 using MelonLoader;
 using UnityEngine;
 
@@ -82,6 +83,7 @@ namespace RadioStrike.Example
                 Engine.Frame(FrameDt);
                 for (_fixedDue += FrameDt; _fixedDue >= FixedDt; _fixedDue -= FixedDt)
                     Engine.FixedStep(FixedDt, Mod.OnFixedUpdate);
+                LoopbackLayer.Update();
                 Mod.OnUpdate();
             }
         }
@@ -173,8 +175,14 @@ namespace RadioStrike.Example
                         break;
                     }
                     case "level": ReloadLevel(); break;
+                    case "lobby":
+                        if (a.Length > 2 && a[1] == "host") LoopbackLayer.Host(int.Parse(a[2]));
+                        else if (a.Length > 2 && a[1] == "join") LoopbackLayer.Join(int.Parse(a[2]));
+                        else if (a.Length > 1 && a[1] == "leave") LoopbackLayer.Leave();
+                        else Console.WriteLine("usage: lobby host <port> | lobby join <port> | lobby leave");
+                        break;
                     default:
-                        Console.WriteLine("commands: menu, press, set, run, scene, head, hand, button, key, fire, level, quit");
+                        Console.WriteLine("commands: menu, press, set, run, scene, head, hand, button, key, fire, lobby, level, quit");
                         break;
                 }
             }

@@ -114,13 +114,15 @@ namespace RadioStrike
 
             // Impacts walk evenly from short of the target to past it, scattered a little, each
             // landing after its round's flight at about 1000 m/s.
-            int n = Perf.Lite ? 8 : 12;
+            int n = Perf.Lite ? 9 : 13;
             r.Hits = new Vector3[n];
             r.LandAt = new float[n];
             for (int i = 0; i < n; i++)
             {
                 float u = i / (n - 1f);
                 Vector3 p = target + dir * (Walk * (u - 0.5f) + Jitter(rng, 3f)) + r.Side * Jitter(rng, 4f);
+                // The middle round lands on the mark itself.
+                if (i == n / 2) p = target;
                 p.y = MapScan.Ground(p, target.y);
                 float fired = (StartBack - Mathf.Lerp(FireFrom, FireTo, u)) / Speed;
                 r.Hits[i] = p;

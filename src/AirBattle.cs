@@ -1354,6 +1354,8 @@ namespace RadioStrike
             t.RollSpin = (UnityEngine.Random.value < 0.5f ? -1f : 1f) * UnityEngine.Random.Range(120f, 260f);
             // Transit kills lose 20% speed and get a 35 m/s downward push.
             if (t.Transit) { t.MidAirBlast = false; t.Vel = t.Vel * 0.8f + Vector3.down * 35f; }   // overfliers tumble out where they are
+            // The pilot punches out a moment after the kill, unless the airframe blows up around him.
+            if (!t.MidAirBlast && t.Team >= 0) t.EjectAt = Time.time + UnityEngine.Random.Range(0.6f, 1.8f);
             DiveScream(t);
             Boom.Air(t.Pos, missile ? 7f : 4f);
             PlayBoom(t.Pos, true);

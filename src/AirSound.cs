@@ -138,8 +138,102 @@ namespace RadioStrike
 
         public void Kill() { if (_proxy != null) Object.Destroy(_proxy); }
 
-        public void Update(float now) => throw new System.NotImplementedException("issue 10");
+        /// <summary>
+        /// Once a frame: places the proxy where the sound now heard at the head left the path,
+        /// fades the loop, muffles it with distance and runs the scheduled clip.
+        /// </summary>
+        public void Update(float now)
+        {
+            if (_proxy == null) return;
+            var head = BoneLib.Player.Head;
+            // Path time now and the earliest emission looked at; with no head there is no delay.
+            float hi = now - _release, lo = Mathf.Max(_tMin, hi - MaxLookback);
+            Vector3 ear = head != null ? head.position : _path(hi, out _);
+            // Emission time te solves now - (te + release) = |path(te) - ear| / c. The left side
+            // minus the right falls as te grows (the aircraft is slower than _c), so bisect.
+            bool heard = hi >= lo && Lag(lo, hi, ear) >= 0f;
+            float te = lo;
+            if (heard)
+            {
+                float a = lo, b = hi;
+                for (int i = 0; i < 18; i++)
+                {
+                    float m = (a + b) * 0.5f;
+                    if (Lag(m, hi, ear) >= 0f) a = m; else b = m;
+                }
+                te = a;
+            }
+            // Sound from beyond the look-back is still heard, from the oldest point looked at;
+            // only the path's start not yet having reached the ear keeps the loop silent.
+            else heard = lo > _tMin;
+            Vector3 pos = _path(te, out _);
+            _proxy.transform.position = pos;
+            float dist = Vector3.Distance(pos, ear);
 
-        public static float Closest(PathFn path, float from, float to, Vector3 ear, out float dist) => throw new System.NotImplementedException("issue 10");
+            if (_loop != null)
+            {
+                float target = heard ? Mathf.Clamp01(_loopVol * VolumeScale * Settings.Volume.Value) : 0f;
+                _loop.volume = Mathf.MoveTowards(_loop.volume, target, Time.deltaTime * 0.5f);
+            }
+            // farther sounds lose their highs, as in BattleAudio
+            _lp.cutoffFrequency = Mathf.Clamp(22000f * 30f / Mathf.Max(30f, dist), 500f, 22000f);
+
+            if (_clipSrc == null) return;
+            // A later ScheduleClip moves _clipAt past the last start, so this also starts the
+            // next clip. A late start skips ahead by the lateness so the peak stays on time.
+            if (_clipStarted < _clipAt && now >= _clipAt)
+            {
+                _clipStarted = now;
+                float from = _clipOffset + (now - _clipAt);
+                if (from < _clipSrc.clip.length)
+                {
+                    _clipSrc.volume = 0f;
+                    _clipSrc.time   = from;
+                    _clipSrc.Play();
+                }
+            }
+            if (_clipStarted < _clipAt) return;
+            if (_clipSrc.isPlaying)
+            {
+                _clipSrc.volume = _clipVol * VolumeScale * Mathf.Clamp01((now - _clipStarted) / _clipFade);
+                return;
+            }
+            // Finished: drop it with any other spent clip source left by earlier ScheduleClip calls.
+            foreach (var src in _proxy.GetComponents<AudioSource>())
+                if (src != _loop && !src.isPlaying) Object.Destroy(src);
+            _clipSrc = null;
+        }
+
+        // How long ago the sound sent at path time t reached the ear; negative while still on its way.
+        float Lag(float t, float hi, Vector3 ear) => hi - t - Vector3.Distance(_path(t, out _), ear) / _c;
+
+        /// <summary>
+        /// Path time of the closest approach to the ear within [from, to], and its distance.
+        /// </summary>
+        public static float Closest(PathFn path, float from, float to, Vector3 ear, out float dist)
+        {
+            // Coarse samples, then a search that halves its step around the best one.
+            const int Samples = 48;
+            float step = (to - from) / Samples, best = from, bestSq = float.MaxValue;
+            for (int i = 0; i <= Samples; i++)
+            {
+                float t = from + step * i, d = (path(t, out _) - ear).sqrMagnitude;
+                if (d < bestSq) { bestSq = d; best = t; }
+            }
+            for (int k = 0; k < 14 && step > 0f; k++)
+            {
+                step *= 0.5f;
+                float c = best;
+                for (int side = -1; side <= 1; side += 2)
+                {
+                    float t = c + side * step;
+                    if (t < from || t > to) continue;
+                    float d = (path(t, out _) - ear).sqrMagnitude;
+                    if (d < bestSq) { bestSq = d; best = t; }
+                }
+            }
+            dist = Mathf.Sqrt(bestSq);
+            return best;
+        }
     }
 }

@@ -25,8 +25,8 @@ public class DroneHitMessage : ModuleMessageHandler
         // Clients ignore hits; the sender's id goes along so the host knows who hit.
         if (!NetworkInfo.IsHost || !received.Sender.HasValue) return;
         var d = received.ReadData<DroneHitData>();
-        // Only parts 0 and 1 are accepted.
-        if (d == null || d.Part > 1) return;
+        // Only parts 0 to 3 are accepted.
+        if (d == null || d.Part > 3) return;
         Drone.ReceiveHit(received.Sender.Value, d.Id, d.Part);
     }
 }

@@ -135,7 +135,7 @@ namespace RadioStrike
         public static void Close()
         {
             // Bodies warmed for the thermal picture cool down with it.
-            if (_thermal) try { ThermalHeat.Clear(); } catch { }
+            if (_thermal) { try { ThermalHeat.Clear(); } catch { } }
             foreach (var (r, mode) in Hidden)
                 try { if (r != null) r.shadowCastingMode = mode; } catch { }
             Hidden.Clear();

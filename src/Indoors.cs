@@ -1,11 +1,67 @@
-using System;
 using UnityEngine;
 
 namespace RadioStrike
 {
+    // Indoor hearing of blasts: whether the listener is inside a building, and the rumble of the
+    // building itself that Effects.PlayNow adds under its muffled blast.
     internal static class Indoors
     {
-        public static bool Shielded(Vector3 listener, Vector3 source) => throw new NotImplementedException("issue 11");
-        public static void BuildingRumble(float distance, float volume) => throw new NotImplementedException("issue 11");
+        // Layer 8 is the player's own rig, as in the other probes.
+        private const int Mask = ~(1 << 8);
+
+        private static float _nextRumble;
+
+        // Indoors means a roof overhead and a wall in the straight line to the blast; under an
+        // open roof, or looking out through a door or window at the blast, it is heard plainly.
+        public static bool Shielded(Vector3 listener, Vector3 source)
+        {
+            // A ceiling up to 20 m overhead covers hangars and halls as well as rooms, like
+            // Gunship.Roof's probe.
+            if (!Solid(listener, Vector3.up, 20f))
+            {
+                return false;
+            }
+            // The line ends a metre above the blast so the ground it sits on is not taken for a
+            // wall.
+            Vector3 line = source + Vector3.up - listener;
+            return Solid(listener, line, line.magnitude);
+        }
+
+        public static void BuildingRumble(float distance, float volume)
+        {
+            var head = BoneLib.Player.Head;
+            // A barrage lands a round every second or less; one rumble per 1.5 s keeps the 4.5 s
+            // clips from piling up into a drone.
+            bool rumble = head != null && Time.time >= _nextRumble;
+            if (Settings.DebugLogging.Value)
+            {
+                Main.Log.Msg($"Indoors: blast {distance:0} m away muffled{(rumble ? ", the building rumbles" : "")}.");
+            }
+            if (!rumble)
+            {
+                return;
+            }
+            _nextRumble = Time.time + 1.5f;
+            // Full strength within 30 m, down to a fifth by 600 m: a near hit shakes the walls, a
+            // far one only hums in them.
+            float near = Mathf.Lerp(1f, 0.2f, Mathf.InverseLerp(30f, 600f, distance));
+            // Played at the listener, not at the blast: the building around them is what sounds.
+            Sfx.PlayAt(Sfx.BuildingRumbleClip(), head.position, volume * near, 3f, 60f, 1f);
+        }
+
+        // Static geometry only: loose props, debris and bodies (non-kinematic rigidbodies) are not
+        // part of a building and would otherwise muffle a blast behind a crate.
+        private static bool Solid(Vector3 from, Vector3 dir, float reach)
+        {
+            foreach (var hit in Physics.RaycastAll(from, dir, reach, Mask, QueryTriggerInteraction.Ignore))
+            {
+                var rb = hit.collider.attachedRigidbody;
+                if (rb == null || rb.isKinematic)
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
     }
 }

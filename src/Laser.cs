@@ -53,7 +53,7 @@ namespace RadioStrike
         {
             if (_beam != null) Object.Destroy(_beam);
             if (_dot != null) Object.Destroy(_dot);
-            _beam = null; _dot = null;
+            _beam = null; _dot = null; _ok = true;
         }
     }
 }

@@ -50,7 +50,7 @@ namespace RadioStrike
         }
     }
 
-    /// <summary>Tells the pilot's owner that one of its parts (0 or 1) was hit.</summary>
+    /// <summary>Tells the pilot's owner that one of its parts (0 to 3) was hit.</summary>
     public class PilotHitData : INetSerializable
     {
         /// <summary>
@@ -77,9 +77,8 @@ namespace RadioStrike
         {
             if (!received.Sender.HasValue) return;
             var d = received.ReadData<PilotHitData>();
-            // Parts other than 0 and 1 are dropped, so a malformed message cannot reach
-            // ReceiveHit.
-            if (d == null || d.Part > 1 || d.Owner != FusionSync.LocalId) return;
+            // Parts above 3 are dropped, so a malformed message cannot reach ReceiveHit.
+            if (d == null || d.Part > 3 || d.Owner != FusionSync.LocalId) return;
             FpvPilot.ReceiveHit(received.Sender.Value, d.Serial, d.Part);
         }
     }

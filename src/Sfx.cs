@@ -253,7 +253,7 @@ internal static class Sfx
         UnityEngine.Object.Destroy(go, clip.length + 0.2f);
     }
 
-    private static void PlayAt(AudioClip? clip, Vector3 pos, float vol, float minDist, float maxDist, float pitch)
+    internal static void PlayAt(AudioClip? clip, Vector3 pos, float vol, float minDist, float maxDist, float pitch)
     {
         if (clip == null) return;
         var go = new GameObject("RadioStrike_Sfx") { transform = { position = pos } };

@@ -8,7 +8,7 @@ namespace RadioStrike
     // Procedural tileable surface textures (albedo + normal map) for aircraft materials.
     internal static class Skin
     {
-        private const int N = 512;
+        internal const int N = 512;
 
         public enum Kind
         {
@@ -157,7 +157,7 @@ namespace RadioStrike
                 fy);
         }
 
-        private static float Fbm(float u, float v, int cellsU, int cellsV, int octaves, int seed)
+        internal static float Fbm(float u, float v, int cellsU, int cellsV, int octaves, int seed)
         {
             float sum = 0f;
             float amplitude = 0.5f;
@@ -400,7 +400,7 @@ namespace RadioStrike
             }
         }
 
-        private static Texture2D Tex(Color32[] px, bool linear)
+        internal static Texture2D Tex(Color32[] px, bool linear)
         {
             // Mipmaps are generated; normal maps pass linear = true so their values are not
             // gamma-converted.
@@ -415,7 +415,7 @@ namespace RadioStrike
             return tex;
         }
 
-        private static Texture2D NormalMap(float[] h, float strength)
+        internal static Texture2D NormalMap(float[] h, float strength)
         {
             Color32[] pixels = new Color32[N * N];
             for (int y = 0; y < N; y++)

@@ -87,7 +87,7 @@ namespace RadioStrike
                     Radio.Notify("Supply Drop", "Asked the host for a supply drop.", NotificationType.Information, 2f, true);
                     return;
                 }
-                string why = Check(Net.LocalId);
+                string why = Claim(Net.LocalId);
                 if (why != null) { Radio.Notify("Supply Drop", why, NotificationType.Warning, 2f, true); return; }
                 Begin(spot, fwd);
                 Radio.Notify("Supply Drop", "C-17 inbound. The crate comes down in front of you in about 25 seconds.",
@@ -102,7 +102,7 @@ namespace RadioStrike
             if (!LetPlayers.Value) return "The host doesn't let players call supply drops.";
             float d = Vector3.Distance(head, target);
             if (d > MaxReach) return $"Too far: {d:0} m from you. Drops land within {MaxReach:0} m.";
-            string why = Check(sender);
+            string why = Claim(sender);
             if (why != null) return why;
             // The plane comes from behind the caller, as it does for a call made here.
             Begin(target, target - head);
@@ -123,7 +123,7 @@ namespace RadioStrike
         }
 
         /// <summary>The per-person cooldown; a call that passes starts that person's next wait.</summary>
-        private static string Check(byte id)
+        private static string Claim(byte id)
         {
             float now = Time.time;
             if (ReadyAt.TryGetValue(id, out float at) && now < at)
