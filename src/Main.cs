@@ -165,7 +165,7 @@ namespace RadioStrike
             () => FpvPilot.Tick(),
             () => EarRing.Tick(),
             () => Vignette.Tick(),
-            () => SmokeCloud.Tick(Time.deltaTime),
+            () => { SmokeCloud.Tick(Time.deltaTime); Smoke.Tick(); },
             () => Debris.Tick(),
             () => Rumble.Tick(),
             () => Fx.Tick(Time.deltaTime),
