@@ -1,11 +1,4 @@
-using System;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using System.Threading;
 using UnityEngine;
 using Xunit;
 
@@ -88,47 +81,20 @@ namespace RadioStrike.Tests
             TestHost.Do("press " + Fpv + "Stop Flying", "run 3");
         }
 
-        private static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         [Fact]
         public void GuestsStrobeBlinksOnItsHeadThroughTheHostsGogglesAndGoesWhenItLeaves()
         {
-            string dir = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(dir, "example", "Example.csproj"))) dir = Path.GetDirectoryName(dir);
-            string work = Directory.CreateTempSubdirectory("strobe").FullName;
-            var peer = Process.Start(new ProcessStartInfo("dotnet", "\"" + Path.Combine(dir, "example/bin/Debug/net10.0/Example.dll") + "\"")
-                { WorkingDirectory = work, RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false });
-            var said = new StringBuilder();
-            peer.OutputDataReceived += (_, e) => { lock (said) said.AppendLine(e.Data); };
-            peer.BeginOutputReadLine();
-            void Until(Func<bool> done, params string[] peerLines)
-            {
-                var watch = Stopwatch.StartNew();
-                while (!done() && watch.Elapsed.TotalSeconds < 20)
-                {
-                    foreach (var l in peerLines) peer.StandardInput.WriteLine(l);
-                    TestHost.Do("run 0.1");
-                    Thread.Sleep(100);
-                }
-                lock (said) Assert.True(done(), "timed out; the peer said:\n" + said);
-            }
             TestHost.Fresh();
+            using var peer = new Peer();
             try
             {
-                int port = FreePort();
+                int port = Peer.FreePort();
                 TestHost.Do("lobby host " + port);
-                peer.StandardInput.WriteLine("lobby join " + port);
-                Until(() => Net.Players().Count == 1, "run 0.1");
+                peer.Do("lobby join " + port);
+                Peer.Until(() => Net.Players().Count == 1, peer, "run 0.1");
                 TestHost.Do(Flip, "run 0.5");
-                peer.StandardInput.WriteLine(Flip);
-                Until(() => Find("RadioStrike_IrStrobe")?.activeSelf == true, "run 0.1");
+                peer.Do(Flip);
+                Peer.Until(() => Find("RadioStrike_IrStrobe")?.activeSelf == true, peer, "run 0.1");
                 Net.TryGetHeadTransform(1, out Transform head);
                 Assert.True((Find("RadioStrike_IrStrobe").transform.position - head.position).magnitude < 0.2f);
                 var r = Find("RadioStrike_IrStrobe").GetComponent<MeshRenderer>();
@@ -139,16 +105,10 @@ namespace RadioStrike.Tests
                 TestHost.Do(Flip, "run 0.5");
                 Assert.False(Find("RadioStrike_IrStrobe").activeSelf);   // invisible to the bare eye
                 TestHost.Do(Flip, "run 0.5");
-                peer.StandardInput.WriteLine("lobby leave");
-                Until(() => Find("RadioStrike_IrStrobe") == null, "run 0.1");
+                peer.Do("lobby leave");
+                Peer.Until(() => Find("RadioStrike_IrStrobe") == null, peer, "run 0.1");
             }
-            finally
-            {
-                TestHost.Do("lobby leave", "run 0.5");
-                peer.StandardInput.WriteLine("quit");
-                if (!peer.WaitForExit(5000)) peer.Kill();
-                Directory.Delete(work, true);
-            }
+            finally { TestHost.Do("lobby leave", "run 0.5"); }
         }
     }
 }
