@@ -1773,7 +1773,7 @@ namespace RadioStrike
         }
 
         // Static world geometry: not a trigger, not ours, not a loose prop and not a player.
-        static bool Solid(Collider c)
+        internal static bool Solid(Collider c)
         {
             if (c == null || c.isTrigger || IsMine(c)) return false;
             var rb = c.attachedRigidbody;
@@ -1869,7 +1869,7 @@ namespace RadioStrike
             return y;
         }
 
-        static bool Roof(Vector3 from, float within)
+        internal static bool Roof(Vector3 from, float within)
         {
             // Reaches 2.5 m past the given range.
             foreach (var hit in Physics.RaycastAll(from, Vector3.up, within + 2.5f, -257, QueryTriggerInteraction.Ignore))

@@ -6,25 +6,28 @@ namespace RadioStrike
     // building itself that Effects.PlayNow adds under its muffled blast.
     internal static class Indoors
     {
-        // Layer 8 is the player's own rig, as in the other probes.
-        private const int Mask = ~(1 << 8);
-
         private static float _nextRumble;
 
         // Indoors means a roof overhead and a wall in the straight line to the blast; under an
         // open roof, or looking out through a door or window at the blast, it is heard plainly.
         public static bool Shielded(Vector3 listener, Vector3 source)
         {
-            // A ceiling up to 20 m overhead covers hangars and halls as well as rooms, like
-            // Gunship.Roof's probe.
-            if (!Solid(listener, Vector3.up, 20f))
+            // A ceiling up to 20 m overhead covers hangars and halls as well as rooms.
+            if (!Gunship.Roof(listener, 17.5f))
             {
                 return false;
             }
             // The line ends a metre above the blast so the ground it sits on is not taken for a
-            // wall.
+            // wall. Only static geometry counts: a loose crate is no wall.
             Vector3 line = source + Vector3.up - listener;
-            return Solid(listener, line, line.magnitude);
+            foreach (var hit in Physics.RaycastAll(listener, line, line.magnitude, -257, QueryTriggerInteraction.Ignore))
+            {
+                if (Gunship.Solid(hit.collider))
+                {
+                    return true;
+                }
+            }
+            return false;
         }
 
         public static void BuildingRumble(float distance, float volume)
@@ -47,21 +50,6 @@ namespace RadioStrike
             float near = Mathf.Lerp(1f, 0.2f, Mathf.InverseLerp(30f, 600f, distance));
             // Played at the listener, not at the blast: the building around them is what sounds.
             Sfx.PlayAt(Sfx.BuildingRumbleClip(), head.position, volume * near, 3f, 60f, 1f);
-        }
-
-        // Static geometry only: loose props, debris and bodies (non-kinematic rigidbodies) are not
-        // part of a building and would otherwise muffle a blast behind a crate.
-        private static bool Solid(Vector3 from, Vector3 dir, float reach)
-        {
-            foreach (var hit in Physics.RaycastAll(from, dir, reach, Mask, QueryTriggerInteraction.Ignore))
-            {
-                var rb = hit.collider.attachedRigidbody;
-                if (rb == null || rb.isKinematic)
-                {
-                    return true;
-                }
-            }
-            return false;
         }
     }
 }

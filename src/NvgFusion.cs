@@ -31,6 +31,7 @@ namespace RadioStrike
 
         static readonly List<HotGun> _guns = new List<HotGun>();
         static GameObject _circle;
+        static Mesh _circleMesh;
         static Texture2D _glow, _ring;
         static Material _glowMat, _ringMat;
         static bool _heating;
@@ -80,7 +81,9 @@ namespace RadioStrike
             foreach (var h in _guns) Drop(h);
             _guns.Clear();
             if (_circle != null) Object.Destroy(_circle);
+            if (_circleMesh != null) Object.Destroy(_circleMesh);
             _circle = null;
+            _circleMesh = null;
             // A new level or lobby gets the state again on the next tick.
             _sentOn = false;
             _nextSend = 0f;
@@ -135,9 +138,10 @@ namespace RadioStrike
         {
             if (_circle == null)
             {
-                _circle = Billboard("RadioStrike_ThermalCircle", RingMat(), out _);
+                // The old circle went with its eye; its mesh did not.
+                if (_circleMesh != null) Object.Destroy(_circleMesh);
+                _circle = Billboard("RadioStrike_ThermalCircle", RingMat(), out _circleMesh);
                 if (_circle == null) return;
-                _circle.transform.SetParent(eye, false);
             }
             // The eye camera can change between flips, as for the goggles' own model.
             if (_circle.transform.parent != eye) _circle.transform.SetParent(eye, false);
