@@ -109,7 +109,8 @@ namespace RadioStrike
             for (float t = 0f; t <= Pass; t += 100f / Speed)
             {
                 Vector3 p = Path(r, t, out _);
-                r.Lift = Mathf.Max(r.Lift, MapScan.Height(p, target.y) + 40f - p.y);
+                // p already carries the lift found so far, so only the shortfall is added.
+                r.Lift += Mathf.Max(0f, MapScan.Height(p, target.y) + 40f - p.y);
             }
 
             // Impacts walk evenly from short of the target to past it, scattered a little, each

@@ -31,7 +31,7 @@ namespace RadioStrike
             try
             {
                 // A cap, so pressing the menu again and again can't fill the sky.
-                if (Ships.Count >= 6) return;
+                if (Ships.Count >= 4) return;
                 Vector2 c = UnityEngine.Random.insideUnitCircle.normalized;
                 Vector3 dir = c.sqrMagnitude > 0.5f ? new Vector3(c.x, 0f, c.y) : Vector3.forward;
                 Vector3 cross = Vector3.Cross(Vector3.up, dir);
@@ -202,9 +202,6 @@ namespace RadioStrike
             s.Pos += s.Vel * dt;
             s.Yaw += 260f * dt;
             s.Root.transform.SetPositionAndRotation(s.Pos, Quaternion.Euler(12f, s.Yaw, 10f));
-            Spin(s.Rotor, s.Tail);
-            s.Air?.Update(now);
-            Record(s, now);
             float ground = MapScan.Ground(s.Pos, you.y - 1.7f);
             if (s.Pos.y > ground + 1f && now - s.DeadSince < 20f) return false;
             Vector3 spot = new Vector3(s.Pos.x, ground, s.Pos.z);
