@@ -7,7 +7,7 @@ namespace RadioStrike.Tests
 {
     public class A10Tests
     {
-        private const string GunRun = "press Frontline/Airstrikes/A-10 Gun Run Where I'm Looking (BRRRT)";
+        private const string GunRun = "press <root>/Airstrikes/A-10 Gun Run Where I'm Looking (BRRRT)";
 
         private static AIBrain Npc => Object.FindObjectsOfType<AIBrain>()[0];
 
@@ -73,7 +73,7 @@ namespace RadioStrike.Tests
         public void CancelAllOrALevelChangeRemovesTheRun()
         {
             Fresh();
-            TestHost.Do(GunRun, "run 1", "press Frontline/Airstrikes/Cancel All Strikes", "run 10");
+            TestHost.Do(GunRun, "run 1", "press <root>/Airstrikes/Cancel All Strikes", "run 10");
             Assert.Empty(Named("RadioStrike_A10"));
             Assert.Empty(Named("RadioStrike_AirSound"));
             Assert.Equal(100f, Npc.behaviour.health.cur_hp);

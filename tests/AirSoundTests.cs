@@ -14,9 +14,9 @@ namespace RadioStrike.Tests
         public void JetThatDropsTheMiniMissileIsHeardWhereItWasOneSoundDelayAgo()
         {
             TestHost.Fresh();
-            TestHost.Do("set Frontline/Airstrikes/Strike Type MiniMissile",
-                        "set Frontline/Airstrikes/Strike Settings/Mini Missile/Jet Drops It true",
-                        "press Frontline/Airstrikes/Test: Strike 30m Ahead", "run 1");
+            TestHost.Do("set <root>/Airstrikes/Strike Type MiniMissile",
+                        "set <root>/Airstrikes/Strike Settings/Mini Missile/Jet Drops It true",
+                        "press <root>/Airstrikes/Test: Strike 30m Ahead", "run 1");
             var proxy = Find("RadioStrike_AirSound");
             var loop = proxy.GetComponents<AudioSource>().Single(s => s.loop);
             var lp = proxy.GetComponent<AudioLowPassFilter>();
@@ -54,8 +54,8 @@ namespace RadioStrike.Tests
         {
             TestHost.Fresh();
             Random.InitState(7);
-            TestHost.Do("set Frontline/Enemies/Air Battle/Helicopters false",
-                        "set Frontline/Enemies/Air Battle/Air Battle On true", "run 5");
+            TestHost.Do("set <root>/Enemies/Air Battle/Helicopters false",
+                        "set <root>/Enemies/Air Battle/Air Battle On true", "run 5");
             Assert.NotNull(Find("RadioStrike_AirSound"));
             GameObject pilot = null;
             for (int i = 0; i < 24 && pilot == null; i++)
@@ -63,7 +63,7 @@ namespace RadioStrike.Tests
                 TestHost.Do("run 5");
                 pilot = Find("RadioStrike_Parachutist");
             }
-            TestHost.Do("run 3", "set Frontline/Enemies/Air Battle/Air Battle On false");
+            TestHost.Do("run 3", "set <root>/Enemies/Air Battle/Air Battle On false");
             Assert.NotNull(pilot);
             Assert.True(pilot.transform.Find("Canopy").localScale.x > 0.5f);
         }
@@ -72,7 +72,7 @@ namespace RadioStrike.Tests
         public void GunshipMarkerSmokeStopsAfterItsTime()
         {
             TestHost.Fresh();
-            TestHost.Do("press Frontline/Support/Black Hawk Gunship (Mk 19)/Call Gunship", "run 44");
+            TestHost.Do("press <root>/Support/Black Hawk Gunship (Mk 19)/Call Gunship", "run 44");
             var smoke = Find("RadioStrike_MarkerSmoke").GetComponent<ParticleSystem>();
             Assert.True(smoke.isEmitting);
             TestHost.Do("run 2");

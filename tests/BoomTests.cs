@@ -14,8 +14,8 @@ namespace RadioStrike.Tests
         public void BlownUpRcCarShowsABurstThatClearsAway()
         {
             TestHost.Fresh();
-            TestHost.Do("press Frontline/Drones & Vehicles/RC Car/Spawn RC Car", "run 2",
-                "press Frontline/Drones & Vehicles/RC Car/Blow It Up", "run 0.05");
+            TestHost.Do("press <root>/Drones & Vehicles/RC Car/Spawn RC Car", "run 2",
+                "press <root>/Drones & Vehicles/RC Car/Blow It Up", "run 0.05");
             string[] burst = { "RadioStrike_BoomFlash", "RadioStrike_BoomFire", "RadioStrike_BoomSmoke", "RadioStrike_BoomDirt",
                 "RadioStrike_BoomDust", "RadioStrike_BoomSparks" };
             foreach (var n in burst) Assert.True(Named(n) > 0, n);
@@ -27,7 +27,7 @@ namespace RadioStrike.Tests
         public void LandingGunshipRaisesDustUnderItsRotor()
         {
             TestHost.Fresh();
-            TestHost.Do("press Frontline/Support/Call In Black Hawk (Lands)");
+            TestHost.Do("press <root>/Support/Call In Black Hawk (Lands)");
             for (int i = 0; i < 90 && !TestHost.Notices.Contains("Landed"); i++) TestHost.Do("run 1");
             Assert.Contains("Landed", TestHost.Notices);
             GameObject wash = First("RadioStrike_RotorWash");
@@ -40,7 +40,7 @@ namespace RadioStrike.Tests
         public void AirBattleTrailsAndBlastsComeAndGoUntilTheSkyIsCleared()
         {
             TestHost.Fresh();
-            TestHost.Do("set Frontline/Settings/Debug Logging true", "set Frontline/Enemies/Air Battle/Air Battle On true");
+            TestHost.Do("set <root>/Settings/Debug Logging true", "set <root>/Enemies/Air Battle/Air Battle On true");
             int trails = 0, blasts = 0;
             for (int i = 0; i < 12; i++)
             {
@@ -48,7 +48,7 @@ namespace RadioStrike.Tests
                 trails = Mathf.Max(trails, Named("RadioStrike_Trail") + Named("RadioStrike_DamageSmoke"));
                 blasts = Mathf.Max(blasts, Named("RadioStrike_BoomFire") + Named("RadioStrike_BoomDust"));
             }
-            TestHost.Do("set Frontline/Settings/Debug Logging false");
+            TestHost.Do("set <root>/Settings/Debug Logging false");
             Assert.True(trails > 0 && blasts > 0, "trails " + trails + ", blasts " + blasts);
             Assert.DoesNotContain("Air battle:", TestHost.Output);
             Assert.DoesNotContain("RadioStrike.Boom.", TestHost.Output);
@@ -60,7 +60,7 @@ namespace RadioStrike.Tests
             // The battle is random: wait for some effect to be about, so the clear has one to remove.
             for (int i = 0; i < 30 && !Any(); i++) TestHost.Do("run 1");
             Assert.True(Any());
-            TestHost.Do("set Frontline/Enemies/Air Battle/Air Battle On false", "press Frontline/Enemies/Clear The Sky Now", "run 0.05");
+            TestHost.Do("set <root>/Enemies/Air Battle/Air Battle On false", "press <root>/Enemies/Clear The Sky Now", "run 0.05");
             Assert.Empty(GameObject.Live.Where(g => g != null && names.Contains(g.name)).Select(g => g.name));
         }
     }

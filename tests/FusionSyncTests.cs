@@ -13,7 +13,7 @@ namespace RadioStrike.Tests
     // a second host program, driven by commands on its standard input.
     public class FusionSyncTests
     {
-        private const string Host = "Frontline/Multiplayer/Host Settings/";
+        private const string Host = "<root>/Multiplayer/Host Settings/";
 
         // This process hosts, the peer joins.
         private static Peer Guest(int port)
@@ -34,7 +34,7 @@ namespace RadioStrike.Tests
             using var peer = Guest(port);
             try
             {
-                TestHost.Do("set Frontline/Airstrikes/Strike Type Artillery", "press Frontline/Airstrikes/Test: Strike 30m Ahead");
+                TestHost.Do("set <root>/Airstrikes/Strike Type Artillery", "press <root>/Airstrikes/Test: Strike 30m Ahead");
                 Peer.Until(() => peer.Output.Contains("RadioStrike_Shell"), peer, "run 0.2", "scene RadioStrike_Shell");
             }
             finally { TestHost.Do("lobby leave"); }
@@ -48,19 +48,19 @@ namespace RadioStrike.Tests
             try
             {
                 TestHost.Do("set " + Host + "Let Players Call Strikes false");
-                peer.Do("set Frontline/Airstrikes/Strike Type Artillery");
+                peer.Do("set <root>/Airstrikes/Strike Type Artillery");
                 Peer.Until(() => Net.TryGetHead(1, out _), peer, "run 0.1");
-                peer.Do("press Frontline/Airstrikes/Test: Strike 30m Ahead");
+                peer.Do("press <root>/Airstrikes/Test: Strike 30m Ahead");
                 Peer.Until(() => peer.Output.Contains("No radio: The host hasn't given you the radio"), peer, "run 0.1");
                 TestHost.Do("set " + Host + "Let Players Call Strikes true");
                 Peer.Until(() => peer.Output.Contains("[notice] Radio: The host gave you the radio"), peer, "run 0.1");
-                peer.Do("press Frontline/Airstrikes/Test: Strike 30m Ahead");
+                peer.Do("press <root>/Airstrikes/Test: Strike 30m Ahead");
                 Peer.Until(() => TestHost.Notices.Contains("called in Artillery"), peer, "run 0.1");
                 Peer.Until(() => peer.Output.Contains("RadioStrike_Shell"), peer, "run 0.2", "scene RadioStrike_Shell");
                 Assert.True(Strike.ActiveCount > 0);
                 // The host's own refusal: the guns are busy with that strike.
                 TestHost.Do("run 1.2");
-                peer.Do("press Frontline/Airstrikes/Test: Strike 30m Ahead");
+                peer.Do("press <root>/Airstrikes/Test: Strike 30m Ahead");
                 Peer.Until(() => peer.Output.Contains("Negative: Guns are busy"), peer, "run 0.1");
             }
             finally { TestHost.Do("set " + Host + "Let Players Call Strikes false", "lobby leave"); }
@@ -74,7 +74,7 @@ namespace RadioStrike.Tests
             try
             {
                 TestHost.Do("press " + Host + "Players (Who Can Call Strikes)/Refresh List");
-                Assert.NotNull(Page.FindPath(Host + "Players (Who Can Call Strikes)/" + Environment.UserName + "-" + peer.Id));
+                Assert.NotNull(Page.FindPath(TestHost.Menu(Host) + "Players (Who Can Call Strikes)/" + Environment.UserName + "-" + peer.Id));
             }
             finally { TestHost.Do("lobby leave"); }
         }
@@ -88,9 +88,9 @@ namespace RadioStrike.Tests
             using var peer = Guest(port);
             try
             {
-                peer.Do("press Frontline/Drones & Vehicles/RC Car/Drive RC Car", "button right trigger 1");
+                peer.Do("press <root>/Drones & Vehicles/RC Car/Drive RC Car", "button right trigger 1");
                 Peer.Until(() => Car() != null, peer, "run 0.1");
-                peer.Do("press Frontline/Drones & Vehicles/RC Car/Remove RC Car");
+                peer.Do("press <root>/Drones & Vehicles/RC Car/Remove RC Car");
                 Peer.Until(() => Car() == null, peer);
             }
             finally { TestHost.Do("lobby leave"); }
@@ -100,7 +100,7 @@ namespace RadioStrike.Tests
         public void JoiningWhereNobodyHostsStaysSolo()
         {
             TestHost.Fresh();
-            TestHost.Do("lobby join " + Peer.FreePort(), "press Frontline/Airstrikes/Test: Strike 30m Ahead", "run 0.5");
+            TestHost.Do("lobby join " + Peer.FreePort(), "press <root>/Airstrikes/Test: Strike 30m Ahead", "run 0.5");
             Assert.Contains("Nobody hosts a lobby", TestHost.Output);
             Assert.False(Net.InLobby);
             Assert.Contains("Shot, over", TestHost.Notices);
@@ -135,7 +135,7 @@ namespace RadioStrike.Tests
             TestHost.Fresh();
             try
             {
-                TestHost.Do("lobby host " + Peer.FreePort(), "press Frontline/Enemies/Enemy Drones/Send An Enemy Drone Now", "run 0.2");
+                TestHost.Do("lobby host " + Peer.FreePort(), "press <root>/Enemies/Enemy Drones/Send An Enemy Drone Now", "run 0.2");
                 int id = (int)typeof(Drone).GetField("_nextId", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null) - 1;
                 // Part 3: the warhead struck by a punch or a throw.
                 Net.SendDroneHit(id, 3);

@@ -8,7 +8,7 @@ namespace RadioStrike.Tests
 {
     public class HeliTests
     {
-        private const string Gunship = "press Frontline/Support/Black Hawk Gunship (Mk 19)/";
+        private const string Gunship = "press <root>/Support/Black Hawk Gunship (Mk 19)/";
 
         private static GameObject[] Named(string name) => GameObject.Live.Where(g => g != null && g.name == name).ToArray();
 
@@ -18,7 +18,7 @@ namespace RadioStrike.Tests
         public void BlackHawkComesInLandsNearThePlayerAndLeaves()
         {
             TestHost.Fresh();
-            TestHost.Do("press Frontline/Support/Call In Black Hawk (Lands)", "run 5");
+            TestHost.Do("press <root>/Support/Call In Black Hawk (Lands)", "run 5");
             var hawk = Assert.Single(Named("RadioStrike_BlackHawk"));
             Assert.True(hawk.transform.position.y > 30f && hawk.transform.position.magnitude > 150f);
             TestHost.Do("run 35");
@@ -32,7 +32,7 @@ namespace RadioStrike.Tests
         public void AttackHelicoptersPassShootingAndGo()
         {
             TestHost.Fresh();
-            TestHost.Do("press Frontline/Enemies/Air Battle/Send Attack Helicopters Now", "run 2");
+            TestHost.Do("press <root>/Enemies/Air Battle/Send Attack Helicopters Now", "run 2");
             Assert.InRange(Named("RadioStrike_AttackHeli").Length, 1, 3);
             Assert.NotEmpty(Named("RadioStrike_Tracer"));
             TestHost.Do("run 6");
@@ -45,7 +45,7 @@ namespace RadioStrike.Tests
         public void ShotsAtAnAttackHelicopterBringItDown()
         {
             TestHost.Fresh();
-            TestHost.Do("press Frontline/Enemies/Air Battle/Send Attack Helicopters Now", "run 8");
+            TestHost.Do("press <root>/Enemies/Air Battle/Send Attack Helicopters Now", "run 8");
             Vector3 to = Named("RadioStrike_AttackHeli")[0].transform.position + Vector3.up * 1.25f - new Vector3(0f, 1.7f, 0f);
             float yaw = Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg, pitch = -Mathf.Atan2(to.y, new Vector2(to.x, to.z).magnitude) * Mathf.Rad2Deg;
             TestHost.Do("head 0 1.7 0 " + F(yaw) + " " + F(pitch), "fire");

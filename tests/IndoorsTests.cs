@@ -9,8 +9,8 @@ namespace RadioStrike.Tests
     // laser colour after a level change (Laser).
     public class IndoorsTests
     {
-        private const string Muffle = "Frontline/Settings/Effects & Sound/Muffled Indoors";
-        private const string MortarRange = "Frontline/Airstrikes/Strike Settings/Mortar/Max Range (m)";
+        private const string Muffle = "<root>/Settings/Effects & Sound/Muffled Indoors";
+        private const string MortarRange = "<root>/Airstrikes/Strike Settings/Mortar/Max Range (m)";
 
         // Stands the player at the point facing north, calls a mortar strike 30 m ahead from the
         // menu and listens to its first blasts: whether every blast was low-passed to the indoor
@@ -18,7 +18,7 @@ namespace RadioStrike.Tests
         private static (bool Muffled, bool Rumble) StrikeHeardFrom(string head)
         {
             TestHost.Fresh();
-            TestHost.Do("set Frontline/Airstrikes/Strike Type Mortar", "head " + head, "press Frontline/Airstrikes/Test: Strike 30m Ahead");
+            TestHost.Do("set <root>/Airstrikes/Strike Type Mortar", "head " + head, "press <root>/Airstrikes/Test: Strike 30m Ahead");
             int blasts = 0, muffled = 0;
             bool rumble = false;
             for (int i = 0; i < 100; i++)
@@ -71,7 +71,7 @@ namespace RadioStrike.Tests
         public void AfterALevelChangeAnOutOfRangeAimIsDrawnBadAtOnce()
         {
             TestHost.Fresh();
-            TestHost.Do("set Frontline/Airstrikes/Strike Type Mortar", "set " + MortarRange + " 25");
+            TestHost.Do("set <root>/Airstrikes/Strike Type Mortar", "set " + MortarRange + " 25");
             // Keys the radio at the ear, then points the hand at the ground 40 m ahead.
             string pitch = (Mathf.Atan2(1.7f, 40f) * Mathf.Rad2Deg).ToString(CultureInfo.InvariantCulture);
             string[] aim = { "head 0 1.7 0 0 " + pitch, "hand right 0.12 0 0", "button right trigger 1", "run 0.2",

@@ -7,7 +7,7 @@ namespace RadioStrike.Tests
     // The thermal night vision (NvgFusion) and the other players' IR strobes (IrStrobe).
     public class NvgFusionTests
     {
-        private const string Nv = "Frontline/Gear/Night Vision/";
+        private const string Nv = "<root>/Gear/Night Vision/";
         private const string Flip = "press " + Nv + "Flip Night Vision Down / Up";
 
         private static GameObject Find(string name) => GameObject.Live.FirstOrDefault(g => g && g.name == name);
@@ -74,7 +74,7 @@ namespace RadioStrike.Tests
         {
             // The FPV camera's thermal shares ThermalHeat: night vision may only clear it on the way out.
             TestHost.Fresh();
-            const string Fpv = "Frontline/Drones & Vehicles/FPV Drone/";
+            const string Fpv = "<root>/Drones & Vehicles/FPV Drone/";
             TestHost.Do("set " + Fpv + "Drone Quad_7_Inch", "press " + Fpv + "Fly Drone", "run 4", "button left a 1", "run 0.1", "button left a 0", "run 1.5");
             Assert.True(FpvGoggles.Thermal);
             Assert.Equal(new Color(1f, 0.15f, 0f, 1f), NpcHeat());

@@ -32,7 +32,7 @@ namespace RadioStrike.Tests
 
         public void Do(params string[] lines)
         {
-            foreach (var l in lines) _p.StandardInput.WriteLine(l);
+            foreach (var l in lines) _p.StandardInput.WriteLine(TestHost.Menu(l));
             _p.StandardInput.Flush();
         }
 

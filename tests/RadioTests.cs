@@ -9,7 +9,7 @@ namespace RadioStrike.Tests
 {
     public class RadioTests
     {
-        private const string Strikes = "Frontline/Airstrikes/";
+        private const string Strikes = "<root>/Airstrikes/";
 
         // Keys the radio at the ear and brings the hand down, pointing at the ground `metres`
         // ahead, as a player does; waits out any earlier cooldown first.
@@ -106,9 +106,9 @@ namespace RadioStrike.Tests
         public void ModOffMakesTheRadioDoNothing()
         {
             TestHost.Fresh();
-            TestHost.Do("set Frontline/Mod On false");
+            TestHost.Do("set <root>/Mod On false");
             CallByRadio(40f);
-            TestHost.Do("set Frontline/Mod On true");
+            TestHost.Do("set <root>/Mod On true");
             Assert.DoesNotContain("Fire mission", TestHost.Notices);
             Assert.DoesNotContain("Shot, over", TestHost.Notices);
         }
@@ -118,9 +118,9 @@ namespace RadioStrike.Tests
         {
             TestHost.Fresh();
             TestHost.Do("set " + Strikes + "Strike Type Artillery", "set " + Strikes + "Strike Settings/Artillery/Rounds 3",
-                "set Frontline/Settings/Debug Logging true");
+                "set <root>/Settings/Debug Logging true");
             CallByRadio(40f);
-            TestHost.Do("run 25", "set Frontline/Settings/Debug Logging false", "set " + Strikes + "Strike Settings/Artillery/Rounds 8");
+            TestHost.Do("run 25", "set <root>/Settings/Debug Logging false", "set " + Strikes + "Strike Settings/Artillery/Rounds 8");
             Assert.Equal(3, TestHost.Output.Split('\n').Count(l => l.Contains("Artillery hit")));
         }
     }

@@ -10,8 +10,8 @@ namespace RadioStrike.Tests
         public void ModStartsBuildsItsMenuAndRunsFrames()
         {
             TestHost.Fresh();
-            Assert.NotNull(Page.FindPath("Frontline/Airstrikes/Strike Type"));
-            TestHost.Do("set Frontline/Airstrikes/Strike Type Mortar", "press Frontline/Airstrikes/Cancel All Strikes", "run 2");
+            Assert.NotNull(Page.FindPath(TestHost.Menu("<root>/Airstrikes/Strike Type")));
+            TestHost.Do("set <root>/Airstrikes/Strike Type Mortar", "press <root>/Airstrikes/Cancel All Strikes", "run 2");
             Assert.Equal(StrikeType.Mortar, Settings.CurrentStrike);
             Assert.Contains("Check fire", TestHost.Notices);
             Assert.True(Time.frameCount > 100);

@@ -6,7 +6,7 @@ namespace RadioStrike.Tests
 {
     public class SupplyDropTests
     {
-        private const string Drop = "Frontline/Support/Supply Drop/";
+        private const string Drop = "<root>/Support/Supply Drop/";
         private const string Setup = Drop + "What's In A Drop (Host)/";
 
         private static GameObject[] Named(string name) => Having(n => n == name);

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using BoneLib.BoneMenu;
 using BoneLib.Notifications;
 using RadioStrike.Example;
 using Xunit;
@@ -17,6 +18,11 @@ namespace RadioStrike.Tests
         private static readonly TextWriter Sync = TextWriter.Synchronized(Log);
 
         public static string Output { get { lock (Log) return Log.ToString(); } }
+
+        // The mod's root page as the running mod named it in the BoneMenu tree; the tests write it <root>.
+        public static string Root => Page.Root.Elements.OfType<Page>().First().Name;
+
+        public static string Menu(string line) => line.Contains("<root>") ? line.Replace("<root>", Root) : line;
 
         public static string Notices => string.Join("\n", Notifier.Sent.Select(n => n.Title + ": " + n.Message));
 
@@ -35,7 +41,7 @@ namespace RadioStrike.Tests
         // Runs the commands as typed into the host program.
         public static void Do(params string[] lines)
         {
-            foreach (var l in lines) Host.Exec(l);
+            foreach (var l in lines) Host.Exec(Menu(l));
         }
     }
 }
