@@ -3,6 +3,7 @@ using System;
 using Il2CppSLZ.Bonelab;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.Pool;
+using Il2CppSLZ.Marrow.Warehouse;
 using MelonLoader;
 using UnityEngine;
 using UnityEngine.Audio;
@@ -84,11 +85,14 @@ namespace BoneLib
 
         public static bool IsLoading() => Loading;
 
-        // Crates are game content: a named object stands in, handed over at once.
+        // An installed crate's asset is copied in; any other barcode gets a plain object. It is named after the
+        // barcode and handed over at once.
         public static void SpawnCrate(string barcode, Vector3 position, Quaternion rotation, Vector3 scale, bool ignorePolicy,
             Action<GameObject> spawnAction = null, Action<GameObject> despawnAction = null)
         {
-            var go = new GameObject(barcode);
+            var go = AssetWarehouse.Instance.TryGetCrate(new Barcode(barcode), out SpawnableCrate crate)
+                ? UnityEngine.Object.Instantiate(crate.MainGameObject.Asset) : new GameObject();
+            go.name = barcode;
             go.transform.SetPositionAndRotation(position, rotation);
             go.transform.localScale = scale;
             go.AddComponent<Poolee>().despawned = despawnAction;

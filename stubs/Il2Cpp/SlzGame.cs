@@ -1,8 +1,14 @@
 // Stand-in for the game's other Il2CppSLZ namespaces (AI, combat, damage, pool, warehouse, sound, UI rig).
+using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
+using Il2CppSLZ.Bonelab;
 using Il2CppSLZ.Marrow.Combat;
 using Il2CppSLZ.Marrow.Data;
+using Il2CppSLZ.Marrow.VoidLogic;
+using MelonLoader.Utils;
 using UnityEngine;
 
 namespace Il2CppSLZ.Marrow.AI
@@ -188,17 +194,52 @@ namespace Il2CppSLZ.Marrow.Warehouse
         public void LoadAsset(Il2CppSystem.Action<GameObject> loaded) => loaded?.Invoke(Asset);
     }
 
-    // The game's content is not here: no crate is known.
+    // The game's content stands in as installed pallets: a folder in Mods/ named after a pallet barcode holds the
+    // crates whose barcodes begin with that name. A crate's asset is a plain explosion object, kept out of the scene
+    // list, with what the mod reads of one: a damage volume on a trigger sphere, an explosion force and the Fire and
+    // Smoke emitters. It deals no damage itself.
     public class AssetWarehouse
     {
         public static AssetWarehouse Instance { get; } = new AssetWarehouse();
+        private readonly Dictionary<string, SpawnableCrate> _crates = new();
 
-        public bool HasCrate(Barcode barcode) => false;
+        public bool HasCrate(Barcode barcode) => Installed(barcode);
 
         public bool TryGetCrate<T>(Barcode barcode, out T crate) where T : Crate
         {
-            crate = null;
+            crate = Installed(barcode) ? Crate(barcode) as T : null;
+            return crate != null;
+        }
+
+        private static bool Installed(Barcode barcode)
+        {
+            string dir = MelonEnvironment.ModsDirectory;
+            if (barcode?.ID == null || !Directory.Exists(dir)) return false;
+            foreach (var pallet in Directory.GetDirectories(dir))
+                if (barcode.ID.StartsWith(Path.GetFileName(pallet) + ".", StringComparison.Ordinal)) return true;
             return false;
+        }
+
+        private SpawnableCrate Crate(Barcode barcode)
+        {
+            if (_crates.TryGetValue(barcode.ID, out var crate)) return crate;
+            var asset = new GameObject(barcode.ID);
+            var trigger = asset.AddComponent<SphereCollider>();
+            trigger.isTrigger = true;
+            trigger.radius = 5f;
+            asset.AddComponent<DamageVolume>();
+            asset.AddComponent<SimpleExplosionForce>();
+            foreach (var name in new[] { "Fire", "Smoke" })
+            {
+                var emitter = new GameObject(name);
+                emitter.transform.SetParent(asset.transform, false);
+                emitter.AddComponent<ParticleSystem>();
+                GameObject.live.Remove(emitter);
+            }
+            GameObject.live.Remove(asset);
+            crate = new SpawnableCrate { Barcode = barcode, MainGameObject = new MarrowGameObject { Asset = asset } };
+            _crates[barcode.ID] = crate;
+            return crate;
         }
     }
 }
