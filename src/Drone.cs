@@ -253,9 +253,13 @@ namespace RadioStrike {
             return true;
         }
 
-        private static Fpv Find(int id) {
+        /// <summary>
+        /// Host drones and a client's own drones count their ids apart, so a lookup matches only
+        /// drones of the given side.
+        /// </summary>
+        private static Fpv Find(int id, bool remote) {
             foreach (Fpv d in Drones) {
-                if (d.Id == id) return d;
+                if (d.Id == id && d.Remote == remote) return d;
             }
             return null;
         }
@@ -279,7 +283,7 @@ namespace RadioStrike {
                     // for 8 seconds.
                     _lastHostDrones = now;
                     if (!Settings.Enabled.Value || !Net.ExtrasAllowed) continue;
-                    Fpv d = Find(msg.Id);
+                    Fpv d = Find(msg.Id, true);
                     if (msg.What != 0) {
                         switch (msg.Kind) {
                             case NetKind.Spawn:
@@ -336,7 +340,7 @@ namespace RadioStrike {
 
         private static void HostHandleHit(NetMsg m) {
             if (!HostSync) return;
-            Fpv d = Find(m.Id);
+            Fpv d = Find(m.Id, false);
             // Hits are ignored when the shooter's head is unknown or more than 700 m from the
             // drone. That keeps stale or far reports out.
             if (d == null || d.Remote || d.Root == null || !d.Root.activeSelf || !Net.TryGetHead(m.Sender, out Vector3 shooter)) {

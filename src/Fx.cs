@@ -207,7 +207,8 @@ namespace RadioStrike
         /// the bullet path.</summary>
         public static void TrailPuff(Vector3 pos, Vector3 vel, float size, float life)
         {
-            float g = UnityEngine.Random.Range(0.62f, 0.78f);
+            // The shade is rounded to steps of 0.02, so the puffs share a few cached materials.
+            float g = Mathf.Round(UnityEngine.Random.Range(0.62f, 0.78f) * 50f) / 50f;
             AddPuff(PrimitiveType.Sphere, new Color(g, g, g * 0.98f), false, pos,
                 vel + Vector3.up * 0.3f, size, life * 0.25f, life, 0f, 0.8f);
         }

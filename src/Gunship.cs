@@ -773,6 +773,9 @@ namespace RadioStrike
                         _settle = Mathf.Clamp01(-_vel.y / 2.5f) + 0.35f;     // touchdown bob
                         _vel = Vector3.zero;
                         Set(S.Landed);
+                        // Whoever got in on the way counts as boarding from touchdown, so the
+                        // boarding wait still gives the others their time.
+                        _aboardSince = t;
                         if (_leaveAfterLanding)
                             Notify("Landed. Hop out, it leaves in a bit.", 2.5f, false);
                         else

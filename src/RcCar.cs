@@ -396,8 +396,8 @@ namespace RadioStrike
                 try { if (g.Go != null) { UnityEngine.Object.Destroy(g.Go); } } catch { }
             }
             _ghosts.Clear();
-            // Our car's references are only dropped here, not destroyed, and the movement lock is
-            // not restored.
+            // Our own car goes too, and driving stops, so the movement lock is restored.
+            Despawn();
             _car = null; _rb = null; _motor = null; _led = null;
             if (_cam) { try { FpvGoggles.Close(); } catch { } }
             _driving = false; _cam = false; _endAt = -1f; _saved = false;

@@ -216,7 +216,7 @@ namespace RadioStrike
             Types[t] = new TypeSettings
             {
                 HasRounds = rounds,
-                CloseRange = _cat.CreateEntry(id + "_CloseSoundRange", 60f, fullName + ": within this distance you hear the rocky close-up explosion, further away the plain one"),
+                CloseRange = _cat.CreateEntry(id + "_CloseSoundRange", closeRange, fullName + ": within this distance you hear the rocky close-up explosion, further away the plain one"),
                 Rounds = _cat.CreateEntry(id + "_Rounds", r, fullName + ": shells per fire mission"),
                 Spread = _cat.CreateEntry(id + "_Spread", spread, fullName + ": metres of scatter around the target"),
                 Interval = _cat.CreateEntry(id + "_Interval", interval, fullName + ": seconds between rounds"),

@@ -611,6 +611,8 @@ internal static class SmokeCloud
     private static void Emit(ParticleSystem source, Vector3 pos, Puff p, float scale, float dur)
     {
         var clone = UnityEngine.Object.Instantiate(source.gameObject);
+        // The template is kept inactive, and an inactive clone would never play.
+        clone.SetActive(true);
         clone.name = "RadioStrike_SmokeCloud";
         clone.transform.SetParent(null, true);
         clone.transform.position = pos;

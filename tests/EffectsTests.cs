@@ -28,6 +28,11 @@ namespace RadioStrike.Tests
                 Assert.True(AssetWarehouse.Instance.TryGetCrate(new Barcode(Effects.MedBigDamage), out SpawnableCrate crate));
                 Assert.Equal(2f * crate.MainGameObject.Asset.GetComponent<DamageVolume>()._damage, blast.GetComponent<DamageVolume>()._damage);
                 Assert.True(Named("RadioStrike_Smoke") > 0);
+                // An effect with no smoke emitter of its own takes the kept, inactive template.
+                SmokeCloud.Preload();
+                SmokeCloud.FromEffect(new GameObject("Effect"), new Vector3(0f, 0f, 30f), new StrikeParams());
+                Assert.Contains(GameObject.Live, g => g != null && g.name == "RadioStrike_SmokeCloud");
+                Assert.All(GameObject.Live.Where(g => g != null && g.name == "RadioStrike_SmokeCloud"), g => Assert.True(g.activeSelf));
                 TestHost.Do("run 200");
                 Assert.Equal(0, Named("RadioStrike_Smoke"));
             }

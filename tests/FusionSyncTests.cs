@@ -27,6 +27,19 @@ namespace RadioStrike.Tests
             return peer;
         }
 
+        // The peer hosts, this process joins.
+        private static Peer Hosted()
+        {
+            int port = Peer.FreePort();
+            TestHost.Fresh();
+            var peer = new Peer();
+            peer.Do("lobby host " + port);
+            try { Peer.Until(() => peer.Output.Contains("Hosting a lobby"), peer); }
+            catch { peer.Dispose(); throw; }
+            TestHost.Do("lobby join " + port);
+            return peer;
+        }
+
         [Fact]
         public void HostStrikeShowsInTheGuestsScene()
         {
@@ -52,6 +65,11 @@ namespace RadioStrike.Tests
                 Peer.Until(() => Net.TryGetHead(1, out _), peer, "run 0.1");
                 peer.Do("press <root>/Airstrikes/Test: Strike 30m Ahead");
                 Peer.Until(() => peer.Output.Contains("No radio: The host hasn't given you the radio"), peer, "run 0.1");
+                // An aircraft from the same menu call is refused as well.
+                peer.Do("set <root>/Airstrikes/Strike Type A10GunRun", "press <root>/Airstrikes/Test: Strike 30m Ahead",
+                    "set <root>/Airstrikes/Strike Type Artillery");
+                Peer.Until(() => peer.Output.Split("No radio:").Length == 3, peer, "run 0.1");
+                Assert.DoesNotContain("Hog inbound", peer.Output);
                 TestHost.Do("set " + Host + "Let Players Call Strikes true");
                 Peer.Until(() => peer.Output.Contains("[notice] Radio: The host gave you the radio"), peer, "run 0.1");
                 peer.Do("press <root>/Airstrikes/Test: Strike 30m Ahead");
@@ -109,14 +127,9 @@ namespace RadioStrike.Tests
         [Fact]
         public void LobbySpawnArrivesHereAndMeetsItsExplosion()
         {
-            int port = Peer.FreePort();
-            TestHost.Fresh();
-            using var peer = new Peer();
+            using var peer = Hosted();
             try
             {
-                peer.Do("lobby host " + port);
-                Peer.Until(() => peer.Output.Contains("Hosting a lobby"), peer);
-                TestHost.Do("lobby join " + port);
                 // This guest waits for the explosion the host spawns for everyone, and scales it when it comes.
                 GameObject got = null;
                 var at = new Vector3(0f, 0f, 30f);
@@ -125,6 +138,21 @@ namespace RadioStrike.Tests
                 Peer.Until(() => got != null, peer, "run 0.1");
                 Assert.Equal(2f, got.transform.localScale.x);
                 Peer.Until(() => peer.Output.Contains(Effects.Missile + " (0.0, 0.0, 30.0)"), peer, "scene ExplosionMissile");
+            }
+            finally { TestHost.Do("lobby leave"); }
+        }
+
+        [Fact]
+        public void GuestsOwnDroneAndTheHostsDroneWithTheSameIdBothFly()
+        {
+            using var peer = Hosted();
+            try
+            {
+                // Both machines number their drones from 1, as in a fresh game.
+                typeof(Drone).GetField("_nextId", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 1);
+                TestHost.Do("press <root>/Enemies/Enemy Drones/Send An Enemy Drone Now", "run 0.2");
+                peer.Do("press <root>/Enemies/Enemy Drones/Send An Enemy Drone Now");
+                Peer.Until(() => GameObject.Live.Count(g => g != null && g.name == "RadioStrike_FpvDrone") == 2, peer, "run 0.1");
             }
             finally { TestHost.Do("lobby leave"); }
         }

@@ -67,6 +67,18 @@ namespace RadioStrike.Tests
         }
 
         [Fact]
+        public void GettingInOnTheWayStillWaitsForTheOthersAfterLanding()
+        {
+            TestHost.Fresh();
+            TestHost.Do(Gunship + "Call Gunship", "run 5", Gunship + "Get In (Teleport To The Gun)");
+            for (int i = 0; i < 60 && !TestHost.Notices.Contains("Gunship: Landed"); i++) TestHost.Do("run 1");
+            TestHost.Do("run 3");
+            Assert.Contains("Gunship: Landed", TestHost.Notices);
+            Assert.DoesNotContain("Taking off", TestHost.Notices);
+            Assert.True(Assert.Single(Named("RS_Gunship")).transform.position.y < 0.1f);
+        }
+
+        [Fact]
         public void NextGunshipAfterALevelChangeIsNoLongerOnADropOff()
         {
             TestHost.Fresh();

@@ -48,7 +48,15 @@ namespace RadioStrike.Tests
             TestHost.Fresh();
             TestHost.Do("set " + Strikes + "Strike Type " + type);
             CallByRadio(40f);
-            for (int i = 0; i < 60 && Npc.behaviour.health.cur_hp >= 100f; i++) TestHost.Do("run 0.5");
+            int materials = 0;
+            for (int i = 0; i < 60 && Npc.behaviour.health.cur_hp >= 100f; i++)
+            {
+                TestHost.Do("run 0.5");
+                materials = Math.Max(materials, GameObject.Live.Where(g => g != null && g.name == "RadioStrike_Fx")
+                    .Select(g => g.GetComponent<MeshRenderer>().sharedMaterial).Distinct().Count());
+            }
+            // The effect puffs, the missile's trail among them, share a few cached materials.
+            Assert.InRange(materials, 0, 20);
             Assert.True(Npc.behaviour.health.cur_hp < 100f, TestHost.Notices);
             Assert.True(Named("RadioStrike_Debris") > 0);
             Assert.True(Smoke() > 0);
@@ -62,6 +70,7 @@ namespace RadioStrike.Tests
             TestHost.Fresh();
             const string mortar = "set " + Strikes + "Strike Settings/Mortar/";
             TestHost.Do("set " + Strikes + "Strike Type Mortar", mortar + "Max Range (m) 25");
+            Assert.Equal(3f, Settings.For(StrikeType.Mortar).CloseRange.DefaultValue);
             try
             {
                 CallByRadio(40f);
