@@ -222,7 +222,7 @@ internal static class Bomber
             // Shortly after the last waypoint the model goes; the sound keeps running until the flight retires.
             if (!f.VisualGone && (f.Root == null || local > end + 1.5f))
             {
-                if (f.Root != null) Object.Destroy(f.Root);
+                if (f.Root != null) DestroyModel(f.Root);
                 f.Root = null; f.VisualGone = true;
             }
             else if (!f.VisualGone)
@@ -257,10 +257,18 @@ internal static class Bomber
     {
         foreach (var f in Flights)
         {
-            if (f.Root != null) Object.Destroy(f.Root);
+            if (f.Root != null) DestroyModel(f.Root);
             if (f.Air != null) f.Air.Kill();
         }
         Flights.Clear();
+    }
+
+    // The panels' meshes are built for each flight, and destroying the model doesn't free them.
+    private static void DestroyModel(GameObject root)
+    {
+        foreach (var mf in root.GetComponentsInChildren<MeshFilter>(true))
+            if (mf.sharedMesh != null && mf.sharedMesh.name == "RadioStrike_BomberPanel") Object.Destroy(mf.sharedMesh);
+        Object.Destroy(root);
     }
 
     // ---------------------------------------------------------------- geometry

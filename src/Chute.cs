@@ -131,8 +131,9 @@ internal static class Chute
                         // flat cloth on the ground.
                         p.Canopy.localScale = new Vector3(1f + settle * 0.3f, Mathf.Lerp(1f, 0.08f, settle), 1f + settle * 0.3f);
                         // The canopy ends 1.4 times the wind vector away from the pilot; a wind of
-                        // 3 m/s puts it about 4.2 m downwind.
-                        p.Canopy.localPosition = Vector3.Lerp(new Vector3(0, 6.6f, 0), new Vector3(_wind.x, 0.2f, _wind.z) * 1.4f, settle);
+                        // 3 m/s puts it about 4.2 m downwind. The world wind is turned into the
+                        // root's yaw frame, since the canopy sits in it.
+                        p.Canopy.localPosition = Vector3.Lerp(new Vector3(0, 6.6f, 0), Quaternion.Euler(0f, -p.Yaw, 0f) * new Vector3(_wind.x, 0.2f, _wind.z) * 1.4f, settle);
                         p.Lines.localScale = Vector3.one * Mathf.Lerp(1f, 0.001f, settle);
                     }
                     else
@@ -144,8 +145,8 @@ internal static class Chute
 
                 float sway = p.Open && p.Landed < 0f ? 1f : 0f;        // pendulum swing only while hanging, not on the ground
                 // A seed above 50 picks the spin direction, so about half of the pilots turn each
-                // way. The fast 220°/s spin applies only before opening.
-                p.Yaw += (p.Open ? 6f : 220f) * dt * (p.Seed > 50f ? 1f : -1f);
+                // way. The fast 220°/s spin applies only before opening, and a landed pilot stops.
+                p.Yaw += (p.Landed >= 0f ? 0f : p.Open ? 6f : 220f) * dt * (p.Seed > 50f ? 1f : -1f);
                 Quaternion rot = p.Open || p.Landed >= 0f
                     ? Quaternion.Euler(Mathf.Sin((now + p.Seed) * 1.2f) * 11f * sway, p.Yaw, Mathf.Cos((now + p.Seed) * 0.95f) * 8f * sway)
                     : Quaternion.Euler(age * 300f, p.Yaw, age * 140f);  // pre-open tumble

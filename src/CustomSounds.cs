@@ -8,7 +8,8 @@ namespace RadioStrike;
 // Sounds live in the DLL as .pcm; loaded on demand, decoded to mono and played as ordinary clips.
 internal static class CustomSounds
 {
-    private static readonly Dictionary<string, AudioClip> Cache = new();
+    // Concurrent, because the background decode reads it while the main thread adds to it.
+    private static readonly ConcurrentDictionary<string, AudioClip> Cache = new();
     // Floats decoded in the background wait here until the main thread turns them into clips in Get().
     private static readonly ConcurrentDictionary<string, float[]> Decoded = new();
     private static readonly ConcurrentQueue<string> Ready = new();
@@ -42,7 +43,7 @@ internal static class CustomSounds
                 try
                 {
                     // Get on the main thread may have loaded a sound already; such sounds are
-                    // skipped. Cache is a plain dictionary read from this thread.
+                    // skipped.
                     if (Cache.ContainsKey(name) || Decoded.ContainsKey(name)) continue;
                     var data = Decode(name);
                     // TryAdd keeps only the first decode, so each name is queued at most once.

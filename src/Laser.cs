@@ -12,6 +12,8 @@ namespace RadioStrike
 
         public void Show(Vector3 from, Vector3 to, bool ok)
         {
+            // Either object lost with the scene: both are rebuilt in the ok colour, with _ok to match.
+            if (_beam == null || _dot == null) Destroy();
             if (_beam == null) _beam = Fx.Primitive(PrimitiveType.Cylinder, Fx.LaserOk, true, "RadioStrike_Laser");
             if (_dot == null) _dot = Fx.Primitive(PrimitiveType.Sphere, Fx.LaserOk, true, "RadioStrike_Reticle");
 

@@ -108,7 +108,7 @@ internal sealed class MuzzleFlash {
     }
 
     public void Destroy(){
-        try{if(_root!=null)UnityEngine.Object.Destroy(_root);if(_starMat!=null)UnityEngine.Object.Destroy(_starMat);if(_sideMat!=null)UnityEngine.Object.Destroy(_sideMat);}catch{}
+        try{if(_star!=null)UnityEngine.Object.Destroy(_star.GetComponent<MeshFilter>().sharedMesh);if(_root!=null)UnityEngine.Object.Destroy(_root);if(_starMat!=null)UnityEngine.Object.Destroy(_starMat);if(_sideMat!=null)UnityEngine.Object.Destroy(_sideMat);}catch{}
         _root=null;
     }
 

@@ -236,7 +236,12 @@ namespace RadioStrike
                 if (_flap != null && _flap.activeSelf) ShowFlap(false);
                 return;
             }
-            if (_flap == null || _flapSwing == null) return;
+            if (_flap == null || _flapSwing == null)
+            {
+                // No model to swing: the switch is still thrown on the way down.
+                if (_flipDown && !_switched && since >= 0.22f) { _switched = true; Switch(true); }
+                return;
+            }
             float a;
             if (_flipDown)
             {

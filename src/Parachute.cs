@@ -308,8 +308,8 @@ namespace RadioStrike
             for (int i = 0; i < _open.Length; i++)
             {
                 // Hem vertices run at 1.25 times the rate and finish at t 0.8; the apex runs at
-                // 0.9 times and reaches its end pose just as t hits 1.
-                float k = Mathf.Clamp01(t * (1.25f - 0.35f * (1f - _s[i]))); // the apex settles a little later than the hem
+                // the plain rate and reaches its end pose just as t hits 1.
+                float k = Mathf.Clamp01(t * (1.25f - 0.25f * (1f - _s[i]))); // the apex settles a little later than the hem
                 // Smoothstep easing, so each vertex starts and stops moving gently.
                 float e = k * k * (3f - 2f * k);
                 Vector3 p = Vector3.Lerp(_open[i], _flat[i], e);

@@ -24,6 +24,7 @@ namespace RadioStrike
 
         private static GameObject _go;
         private static Material _mat;
+        private static Mesh _dome;
         private static Transform _parent;
         private static bool _active;
         private static float _start;
@@ -73,6 +74,9 @@ namespace RadioStrike
         {
             _active = false;
             if (_go != null) Object.Destroy(_go);
+            // The material and the mesh are kept through unloads, so they go here with the object.
+            if (_mat != null) Object.Destroy(_mat);
+            if (_dome != null) Object.Destroy(_dome);
             _go = null; _parent = null;
         }
 
@@ -116,7 +120,7 @@ namespace RadioStrike
                 _go.transform.localRotation = Quaternion.identity;
 
                 var mf = _go.AddComponent<MeshFilter>();
-                mf.sharedMesh = BuildDome();
+                mf.sharedMesh = _dome = BuildDome();
                 var mr = _go.AddComponent<MeshRenderer>();
                 mr.sharedMaterial = _mat;
                 mr.shadowCastingMode = ShadowCastingMode.Off;

@@ -46,6 +46,7 @@ namespace RadioStrike
             }
             Chunks.Clear();
             Pending.Clear();
+            foreach (var m in Tinted.Values) if (m != null) Object.Destroy(m);
             Tinted.Clear();
         }
 
