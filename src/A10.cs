@@ -67,11 +67,7 @@ namespace RadioStrike
             {
                 if (!Settings.Enabled.Value) return false;
                 // The menu calls reach this without the radio's own check, so the host's permission is checked here.
-                if (!Net.AllowedByHost)
-                {
-                    Radio.Notify("No radio", "The host hasn't given you the radio. Ask them, or host your own server.", NotificationType.Warning, 2.5f);
-                    return false;
-                }
+                if (Radio.NoRadio()) return false;
                 float now = Time.time;
                 if (now < _readyAt)
                 {

@@ -290,11 +290,7 @@ namespace RadioStrike
             // A client asks the host to run the strike.
             if (Net.InLobby && !Net.IsHost)
             {
-                if (!Net.AllowedByHost)
-                {
-                    Notify("No radio", "The host hasn't given you the radio. Ask them, or host your own server.", NotificationType.Warning, 2.5f);
-                    return;
-                }
+                if (NoRadio()) return;
                 Vector3 d = head.forward; d.y = 0;
                 if (d.sqrMagnitude < 0.001f) d = Vector3.forward;
                 d = d.normalized;
@@ -365,6 +361,14 @@ namespace RadioStrike
                     c.HapticAction(0f, 0.08f + amp * 0.1f, 160f, amp);
             }
             catch { }
+        }
+
+        /// <summary>True, once the player is told, when the host hasn't given them the radio.</summary>
+        internal static bool NoRadio()
+        {
+            if (Net.AllowedByHost) return false;
+            Notify("No radio", "The host hasn't given you the radio. Ask them, or host your own server.", NotificationType.Warning, 2.5f);
+            return true;
         }
 
         internal static void Notify(string title, string msg, NotificationType type, float duration)
