@@ -22,7 +22,7 @@ namespace RadioStrike
             if (head == null) return;
             // dt is capped at 0.05 s so a long frame hitch cannot move a jet hundreds of metres in
             // one step; at 220 m/s that cap allows at most 11 m per tick.
-            float now = Time.time, dt = Fast.Mathf__Min(Time.deltaTime, 0.05f);
+            float now = Time.time, dt = Mathf.Min(Time.deltaTime, 0.05f);
             Vector3 you = head.position;
             // With the feature off, every plane is removed, but the shared effects still tick so
             // bombs, tracers, flares and sounds already in flight finish and clean up.
@@ -121,7 +121,7 @@ namespace RadioStrike
                 foreach (Plane q in Planes)
                 {
                     if (q.Dead || q.Team < 0) continue;
-                    gap = Fast.Mathf__Min(gap, (q.AnchorOff - c).magnitude);
+                    gap = Mathf.Min(gap, (q.AnchorOff - c).magnitude);
                 }
                 if (gap > bestGap) { bestGap = gap; best = c; }
             }
@@ -180,7 +180,7 @@ namespace RadioStrike
             if (parts == null) return null;
             // Ground is probed from 2 km above the spawn point and never taken lower than the
             // player's floor, which is head height minus 1.7 m.
-            float ground = Fast.Mathf__Max(GroundBelow(at + Vector3.up * 2000f, you), you.y - 1.7f);
+            float ground = Mathf.Max(GroundBelow(at + Vector3.up * 2000f, you), you.y - 1.7f);
             Plane p = new Plane { Parts = parts, Team = team, Low = low, AnchorOff = anchor,
                 MinH = low ? 40f : 160f, MaxH = low ? 160f : 520f,
                 Speed = UnityEngine.Random.Range(200f, 220f), RollSpin = UnityEngine.Random.value < 0.5f ? 1f : -1f,
@@ -191,7 +191,7 @@ namespace RadioStrike
             if (heading.sqrMagnitude < 0.01f) heading = Vector3.forward;
             // Raises a spawn below the band to a random height between MinH+30 and MaxH above the
             // ground; a low jet over 100 m ground ends up 170-260 m.
-            p.Pos = new Vector3(at.x, Fast.Mathf__Max(at.y, ground + UnityEngine.Random.Range(p.MinH + 30f, p.MaxH)), at.z);
+            p.Pos = new Vector3(at.x, Mathf.Max(at.y, ground + UnityEngine.Random.Range(p.MinH + 30f, p.MaxH)), at.z);
             // Re-rolls the height whenever the requested altitude was under MinH, even if the Max
             // above already lifted it.
             if (at.y < ground + p.MinH) p.Pos.y = ground + UnityEngine.Random.Range(p.MinH + 30f, p.MaxH);
@@ -225,7 +225,7 @@ namespace RadioStrike
                 Vector2 d = c.normalized * UnityEngine.Random.Range(min, max);
                 Vector3 off = new Vector3(d.x, 0f, d.y);
                 float gap = 5000f;
-                foreach (Vector3 q in RecentSpots) gap = Fast.Mathf__Min(gap, (q - off).magnitude);
+                foreach (Vector3 q in RecentSpots) gap = Mathf.Min(gap, (q - off).magnitude);
                 if (gap > bestGap) { bestGap = gap; bestOff = off; }
             }
             RecentSpots.Add(bestOff); if (RecentSpots.Count > 6) RecentSpots.RemoveAt(0);
@@ -251,7 +251,7 @@ namespace RadioStrike
                 Vector3 h = p.Vel.WithY(0f);
                 // Ground height is the highest of the spot below, 1.5 s and 3 s ahead, and the
                 // player's floor, sampled every 0.2 s.
-                p.GroundY = Fast.Mathf__Max(new float[] { MapScan.Height(p.Pos, gy), MapScan.Height(p.Pos + h * 1.5f, gy), MapScan.Height(p.Pos + h * 3f, gy), gy });
+                p.GroundY = Mathf.Max(new float[] { MapScan.Height(p.Pos, gy), MapScan.Height(p.Pos + h * 1.5f, gy), MapScan.Height(p.Pos + h * 3f, gy), gy });
             }
             // FlaresAt is set by an incoming missile; setting it back to MaxValue makes this a
             // one-shot salvo of 6-10 flares.
@@ -270,16 +270,16 @@ namespace RadioStrike
             // Combat needs a target within 1.5 km and roughly ahead, with the dot above 0.3, about
             // 72 degrees; otherwise the jet circles its patrol point.
             bool combat = p.Target != null && (p.Target.Pos - p.Pos).magnitude < 1500f
-                && Vector3.Dot(p.Vel.normalized, (p.Target.Pos - p.Pos) / Fast.Mathf__Max(1f, (p.Target.Pos - p.Pos).magnitude)) > 0.3f;
+                && Vector3.Dot(p.Vel.normalized, (p.Target.Pos - p.Pos) / Mathf.Max(1f, (p.Target.Pos - p.Pos).magnitude)) > 0.3f;
             Vector3 want;
             if (combat)   // pull-lead: steer at where the target will be
             {
                 // Lead time is distance over closing speed, with speed plus 150 floored at 100; at
                 // 900 m and 200 m/s that is 900/350 ≈ 2.6 s, capped at 2.5 s.
-                float t = (p.Target.Pos - p.Pos).magnitude / Fast.Mathf__Max(100f, p.Speed + 150f);
-                Vector3 aim = p.Target.Pos + p.Target.Vel * Fast.Mathf__Min(t, 2.5f) - p.Pos;
+                float t = (p.Target.Pos - p.Pos).magnitude / Mathf.Max(100f, p.Speed + 150f);
+                Vector3 aim = p.Target.Pos + p.Target.Vel * Mathf.Min(t, 2.5f) - p.Pos;
                 // Pitch is clamped to about ±27 degrees so pursuit never becomes a vertical chase.
-                want = aim.normalized; want.y = Fast.Mathf__Clamp(want.y, -0.45f, 0.45f); want.Normalize();
+                want = aim.normalized; want.y = Mathf.Clamp(want.y, -0.45f, 0.45f); want.Normalize();
             }
             else
             {
@@ -301,15 +301,15 @@ namespace RadioStrike
             // Past the 480 m leash the pull home blends in linearly, reaching full strength 220 m
             // further out.
             if (out2.magnitude > Leash)
-                want = Vector3.Lerp(want, (-out2).normalized, Fast.Mathf__Clamp01((out2.magnitude - Leash) / 220f)).normalized;
+                want = Vector3.Lerp(want, (-out2).normalized, Mathf.Clamp01((out2.magnitude - Leash) / 220f)).normalized;
 
             float agl = p.Pos.y - p.GroundY;
             // Low jets are nudged down above 60% of MaxH to keep them on the deck.
             if (p.Low && agl > p.MaxH * 0.6f) want = (want - Vector3.up * 0.35f).normalized;
             // Climb push grows to 2.5 units of up over the first 60 m below MinH; descent above
             // MaxH is capped at 1.5 so diving is gentler than climbing.
-            if (agl < p.MinH) want = (want + Vector3.up * Fast.Mathf__Clamp01((p.MinH - agl) / 60f) * 2.5f).normalized;
-            if (agl > p.MaxH) want = (want - Vector3.up * Fast.Mathf__Clamp((agl - p.MaxH) / 60f, 0f, 1.5f)).normalized;
+            if (agl < p.MinH) want = (want + Vector3.up * Mathf.Clamp01((p.MinH - agl) / 60f) * 2.5f).normalized;
+            if (agl > p.MaxH) want = (want - Vector3.up * Mathf.Clamp((agl - p.MaxH) / 60f, 0f, 1.5f)).normalized;
 
             float rateDeg = fleeing ? 34f : 30f;
             // Terrain avoidance runs last so its escape climb overrides pursuit, leash and
@@ -318,7 +318,7 @@ namespace RadioStrike
 
             float rate = rateDeg * Mathf.Deg2Rad;
             Vector3 fwd = Vector3.RotateTowards(p.Vel.normalized, want, rate * dt, 0f);
-            p.Speed = Fast.Mathf__MoveTowards(p.Speed, fleeing ? 225f : (p.Low ? 185f : 195f), 7f * dt);
+            p.Speed = Mathf.MoveTowards(p.Speed, fleeing ? 225f : (p.Low ? 185f : 195f), 7f * dt);
             // Energy is passed the turn rate in degrees per second, so only the part above 20
             // deg/s bleeds speed.
             p.Speed = Energy(p, fwd, rate * Mathf.Rad2Deg, dt);
@@ -338,11 +338,11 @@ namespace RadioStrike
             if (now >= p.NextReverse) { p.NextReverse = now + UnityEngine.Random.Range(8f, 16f); if (UnityEngine.Random.value < 0.45f) p.CircleDir = -p.CircleDir; }
             // The tangent sets the circling direction; the radial term pulls in when outside 400 m
             // and out when inside, at most 1.2 either way. At 800 m it is clamped to -1.2 inward.
-            Vector3 want = Vector3.Cross(Vector3.up, radial) * p.CircleDir + radial * Fast.Mathf__Clamp((400f - d) / 400f * 2.5f, -1.2f, 1.2f);
+            Vector3 want = Vector3.Cross(Vector3.up, radial) * p.CircleDir + radial * Mathf.Clamp((400f - d) / 400f * 2.5f, -1.2f, 1.2f);
             // Target altitude is measured from the player's floor and bobs on a slow sine, ±25 m
             // for low jets and ±70 m otherwise, phase-shifted per jet.
-            float targetY = you.y - 1.7f + p.CircleAlt + Fast.Mathf__Sin(now * 0.3f + p.Phase) * (p.Low ? 25f : 70f);
-            want.y = Fast.Mathf__Clamp((targetY - p.Pos.y) / 150f, -0.5f, 0.5f);
+            float targetY = you.y - 1.7f + p.CircleAlt + Mathf.Sin(now * 0.3f + p.Phase) * (p.Low ? 25f : 70f);
+            want.y = Mathf.Clamp((targetY - p.Pos.y) / 150f, -0.5f, 0.5f);
             return want.normalized;
         }
 
@@ -381,7 +381,7 @@ namespace RadioStrike
         {
             // Adds gravity back so level flight reads as 1 g up; the part across the flight path
             // then gives the lift direction used to bank.
-            Vector3 a = (p.Vel - p.LastVel) / Fast.Mathf__Max(0.001f, dt) + Vector3.up * 9.81f;
+            Vector3 a = (p.Vel - p.LastVel) / Mathf.Max(0.001f, dt) + Vector3.up * 9.81f;
             Vector3 fwd = p.Vel.normalized;
             Vector3 acc = a - fwd * Vector3.Dot(a, fwd);
             // With no sideways acceleration the jet is held wings-level.
@@ -389,16 +389,16 @@ namespace RadioStrike
             Quaternion target = Quaternion.LookRotation(fwd, acc.normalized);
             // Frame-rate-independent smoothing; a rate of 6 per second closes about 63% of the gap
             // in 1/6 s.
-            p.Rot = Quaternion.Slerp(p.Rot, target, 1f - Fast.Mathf__Exp(-dt * 6f));
+            p.Rot = Quaternion.Slerp(p.Rot, target, 1f - Mathf.Exp(-dt * 6f));
             if (now < p.JinkUntil) p.Roll += 260f * dt * p.JinkSide;
-            else p.Roll = Fast.Mathf__MoveTowards(Fast.Mathf__DeltaAngle(0f, p.Roll), 0f, 300f * dt);
+            else p.Roll = Mathf.MoveTowards(Mathf.DeltaAngle(0f, p.Roll), 0f, 300f * dt);
             p.Parts.Root.transform.SetPositionAndRotation(p.Pos, p.Rot * Quaternion.Euler(0f, 0f, p.Roll));
 
-            float flame = 1f + Fast.Mathf__Sin(now * 51f + p.Pos.x) * 0.1f;
+            float flame = 1f + Mathf.Sin(now * 51f + p.Pos.x) * 0.1f;
             float g = acc.magnitude / 9.81f;
             // Afterburner length grows with climb, jinking and g above 1; 9 g adds a full 1.0.
-            float afterburn = Fast.Mathf__Clamp01(0.25f + fwd.y * 1.5f + (now < p.JinkUntil ? 0.5f : 0f) + (g - 1f) / 8f);
-            float f = Fast.Mathf__Lerp(1.1f, 3.2f, afterburn) * flame;
+            float afterburn = Mathf.Clamp01(0.25f + fwd.y * 1.5f + (now < p.JinkUntil ? 0.5f : 0f) + (g - 1f) / 8f);
+            float f = Mathf.Lerp(1.1f, 3.2f, afterburn) * flame;
             foreach (Transform tr in p.Parts.Flames) if (tr != null) tr.localScale = new Vector3(tr.localScale.x, tr.localScale.y, f);
             Vapour(p, g);
         }
@@ -410,7 +410,7 @@ namespace RadioStrike
             if (p.Parts?.Root == null || !Perf.Vapour) return;
             if (p.VaporL == null)
             {
-                float half = Fast.Mathf__Max(3f, p.Parts.Span * 0.5f);
+                float half = Mathf.Max(3f, p.Parts.Span * 0.5f);
                 Transform t = p.Parts.Root.transform;
                 p.VaporL = Boom.Trail(t, new Vector3(-half, 0f, -p.Parts.Length * 0.15f), false, 0.4f);
                 p.VaporR = Boom.Trail(t, new Vector3(half, 0f, -p.Parts.Length * 0.15f), false, 0.4f);
@@ -418,7 +418,7 @@ namespace RadioStrike
                     if (ps != null) { SmokeCloud.SetLifetime(ps.main, 0.5f, 0.9f); ps.emission.rateOverTimeMultiplier = 0f; }
             }
             // No vapour below 3.2 g; emission rises linearly to 420 at 6.2 g.
-            float rate = g > 3.2f ? Fast.Mathf__Lerp(0f, 420f, Fast.Mathf__Clamp01((g - 3.2f) / 3f)) : 0f;
+            float rate = g > 3.2f ? Mathf.Lerp(0f, 420f, Mathf.Clamp01((g - 3.2f) / 3f)) : 0f;
             foreach (var ps in new[] { p.VaporL, p.VaporR })
                 if (ps != null) ps.emission.rateOverTimeMultiplier = rate;
         }
@@ -429,7 +429,7 @@ namespace RadioStrike
             // Climbing bleeds gravity-like speed with a 1.1 factor and diving regains it; turning
             // over 20 deg/s costs 0.06 m/s per extra degree each second. The result is kept within
             // 140-400 m/s.
-            return Fast.Mathf__Clamp(p.Speed - 9.81f * fwd.y * dt * 1.1f - Fast.Mathf__Max(0f, turnDegPerSec - 20f) * 0.06f * dt, 140f, 400f);
+            return Mathf.Clamp(p.Speed - 9.81f * fwd.y * dt * 1.1f - Mathf.Max(0f, turnDegPerSec - 20f) * 0.06f * dt, 140f, 400f);
         }
 
         // ---------------------------------------------------------------
@@ -484,7 +484,7 @@ namespace RadioStrike
         {
             // along is negative while inbound, so tBack is the seconds left until abeam; a speed
             // floor of 150 m/s keeps a slow jet from giving a huge delay.
-            float tBack = -along / Fast.Mathf__Max(150f, p.Speed);   // along is negative when still inbound
+            float tBack = -along / Mathf.Max(150f, p.Speed);   // along is negative when still inbound
             Vector3 pas = p.PassPoint + Vector3.up * p.PassH;
             ScheduleFlyby(p, now + tBack, (you - pas).magnitude);
         }
@@ -521,10 +521,10 @@ namespace RadioStrike
                     float along = Vector3.Dot(p.Pos - p.PassPoint, p.PassDir);
                     // Looks ahead at least 450 m or 2 s of flight, so ridges on the line are
                     // climbed early.
-                    Vector3 far = OnPassLine(p, along + Fast.Mathf__Max(450f, p.Speed * 2f));
-                    float g = Fast.Mathf__Max(p.GroundY, GroundBelow(far + Vector3.up * 300f, you));
+                    Vector3 far = OnPassLine(p, along + Mathf.Max(450f, p.Speed * 2f));
+                    float g = Mathf.Max(p.GroundY, GroundBelow(far + Vector3.up * 300f, you));
                     // Higher over what's ahead far out, down to pass height near you
-                    float want2 = Fast.Mathf__Lerp(p.PassH, 120f, Fast.Mathf__Clamp01((-along - 300f) / 1200f));
+                    float want2 = Mathf.Lerp(p.PassH, 120f, Mathf.Clamp01((-along - 300f) / 1200f));
                     far.y = g + want2;
                     want = (far - p.Pos).normalized; rateDeg = 26f;
                     // Under 14 m above ground an extra up push keeps the low pass from clipping
@@ -595,7 +595,7 @@ namespace RadioStrike
             // so avoidance does not abort them.
             Avoid(p, you, ref want, ref rateDeg, p.Attack == 5 ? 9f : (p.Attack == 2 ? 14f : 20f));
             Vector3 fwd = Vector3.RotateTowards(p.Vel.normalized, want, rateDeg * Mathf.Deg2Rad * dt, 0f);
-            p.Speed = Fast.Mathf__MoveTowards(p.Speed, p.Attack == 2 ? 280f : (p.Attack == 5 ? 275f : 250f), 9f * dt);
+            p.Speed = Mathf.MoveTowards(p.Speed, p.Attack == 2 ? 280f : (p.Attack == 5 ? 275f : 250f), 9f * dt);
             p.Speed = Energy(p, fwd, rateDeg, dt);
             p.LastVel = p.Vel;
             p.Vel = fwd * p.Speed;
@@ -616,21 +616,21 @@ namespace RadioStrike
             if (h.sqrMagnitude < 0.0025f) h = (p.Rot * Vector3.forward).WithY(0f);
             if (h.sqrMagnitude < 0.0001f) h = Vector3.forward;
             h.Normalize();
-            float gamma = Fast.Mathf__Asin(Fast.Mathf__Clamp(dir.y, -1f, 1f));
+            float gamma = Mathf.Asin(Mathf.Clamp(dir.y, -1f, 1f));
             // 40 deg/s is 0.698 rad/s; at 220 m/s the radius is about 315 m.
             float r = v / 0.6981317f;   // turn radius at 40 deg per second
             // Starts 0.35 s ahead to allow for reaction lag.
             Vector3 c = p.Pos + p.Vel * 0.35f;
             float misc = you.y - 1.7f;
-            float gs = Fast.Mathf__Sin(gamma), gc = Fast.Mathf__Cos(gamma);
+            float gs = Mathf.Sin(gamma), gc = Mathf.Cos(gamma);
             // 0.8727 rad is 50 degrees; tiltd is the ground distance spent curving up to that
             // climb, and slide the height gained over it. Both are zero if already climbing
             // steeper.
-            float tiltd = gamma < 0.87266463f ? r * (Fast.Mathf__Sin(0.87266463f) - gs) : 0f;
-            float slide = gamma < 0.87266463f ? r * (gc - Fast.Mathf__Cos(0.87266463f)) : 0f;
-            float tt = Fast.Mathf__Tan(Fast.Mathf__Max(gamma, 0.87266463f));
+            float tiltd = gamma < 0.87266463f ? r * (Mathf.Sin(0.87266463f) - gs) : 0f;
+            float slide = gamma < 0.87266463f ? r * (gc - Mathf.Cos(0.87266463f)) : 0f;
+            float tt = Mathf.Tan(Mathf.Max(gamma, 0.87266463f));
             // Looks at least 700 m or 5 s ahead, in 20 m steps.
-            float range = Fast.Mathf__Max(700f, v * 5f);
+            float range = Mathf.Max(700f, v * 5f);
             // Already under half clearance at the start point counts as a hit at once.
             bool floor = c.y < MapScan.Height(c, misc) + clearance * 0.5f;
             float s = 0f;
@@ -639,10 +639,10 @@ namespace RadioStrike
                 float y;
                 if (s <= tiltd)
                 {
-                    float cosTheta = Fast.Mathf__Clamp(gs + s / r, -1f, 1f);
+                    float cosTheta = Mathf.Clamp(gs + s / r, -1f, 1f);
                     // Height on the arc for a pull-up of radius r, starting from flight-path angle
                     // gamma.
-                    y = c.y + r * (gc - Fast.Mathf__Sqrt(1f - cosTheta * cosTheta));
+                    y = c.y + r * (gc - Mathf.Sqrt(1f - cosTheta * cosTheta));
                 }
                 else
                     y = c.y + slide + (s - tiltd) * tt;
@@ -650,8 +650,8 @@ namespace RadioStrike
                 s += 20f;
             }
             if (!floor) return false;
-            Vector3 esc = h * Fast.Mathf__Cos(0.87266463f) + Vector3.up * Fast.Mathf__Sin(0.87266463f);
-            want = esc.normalized; rateDeg = Fast.Mathf__Max(rateDeg, 58f);
+            Vector3 esc = h * Mathf.Cos(0.87266463f) + Vector3.up * Mathf.Sin(0.87266463f);
+            want = esc.normalized; rateDeg = Mathf.Max(rateDeg, 58f);
             return true;
         }
 
@@ -705,7 +705,7 @@ namespace RadioStrike
             // Binary search for the bracketing pair; the trail is time-ordered because Record only
             // appends.
             while (hi - lo > 1) { int mid = (lo + hi) / 2; if (tr[mid].t <= t) lo = mid; else hi = mid; }
-            float f = Fast.Mathf__InverseLerp(tr[lo].t, tr[hi].t, t);
+            float f = Mathf.InverseLerp(tr[lo].t, tr[hi].t, t);
             vel = Vector3.Lerp(tr[lo].vel, tr[hi].vel, f);
             return Vector3.Lerp(tr[lo].pos, tr[hi].pos, f);
         }
@@ -723,7 +723,7 @@ namespace RadioStrike
             bool warn = p.Transit || p.Attack == 4 || p.Attack == 5 || (p.Attack == 3 && p.PassSound);
             // Passing jets are boosted from 3 times the volume up close to 1.5 times at 900 m and
             // beyond.
-            p.Air.VolumeScale = warn ? Fast.Mathf__Lerp(3f, 1.5f, Fast.Mathf__Clamp01(d / 900f)) : 1f;
+            p.Air.VolumeScale = warn ? Mathf.Lerp(3f, 1.5f, Mathf.Clamp01(d / 900f)) : 1f;
         }
 
         // Schedule a fly-by sound where the jet will be at its closest along a straight line
@@ -762,9 +762,9 @@ namespace RadioStrike
                 float origTPass = FlybyPeaks[sel];
                 // Each clip peaks at its FlybyPeaks time; up to 2.8 s of that lead-in is played,
                 // starting the clip at peak minus shift so the peak lands on finish.
-                float preShift = Fast.Mathf__Min(2.8f, origTPass);   // keep the pass as close to real time as the file's lead-in allows
+                float preShift = Mathf.Min(2.8f, origTPass);   // keep the pass as close to real time as the file's lead-in allows
                 // Volume 1.2 up close, falling to the 0.4 floor by about 900 m.
-                float vol = Fast.Mathf__Clamp(1.4f - closest / 900f, 0.4f, 1.2f);
+                float vol = Mathf.Clamp(1.4f - closest / 900f, 0.4f, 1.2f);
                 p.Air.ScheduleClip(clip, finish - preShift, origTPass - preShift, vol, 0.9f);
             }
             // The boom of a supersonic pass is tied to the heard pass time.
@@ -802,7 +802,7 @@ namespace RadioStrike
                 // Starts 2.7 km back on the lane, at least 90 m above pass height over the ground
                 // there.
                 Vector3 start = lanePos - side * 2700f + lat;
-                start.y = Fast.Mathf__Max(MapScan.Height(start, lanePos.y), lanePos.y) + passH + 90f;
+                start.y = Mathf.Max(MapScan.Height(start, lanePos.y), lanePos.y) + passH + 90f;
                 Plane p = Spawn(you, team, Vector3.zero, true, start, side);
                 if (p == null) break;
                 p.Transit = true; p.Supersonic = supersonic;
@@ -813,7 +813,7 @@ namespace RadioStrike
                     p.BombsLeft = UnityEngine.Random.Range(4, 7);
                     // Release is brought forward by the fall time from pass height, plus 5%; at 60
                     // m that is about 3.6 s, or roughly 980 m at 270 m/s.
-                    float fall = Fast.Mathf__Sqrt(2f * Fast.Mathf__Max(20f, p.PassH) / 9.81f) * 1.05f;
+                    float fall = Mathf.Sqrt(2f * Mathf.Max(20f, p.PassH) / 9.81f) * 1.05f;
                     p.BombAlong = offset + (i == 1 ? 40f : 0f) - speed * 0.97f * fall;
                 }
             }
@@ -832,7 +832,7 @@ namespace RadioStrike
                 // The chaser starts 480 m further back, reusing the Leash value as that spacing,
                 // and is 14 m/s faster, so it closes during the pass.
                 Vector3 start = pass - dir * (2700f + i * Leash);
-                start.y = Fast.Mathf__Max(MapScan.Height(start, pass.y), pass.y) + h + 90f + i * 15f;
+                start.y = Mathf.Max(MapScan.Height(start, pass.y), pass.y) + h + 90f + i * 15f;
                 Plane p = Spawn(you, i == 0 ? team : 1 - team, Vector3.zero, true, start, dir);
                 if (p == null) break;
                 p.Transit = true; p.PassDir = dir; p.PassPoint = pass;
@@ -867,16 +867,16 @@ namespace RadioStrike
                 Vector3 h = p.Vel.WithY(0f);
                 // Transit jets only look 1.5 s ahead; they climb over what is in front using the
                 // lead point below.
-                p.GroundY = Fast.Mathf__Max(new float[] { MapScan.Height(p.Pos, gy), MapScan.Height(p.Pos + h * 1.5f, gy), gy });
+                p.GroundY = Mathf.Max(new float[] { MapScan.Height(p.Pos, gy), MapScan.Height(p.Pos + h * 1.5f, gy), gy });
             }
             float along = Vector3.Dot(p.Pos - p.PassPoint, p.PassDir);
-            Vector3 lead = OnPassLine(p, along + Fast.Mathf__Max(450f, p.Speed * 2f));
-            float g = Fast.Mathf__Max(p.GroundY, GroundBelow(lead + Vector3.up * 300f, you));
+            Vector3 lead = OnPassLine(p, along + Mathf.Max(450f, p.Speed * 2f));
+            float g = Mathf.Max(p.GroundY, GroundBelow(lead + Vector3.up * 300f, you));
             // Higher far out on the approach, down to pass height over you,
             // then climbing away after the pass.
             float want = along < 0f
-                ? p.PassH + Fast.Mathf__Clamp01((-along - 500f) / 1500f) * 90f
-                : p.PassH + Fast.Mathf__Max(0f, along - 400f) * 0.22f;
+                ? p.PassH + Mathf.Clamp01((-along - 500f) / 1500f) * 90f
+                : p.PassH + Mathf.Max(0f, along - 400f) * 0.22f;
             lead.y = g + want;
             Vector3 o = (lead - p.Pos).normalized;
             float rateDeg = 18f;
@@ -926,7 +926,7 @@ namespace RadioStrike
                     () => shooter.Vel, secs, 0.004f + aspect * 0.0006f);
                 // Hit chance 0.68 falls with range and off-angle; at 500 m and 3 degrees it is
                 // about 0.37.
-                float chance = Fast.Mathf__Clamp01(0.68f - dist / 2600f - aspect / 28f);
+                float chance = Mathf.Clamp01(0.68f - dist / 2600f - aspect / 28f);
                 // Damage lands after the rounds' flight time plus half the burst.
                 if (UnityEngine.Random.value < chance) DelayedHit(t, 1, dist / 1000f + secs * 0.5f);
             }
@@ -1106,13 +1106,13 @@ namespace RadioStrike
                 f.Vel += Vector3.down * (9.81f * dt);
                 // Drag removes 1.3 times the velocity per second, capped at the full velocity per
                 // frame.
-                f.Vel -= f.Vel * Fast.Mathf__Min(1f, 1.3f * dt);   // drag
+                f.Vel -= f.Vel * Mathf.Min(1f, 1.3f * dt);   // drag
                 f.Pos += f.Vel * dt;
                 float life = f.Die - now, flick = 0.75f + UnityEngine.Random.value * 0.5f;
                 f.Go.transform.position = f.Pos;
                 // Shrinks to nothing over the last 0.6 s of life.
-                f.Go.transform.localScale = Vector3.one * 0.7f * flick * Fast.Mathf__Clamp01(life / 0.6f);
-                if (f.L != null) f.L.intensity = 4f * flick * Fast.Mathf__Clamp01(life / 0.6f);
+                f.Go.transform.localScale = Vector3.one * 0.7f * flick * Mathf.Clamp01(life / 0.6f);
+                if (f.L != null) f.L.intensity = 4f * flick * Mathf.Clamp01(life / 0.6f);
             }
         }
 
@@ -1235,7 +1235,7 @@ namespace RadioStrike
                             if (dist < 12f) dead = true;
                             else
                             {
-                                float spd = Fast.Mathf__MoveTowards(rk.Vel.magnitude, burning ? 540f : 300f, (burning ? 320f : 60f) * dt);
+                                float spd = Mathf.MoveTowards(rk.Vel.magnitude, burning ? 540f : 300f, (burning ? 320f : 60f) * dt);
                                 rk.Vel = Vector3.RotateTowards(rk.Vel.normalized, to / dist, 60f * Mathf.Deg2Rad * dt, 0f) * spd;
                             }
                         }
@@ -1248,7 +1248,7 @@ namespace RadioStrike
                         if (dist < 18f) { Hit(rk.Target, 3, true); dead = true; }
                         else
                         {
-                            float spd = Fast.Mathf__MoveTowards(rk.Vel.magnitude, burning ? 540f : 300f, (burning ? 320f : 60f) * dt);
+                            float spd = Mathf.MoveTowards(rk.Vel.magnitude, burning ? 540f : 300f, (burning ? 320f : 60f) * dt);
                             Vector3 curDir = rk.Vel.normalized;
                             // Turn rate drops from 55 to 25 deg/s after burnout.
                             Vector3 want = Vector3.RotateTowards(curDir, to / dist, (burning ? 55f : 25f) * Mathf.Deg2Rad * dt, 0f);
@@ -1379,21 +1379,21 @@ namespace RadioStrike
                 int sel = UnityEngine.Random.Range(0, FlybyPeaks.Length);
                 var clip = CustomSounds.Get("jetfly" + (sel + 1));
                 if (clip == null) return;
-                float aglNow = Fast.Mathf__Max(5f, p.Pos.y - MapScan.Ground(p.Pos, head.position.y - 1.7f));
-                float vy = Fast.Mathf__Max(0f, -p.Vel.y), g = 9.81f * 1.6f;
+                float aglNow = Mathf.Max(5f, p.Pos.y - MapScan.Ground(p.Pos, head.position.y - 1.7f));
+                float vy = Mathf.Max(0f, -p.Vel.y), g = 9.81f * 1.6f;
                 // Time to fall aglNow with starting down speed vy under 1.6 g; from 200 m at rest
                 // it is about 5.1 s.
-                float dive = (-vy + Fast.Mathf__Sqrt(vy * vy + 2f * g * aglNow)) / g;
+                float dive = (-vy + Mathf.Sqrt(vy * vy + 2f * g * aglNow)) / g;
                 var src = p.Parts.Root.AddComponent<AudioSource>();
                 src.clip = clip; src.playOnAwake = false; src.priority = 30; src.spatialBlend = 1f;
                 src.rolloffMode = AudioRolloffMode.Logarithmic; src.minDistance = 70f; src.maxDistance = 3000f;
                 src.dopplerLevel = 0.5f; src.spread = 30f;
-                src.volume = Fast.Mathf__Clamp01(1.0f * Settings.Volume.Value);
+                src.volume = Mathf.Clamp01(1.0f * Settings.Volume.Value);
                 // Starts the clip early by that fall time so its peak lands at impact.
-                src.time = Fast.Mathf__Clamp(FlybyPeaks[sel] - dive, 0f, clip.length - 0.5f);
+                src.time = Mathf.Clamp(FlybyPeaks[sel] - dive, 0f, clip.length - 0.5f);
                 src.pitch = 0.9f;
                 src.Play();
-                p.DiveSrc = src; p.DiveStart = Time.time; p.DiveLen = Fast.Mathf__Max(0.5f, dive);
+                p.DiveSrc = src; p.DiveStart = Time.time; p.DiveLen = Mathf.Max(0.5f, dive);
             }
             catch { }
         }
@@ -1435,7 +1435,7 @@ namespace RadioStrike
             Vector3 v = p.Vel.WithY(0f);
             // Keeps 45-60% of the horizontal speed on touchdown.
             p.SkidVel = v * UnityEngine.Random.Range(0.45f, 0.6f);
-            p.SkidYaw = Fast.Mathf__Atan2(v.x, v.z) * Mathf.Rad2Deg;   // nose keeps whatever heading it had, wings-level roll is gone
+            p.SkidYaw = Mathf.Atan2(v.x, v.z) * Mathf.Rad2Deg;   // nose keeps whatever heading it had, wings-level roll is gone
             p.SkidYawRate = (UnityEngine.Random.value < 0.5f ? -1f : 1f) * UnityEngine.Random.Range(15f, 60f);
             p.Pos = at;
             if (p.DiveSrc != null) { p.DiveSrc.Stop(); p.DiveSrc = null; }
@@ -1452,11 +1452,11 @@ namespace RadioStrike
                 src.rolloffMode = AudioRolloffMode.Logarithmic; src.minDistance = 70f; src.maxDistance = 3000f;
                 src.dopplerLevel = 0f;
                 // Full-range close by, bassier when it happens further off
-                src.volume = Fast.Mathf__Clamp01(Settings.Volume.Value);
+                src.volume = Mathf.Clamp01(Settings.Volume.Value);
                 var lp = snd.AddComponent<AudioLowPassFilter>();
                 float dist = (at - you).magnitude;
                 // Cutoff is full 22 kHz up to 60 m and drops with distance, to the 900 Hz floor.
-                lp.cutoffFrequency = Fast.Mathf__Clamp(22000f * Fast.Mathf__Pow(60f / Fast.Mathf__Max(60f, dist), 0.9f), 900f, 22000f);
+                lp.cutoffFrequency = Mathf.Clamp(22000f * Mathf.Pow(60f / Mathf.Max(60f, dist), 0.9f), 900f, 22000f);
                 src.Play();
                 // The crash sound object destroys itself after the clip, even if it is never
                 // faded.
@@ -1472,7 +1472,7 @@ namespace RadioStrike
             float skid = now - p.SkidStart;
             float v = p.SkidVel.magnitude;
             // Deceleration 38 + 0.08·v m/s²: at 100 m/s the speed drops 46 m/s each second.
-            v = Fast.Mathf__Max(0f, v - (38f + v * 0.08f) * dt);
+            v = Mathf.Max(0f, v - (38f + v * 0.08f) * dt);
             Vector3 dir = v > 0.1f ? p.SkidVel / p.SkidVel.magnitude : Vector3.forward;
             p.SkidVel = dir * v;
             p.Pos += p.SkidVel * dt;
@@ -1483,18 +1483,18 @@ namespace RadioStrike
                 // Layer 8 is excluded from the ground and wall probes.
                 if (UnityEngine.Physics.Raycast(new Vector3(p.Pos.x, p.SkidGround + 4f, p.Pos.z), Vector3.down, out var hit, 40f, ~(1 << 8), QueryTriggerInteraction.Ignore))
                     p.SkidGround = hit.point.y;
-                if (v > 5f && UnityEngine.Physics.Raycast(new Vector3(p.Pos.x, p.SkidGround + 1.2f, p.Pos.z), dir, out var wall, Fast.Mathf__Max(4f, v * 0.1f), ~(1 << 8), QueryTriggerInteraction.Ignore))
+                if (v > 5f && UnityEngine.Physics.Raycast(new Vector3(p.Pos.x, p.SkidGround + 1.2f, p.Pos.z), dir, out var wall, Mathf.Max(4f, v * 0.1f), ~(1 << 8), QueryTriggerInteraction.Ignore))
                     crest = wall.normal.y < 0.5f;
             }
             // Bounces up to 0.5 m while fast, settling as it slows.
-            p.Pos.y = p.SkidGround + 0.9f + Fast.Mathf__Abs(Fast.Mathf__Sin(skid * 9f)) * 0.5f * Fast.Mathf__Clamp01(v / 80f);
-            p.SkidYaw += p.SkidYawRate * dt * Fast.Mathf__Clamp01(v / 40f);
-            Quaternion rot = Quaternion.Euler(-4f + Fast.Mathf__Sin(skid * 13f) * 3f, p.SkidYaw, p.Roll * 0.05f + Fast.Mathf__Sin(skid * 7f) * 6f);
+            p.Pos.y = p.SkidGround + 0.9f + Mathf.Abs(Mathf.Sin(skid * 9f)) * 0.5f * Mathf.Clamp01(v / 80f);
+            p.SkidYaw += p.SkidYawRate * dt * Mathf.Clamp01(v / 40f);
+            Quaternion rot = Quaternion.Euler(-4f + Mathf.Sin(skid * 13f) * 3f, p.SkidYaw, p.Roll * 0.05f + Mathf.Sin(skid * 7f) * 6f);
             p.Parts.Root.transform.SetPositionAndRotation(p.Pos, rot);
             p.Air?.Update(now);
             Record(p, now);
             if (p.CrashSnd != null) p.CrashSnd.transform.position = p.Pos;
-            if (p.SkidDust != null) { p.SkidDust.transform.position = new Vector3(p.Pos.x, p.SkidGround + 0.3f, p.Pos.z); p.SkidDust.emission.rateOverTimeMultiplier = Fast.Mathf__Lerp(30f, 260f, Fast.Mathf__Clamp01(v / 90f)); }
+            if (p.SkidDust != null) { p.SkidDust.transform.position = new Vector3(p.Pos.x, p.SkidGround + 0.3f, p.Pos.z); p.SkidDust.emission.rateOverTimeMultiplier = Mathf.Lerp(30f, 260f, Mathf.Clamp01(v / 90f)); }
             if (now >= p.NextSkidFx && v > 8f)
             {
                 p.NextSkidFx = now + 0.05f;
@@ -1535,7 +1535,7 @@ namespace RadioStrike
                 if (f.src == null) { Fading.RemoveAt(i); continue; }
                 float t = (now - f.start) / f.len;
                 if (t >= 1f) { UnityEngine.Object.Destroy(f.src.gameObject); Fading.RemoveAt(i); continue; }
-                f.src.volume = Fast.Mathf__Clamp01(Settings.Volume.Value) * (1f - t);
+                f.src.volume = Mathf.Clamp01(Settings.Volume.Value) * (1f - t);
             }
         }
 
@@ -1546,9 +1546,9 @@ namespace RadioStrike
             if (p.Skidding) return Skid(p, you, now, dt);
             if (p.DiveSrc != null)   // hiss builds as the airframe steepens into the dive
             {
-                float f = Fast.Mathf__Clamp01((now - p.DiveStart) / p.DiveLen);
-                p.DiveSrc.pitch = Fast.Mathf__Lerp(0.9f, 1.28f, f * f);
-                p.DiveSrc.volume = Fast.Mathf__Clamp01(Fast.Mathf__Lerp(0.8f, 1f, f) * Settings.Volume.Value);
+                float f = Mathf.Clamp01((now - p.DiveStart) / p.DiveLen);
+                p.DiveSrc.pitch = Mathf.Lerp(0.9f, 1.28f, f * f);
+                p.DiveSrc.volume = Mathf.Clamp01(Mathf.Lerp(0.8f, 1f, f) * Settings.Volume.Value);
             }
             p.Air?.Update(now);
             p.Vel += Vector3.down * (9.81f * 1.6f * dt);

@@ -20,19 +20,19 @@ internal static class Bomb
     {
         // Nose runs from 0.7 to 0.92 of Radius over the first 3% of the length; the square root
         // makes it bulge quickly, like a rounded tip rather than a cone.
-        if (t < 0.03f) return Radius * Fast.Mathf__Lerp(0.7f, 0.92f, Fast.Mathf__Sqrt(t / 0.03f));
+        if (t < 0.03f) return Radius * Mathf.Lerp(0.7f, 0.92f, Mathf.Sqrt(t / 0.03f));
         // 0.368 equals Radius * 0.92 with Radius 0.4, so the neck meets the nose value with no
         // step; changing Radius breaks that match.
         if (t < 0.15f) return 0.368f;
-        if (t < 0.2f) return Radius * Fast.Mathf__Lerp(0.92f, 0.8f, Fast.Mathf__SmoothStep(0, 1, (t - 0.15f) / 0.05f));
-        if (t < 0.26f) return Radius * Fast.Mathf__Lerp(0.8f, 1f, Fast.Mathf__SmoothStep(0, 1, (t - 0.2f) / 0.06f));
+        if (t < 0.2f) return Radius * Mathf.Lerp(0.92f, 0.8f, Mathf.SmoothStep(0, 1, (t - 0.15f) / 0.05f));
+        if (t < 0.26f) return Radius * Mathf.Lerp(0.8f, 1f, Mathf.SmoothStep(0, 1, (t - 0.2f) / 0.06f));
         if (t < 0.8f) return Radius;
         // a runs 0 to 1 over the last 20% of the length; at a = 0.5 the radius is 0.4 * 0.75^0.62,
         // about 0.33.
         float a = (t - 0.8f) / 0.2f;
         // The 0.05 floor keeps the tail ring from collapsing to a point, so the rear cap stays a
         // real disc.
-        return Radius * Fast.Mathf__Max(0.05f, Fast.Mathf__Pow(Fast.Mathf__Max(0f, 1f - a * a), 0.62f));
+        return Radius * Mathf.Max(0.05f, Mathf.Pow(Mathf.Max(0f, 1f - a * a), 0.62f));
     }
 
     private static Mesh MakeMesh(System.Collections.Generic.List<Vector3> v,
@@ -272,8 +272,8 @@ internal static class Bomb
         if (carry.sqrMagnitude < 1e-4f) carry = flightDir;    // no level carry direction: use the flight direction
         // k * 2.2 saturates at k of about 0.45, so the nose is fully along the flight path from
         // then on.
-        float blend = Fast.Mathf__SmoothStep(0f, 1f, Fast.Mathf__Clamp01(k * 2.2f));
+        float blend = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(k * 2.2f));
         Vector3 z = Vector3.Slerp(carry.normalized, flightDir.normalized, blend);
-        root.transform.rotation = Fast.Quaternion__LookRotation(z, Fast.Vector3__get_up());
+        root.transform.rotation = Quaternion.LookRotation(z, Vector3.up);
     }
 }

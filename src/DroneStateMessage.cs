@@ -31,7 +31,7 @@ public class DroneStateMessage : ModuleMessageHandler
         var d = received.ReadData<DroneStateData>();
         if (d == null || !Ok(d.Pos) || !Ok(d.Vel)) return;
         // Velocity is capped at 80 so a bad value can't fling the drone.
-        Drone.ReceiveState(d.Id, d.Pos, Fast.Vector3__ClampMagnitude(d.Vel, 80f), d.Down);
+        Drone.ReceiveState(d.Id, d.Pos, Vector3.ClampMagnitude(d.Vel, 80f), d.Down);
     }
 
     /// <summary>
@@ -39,5 +39,5 @@ public class DroneStateMessage : ModuleMessageHandler
     /// </summary>
     internal static bool Ok(Vector3 v) =>
         !float.IsNaN(v.x) && !float.IsNaN(v.y) && !float.IsNaN(v.z)
-        && Fast.Mathf__Abs(v.x) < 100000f && Fast.Mathf__Abs(v.y) < 100000f && Fast.Mathf__Abs(v.z) < 100000f;
+        && Mathf.Abs(v.x) < 100000f && Mathf.Abs(v.y) < 100000f && Mathf.Abs(v.z) < 100000f;
 }

@@ -273,14 +273,14 @@ namespace RadioStrike
             plume.ScaleAxes = new Vector3(1f, 0.12f, 1f);
 
             // lofted smoke puffs, count clamped to 4..10
-            int smokeCount = Fast.Mathf__Clamp((int)(size * 0.9f), 4, 10);
+            int smokeCount = Mathf.Clamp((int)(size * 0.9f), 4, 10);
             var smokeVel = default(Vector3);
             for (int i = 0; i < smokeCount; i++)
             {
                 Vector3 off = UnityEngine.Random.insideUnitSphere * size * 0.35f;
                 // Taking the absolute Y keeps smoke from starting below the blast point.
-                off.y = Fast.Mathf__Abs(off.y);
-                Fast.Vector3__ctor(ref smokeVel, off.x * 0.6f, UnityEngine.Random.Range(2.5f, 6f), off.z * 0.6f);
+                off.y = Mathf.Abs(off.y);
+                smokeVel = new Vector3(off.x * 0.6f, UnityEngine.Random.Range(2.5f, 6f), off.z * 0.6f);
                 Color sc = (i % 2 == 0) ? Smoke : SmokeLight;
                 AddPuff(PrimitiveType.Sphere, sc, false,
                     pos + off, smokeVel,
@@ -289,15 +289,15 @@ namespace RadioStrike
             }
 
             // debris chunks: lofted into the air with gravity, tumbling.
-            int debrisCount = Fast.Mathf__Clamp((int)(size * 1.5f), 6, 16);
+            int debrisCount = Mathf.Clamp((int)(size * 1.5f), 6, 16);
             for (int i = 0; i < debrisCount; i++)
             {
                 Vector3 dir = UnityEngine.Random.onUnitSphere;
                 // Adding 0.6 to the absolute Y biases chunks upward, so the normalized direction
                 // always points above the horizon.
-                dir.y = Fast.Mathf__Abs(dir.y) + 0.6f;
+                dir.y = Mathf.Abs(dir.y) + 0.6f;
                 var chunk = AddPuff(PrimitiveType.Cube, Dirt, false, pos + Vector3.up * 0.3f,
-                    Fast.Vector3__op_Multiply(dir.normalized, UnityEngine.Random.Range(8f, 18f) * Fast.Mathf__Sqrt(size / 7f)),
+                    dir.normalized * (UnityEngine.Random.Range(8f, 18f) * Mathf.Sqrt(size / 7f)),
                     UnityEngine.Random.Range(0.15f, 0.4f), 0f, UnityEngine.Random.Range(1.2f, 2.2f), 9.81f, 0.1f);
                 chunk.Go.transform.rotation = UnityEngine.Random.rotation;
             }
@@ -327,7 +327,7 @@ namespace RadioStrike
             {
                 // The puffs are stacked 0.2 apart in height and each lives 0.3 s longer than the
                 // previous one, so the column thins out from the bottom.
-                Fast.Vector3__ctor(ref off, UnityEngine.Random.Range(-0.4f, 0.4f), i * 0.2f, UnityEngine.Random.Range(-0.4f, 0.4f));
+                off = new Vector3(UnityEngine.Random.Range(-0.4f, 0.4f), i * 0.2f, UnityEngine.Random.Range(-0.4f, 0.4f));
                 AddPuff(PrimitiveType.Sphere, MarkerRed, false, pos + off,
                     new Vector3(UnityEngine.Random.Range(-0.2f, 0.2f), UnityEngine.Random.Range(0.6f, 1.4f), UnityEngine.Random.Range(-0.2f, 0.2f)),
                     UnityEngine.Random.Range(0.8f, 1.6f), 1.5f, seconds + i * 0.3f, 0f, 0.15f);
@@ -357,19 +357,19 @@ namespace RadioStrike
                 Vel += Vector3.down * Gravity * dt;
                 // Linear drag is clamped at zero, so a large Drag * dt stops the puff instead of
                 // reversing its velocity.
-                Vel *= Fast.Mathf__Max(0f, 1f - Drag * dt);
+                Vel *= Mathf.Max(0f, 1f - Drag * dt);
                 Transform t = Go.transform;
                 t.position += Vel * dt;
-                float grow = GrowTime <= 0f ? 1f : Fast.Mathf__Clamp01(Age / GrowTime);
+                float grow = GrowTime <= 0f ? 1f : Mathf.Clamp01(Age / GrowTime);
                 // Fade runs over the time after the grow phase: with Life 1.6 and GrowTime 0.25
                 // the divisor is 1.35, so at Age 0.925 the scale factor from fade is sqrt(0.5).
                 // The 0.01 floor keeps the divisor positive when GrowTime is at or past Life.
-                float fade = Fast.Mathf__Clamp01((Life - Age) / Fast.Mathf__Max(0.01f, Life - GrowTime));
+                float fade = Mathf.Clamp01((Life - Age) / Mathf.Max(0.01f, Life - GrowTime));
                 // Square roots make the puff swell quickly and shrink late; with grow and fade
                 // both at 0.25, s is MaxScale * 0.5 * 0.5.
-                float s = MaxScale * Fast.Mathf__Sqrt(grow) * Fast.Mathf__Sqrt(fade);
+                float s = MaxScale * Mathf.Sqrt(grow) * Mathf.Sqrt(fade);
                 // A floor of 0.0001 keeps the scale from reaching zero at the end of life.
-                Go.transform.localScale = Fast.Vector3__Scale(ScaleAxes, Vector3.one * Fast.Mathf__Max(0.0001f, s));
+                Go.transform.localScale = Vector3.Scale(ScaleAxes, Vector3.one * Mathf.Max(0.0001f, s));
             }
         }
 
@@ -381,7 +381,7 @@ namespace RadioStrike
             public override void Step(float dt)
             {
                 if (L == null) return;
-                L.intensity = Peak * Fast.Mathf__Exp(-Age * 6f);
+                L.intensity = Peak * Mathf.Exp(-Age * 6f);
             }
         }
     }

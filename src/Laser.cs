@@ -26,23 +26,23 @@ namespace RadioStrike
                 Fx.SetColor(_dot, ok ? Fx.LaserOk : Fx.LaserBad, true);
             }
 
-            Vector3 d = Fast.Vector3__op_Subtraction(to, from);
-            float len = Fast.Mathf__Max(0.01f, Fast.Vector3__get_magnitude(ref d));
+            Vector3 d = to - from;
+            float len = Mathf.Max(0.01f, d.magnitude);
 
             _beam.SetActive(true); _dot.SetActive(true);
-            _beam.transform.position = Fast.Vector3__op_Addition(from, Fast.Vector3__op_Multiply(d, 0.5f));
+            _beam.transform.position = from + d * 0.5f;
             // d / len is a unit direction; the 0.01 floor on len keeps this division finite when
             // from and to coincide.
-            _beam.transform.rotation = Fast.Quaternion__FromToRotation(Fast.Vector3__get_up(), Fast.Vector3__op_Division(d, len));
+            _beam.transform.rotation = Quaternion.FromToRotation(Vector3.up, d / len);
             // Unity's cylinder primitive is two units tall, so a Y scale of len * 0.5 spans
             // exactly from to to, centred at the midpoint.
-            _beam.transform.localScale = Fast.Vector3__new(0.012f, len * 0.5f, 0.012f);
+            _beam.transform.localScale = new Vector3(0.012f, len * 0.5f, 0.012f);
 
             // Dot size grows with distance (clamped 0.15 to 3) and pulses ±15%; at 50 units the
             // base is 0.6, swinging 0.51 to 0.69.
-            float pulse = Fast.Mathf__Clamp(len * 0.012f, 0.15f, 3f) * (1f + 0.15f * Fast.Mathf__Sin(Time.time * 10f));
+            float pulse = Mathf.Clamp(len * 0.012f, 0.15f, 3f) * (1f + 0.15f * Mathf.Sin(Time.time * 10f));
             _dot.transform.position = to;
-            _dot.transform.localScale = Fast.Vector3__op_Multiply(Fast.Vector3__get_one(), pulse);
+            _dot.transform.localScale = Vector3.one * pulse;
         }
 
         public void Hide()

@@ -56,7 +56,7 @@ internal static class Missile
         {
             // Over the first 6% of the length the radius eases from 82% to 100% of Radius.
             // SmoothStep keeps the join with the straight tube free of a kink.
-            return Radius * Fast.Mathf__Lerp(0.82f, 1f, Fast.Mathf__SmoothStep(0f, 1f, t / 0.06f));
+            return Radius * Mathf.Lerp(0.82f, 1f, Mathf.SmoothStep(0f, 1f, t / 0.06f));
         }
         if (t < NoseStart)
         {
@@ -68,7 +68,7 @@ internal static class Missile
         float a = (t - NoseStart) / 0.36f;
         // Max(0, …) keeps Pow away from a negative base if t ever passes 1. Without it the result
         // would be NaN.
-        return Radius * Fast.Mathf__Pow(Fast.Mathf__Max(0f, 1f - a * a), 0.62f);
+        return Radius * Mathf.Pow(Mathf.Max(0f, 1f - a * a), 0.62f);
     }
 
     // A solid of revolution: for each ring along the length, push the profile radius out.
@@ -79,7 +79,7 @@ internal static class Missile
         int num;
         for (int num2 = 0; num2 <= rings; num2++)
         {
-            float num3 = Fast.Mathf__Lerp(from, to, (float)num2 / (float)rings);
+            float num3 = Mathf.Lerp(from, to, (float)num2 / (float)rings);
             float num4 = Profile(num3) * grow;
             // The ring runs to Sides inclusive, so the last vertex repeats the first at angle 2π.
             // This gives the seam its own UVs, and the quads below never wrap back to index 0.
@@ -88,7 +88,7 @@ internal static class Missile
                 // The divisor 28f repeats Sides as a literal. If Sides changes, this must change
                 // too, or the ring will not close.
                 float num6 = (float)num5 / 28f * (float)Math.PI * 2f;
-                list.Add(Fast.Vector3__new(Fast.Mathf__Cos(num6) * num4, Fast.Mathf__Sin(num6) * num4, num3 * Length));
+                list.Add(new Vector3(Mathf.Cos(num6) * num4, Mathf.Sin(num6) * num4, num3 * Length));
             }
         }
         // Each ring holds Sides + 1 vertices (29), so this is the index stride between rings. It
@@ -129,7 +129,7 @@ internal static class Missile
         // The centre vertex index is taken before any cap vertices are added. The fan triangles
         // below refer back to it.
         int count = verts.Count;
-        verts.Add(Fast.Vector3__new(0f, 0f, t * Length));
+        verts.Add(new Vector3(0f, 0f, t * Length));
         float num = Profile(t) * grow;
         // The cap gets its own ring of vertices instead of reusing the side ring. This way normals
         // from RecalculateNormals stay flat across the disc and do not blend with the side.
@@ -138,7 +138,7 @@ internal static class Missile
         {
             // The literal 28f must match Sides, as in Lathe.
             float num2 = (float)i / 28f * (float)Math.PI * 2f;
-            verts.Add(Fast.Vector3__new(Fast.Mathf__Cos(num2) * num, Fast.Mathf__Sin(num2) * num, t * Length));
+            verts.Add(new Vector3(Mathf.Cos(num2) * num, Mathf.Sin(num2) * num, t * Length));
         }
         for (int j = 0; j < Sides; j++)
         {
@@ -169,10 +169,10 @@ internal static class Missile
         float num3 = 0.008f;
         Vector2[] array = new Vector2[4]
         {
-            Fast.Vector2__new(num, 0f),
-            Fast.Vector2__new(num, 0.46799996f),
-            Fast.Vector2__new(num + num2, 0.126f),
-            Fast.Vector2__new(num + num2, -0.036f)
+            new Vector2(num, 0f),
+            new Vector2(num, 0.46799996f),
+            new Vector2(num + num2, 0.126f),
+            new Vector2(num + num2, -0.036f)
         };
         List<Vector3> list = new List<Vector3>();
         List<int> list2 = new List<int>();
@@ -185,7 +185,7 @@ internal static class Missile
             for (int i = 0; i < array2.Length; i++)
             {
                 Vector2 vector = array2[i];
-                list.Add(Fast.Vector3__new(item, vector.x, vector.y));
+                list.Add(new Vector3(item, vector.x, vector.y));
             }
             // The two faces use opposite winding so each face looks away from the plate's
             // mid-plane.
@@ -216,10 +216,10 @@ internal static class Missile
             int count2 = list.Count;
             // The rim gets its own four vertices per edge, so its normals are not averaged with
             // the faces.
-            list.Add(Fast.Vector3__new(num3, array[j].x, array[j].y));
-            list.Add(Fast.Vector3__new(num3, array[num4].x, array[num4].y));
-            list.Add(Fast.Vector3__new(0f - num3, array[j].x, array[j].y));
-            list.Add(Fast.Vector3__new(0f - num3, array[num4].x, array[num4].y));
+            list.Add(new Vector3(num3, array[j].x, array[j].y));
+            list.Add(new Vector3(num3, array[num4].x, array[num4].y));
+            list.Add(new Vector3(0f - num3, array[j].x, array[j].y));
+            list.Add(new Vector3(0f - num3, array[num4].x, array[num4].y));
             list2.Add(count2);
             list2.Add(count2 + 2);
             list2.Add(count2 + 1);
@@ -245,12 +245,12 @@ internal static class Missile
         float num2 = 1f;
         // The apex lies at z = −1, behind the nozzle, so scaling Z on the transform stretches the
         // flame length directly.
-        list.Add(Fast.Vector3__new(0f, 0f, 0f - num2));
+        list.Add(new Vector3(0f, 0f, 0f - num2));
         for (int i = 0; i <= Sides; i++)
         {
             float num3 = (float)i / 28f * (float)Math.PI * 2f;
             // Base radius 0.112 is 70% of Radius, so the flame sits inside the nozzle.
-            list.Add(Fast.Vector3__new(Fast.Mathf__Cos(num3) * num, Fast.Mathf__Sin(num3) * num, 0f));
+            list.Add(new Vector3(Mathf.Cos(num3) * num, Mathf.Sin(num3) * num, 0f));
         }
         for (int j = 0; j < Sides; j++)
         {
@@ -307,57 +307,57 @@ internal static class Missile
         Vector3 val2 = v[0];
         foreach (Vector3 item in v)
         {
-            val = Fast.Vector3__Min(val, item);
-            val2 = Fast.Vector3__Max(val2, item);
+            val = Vector3.Min(val, item);
+            val2 = Vector3.Max(val2, item);
         }
-        Vector3 val3 = Fast.Vector3__op_Subtraction(val2, val);
-        Vector3 val4 = Fast.Vector3__op_Multiply(Fast.Vector3__op_Addition(val, val2), 0.5f);
-        float num = Fast.Mathf__Min(val3.x, Fast.Mathf__Min(val3.y, val3.z));
-        float num2 = Fast.Mathf__Max(val3.x, Fast.Mathf__Max(val3.y, val3.z));
+        Vector3 val3 = val2 - val;
+        Vector3 val4 = (val + val2) * 0.5f;
+        float num = Mathf.Min(val3.x, Mathf.Min(val3.y, val3.z));
+        float num2 = Mathf.Max(val3.x, Mathf.Max(val3.y, val3.z));
         // A piece counts as flat when its thinnest extent is under 18% of its longest. The fin,
         // for example, is 0.016 thick against roughly 0.5 long, so it gets a planar projection.
         bool flag = num < num2 * 0.18f;
         for (int i = 0; i < v.Count; i++)
         {
-            Vector3 val5 = Fast.Vector3__op_Subtraction(v[i], val4);
+            Vector3 val5 = v[i] - val4;
             if (flag)
             {
                 // Exact float comparison is fine here because num was chosen from these very
                 // components. When two axes tie, Y wins first, then X.
                 if (val3.y == num)
                 {
-                    array[i] = Fast.Vector2__new(val5.x, val5.z);
+                    array[i] = new Vector2(val5.x, val5.z);
                 }
                 else if (val3.x == num)
                 {
-                    array[i] = Fast.Vector2__new(val5.y, val5.z);
+                    array[i] = new Vector2(val5.y, val5.z);
                 }
                 else
                 {
-                    array[i] = Fast.Vector2__new(val5.x, val5.y);
+                    array[i] = new Vector2(val5.x, val5.y);
                 }
             }
             else if (val3.z >= val3.x && val3.z >= val3.y)
             {
-                Vector2 val6 = Fast.Vector2__new(val5.x, val5.y);
+                Vector2 val6 = new Vector2(val5.x, val5.y);
                 // The Z-long case covers the lathed body pieces, whose length runs along local +Z.
-                float num3 = Fast.Vector2__get_magnitude(ref val6);
+                float num3 = val6.magnitude;
                 // Angle times radius gives an arc length, so texel size stays roughly even around
                 // the circumference. The 0.05 floor keeps vertices near the axis, such as the nose
                 // point, from collapsing to a single U.
-                array[i] = Fast.Vector2__new(Fast.Mathf__Abs(Fast.Mathf__Atan2(val5.y, val5.x)) * Fast.Mathf__Max(num3, 0.05f), val5.z);
+                array[i] = new Vector2(Mathf.Abs(Mathf.Atan2(val5.y, val5.x)) * Mathf.Max(num3, 0.05f), val5.z);
             }
             else if (val3.x >= val3.y)
             {
-                Vector2 val7 = Fast.Vector2__new(val5.y, val5.z);
-                float num4 = Fast.Vector2__get_magnitude(ref val7);
-                array[i] = Fast.Vector2__new(Fast.Mathf__Abs(Fast.Mathf__Atan2(val5.y, val5.z)) * Fast.Mathf__Max(num4, 0.05f), val5.x);
+                Vector2 val7 = new Vector2(val5.y, val5.z);
+                float num4 = val7.magnitude;
+                array[i] = new Vector2(Mathf.Abs(Mathf.Atan2(val5.y, val5.z)) * Mathf.Max(num4, 0.05f), val5.x);
             }
             else
             {
-                Vector2 val8 = Fast.Vector2__new(val5.x, val5.z);
-                float num5 = Fast.Vector2__get_magnitude(ref val8);
-                array[i] = Fast.Vector2__new(Fast.Mathf__Abs(Fast.Mathf__Atan2(val5.x, val5.z)) * Fast.Mathf__Max(num5, 0.05f), val5.y);
+                Vector2 val8 = new Vector2(val5.x, val5.z);
+                float num5 = val8.magnitude;
+                array[i] = new Vector2(Mathf.Abs(Mathf.Atan2(val5.x, val5.z)) * Mathf.Max(num5, 0.05f), val5.y);
             }
         }
         return array;
@@ -400,7 +400,7 @@ internal static class Missile
         }
         // The emission keyword is only enabled for a non-black glow, so unlit parts do not pay for
         // the emission pass.
-        if (Fast.Color__get_maxColorComponent(ref glow) > 0f && mat.HasProperty("_EmissionColor"))
+        if (glow.maxColorComponent > 0f && mat.HasProperty("_EmissionColor"))
         {
             mat.EnableKeyword("_EMISSION");
             mat.SetColor("_EmissionColor", glow);
@@ -441,20 +441,20 @@ internal static class Missile
         }
         if (_black == null)
         {
-            _black = Paint(Fast.Color__new(0.025f, 0.025f, 0.030f), 0.88f, 0.35f, Fast.Color__get_black());
+            _black = Paint(new Color(0.025f, 0.025f, 0.030f), 0.88f, 0.35f, Color.black);
         }
         if (_orange == null)
         {
-            _orange = Paint(Fast.Color__new(0.85f, 0.38f, 0.05f), 0.6f, 0.1f, Fast.Color__get_black());
+            _orange = Paint(new Color(0.85f, 0.38f, 0.05f), 0.6f, 0.1f, Color.black);
         }
         if (_yellow == null)
         {
-            _yellow = Paint(Fast.Color__new(0.95f, 0.78f, 0.05f), 0.6f, 0.1f, Fast.Color__get_black());
+            _yellow = Paint(new Color(0.95f, 0.78f, 0.05f), 0.6f, 0.1f, Color.black);
         }
         if (_tipMat == null)
         {
             // The tip's emission has components above 1 (HDR), so it can bloom.
-            _tipMat = Paint(Fast.Color__new(0.35f, 0.05f, 0.02f), 0.7f, 0.2f, Fast.Color__new(1.2f, 0.25f, 0.05f));
+            _tipMat = Paint(new Color(0.35f, 0.05f, 0.02f), 0.7f, 0.2f, new Color(1.2f, 0.25f, 0.05f));
         }
         // The skin is applied only once, even though Prepare runs on every Create. The flag is set
         // before the loop, so a throw in Skin.Apply does not cause a retry each time.
@@ -504,7 +504,7 @@ internal static class Missile
             {
                 // The fins are placed at 45°, 135°, 225° and 315° around the length axis, in an X
                 // pattern.
-                Part("Fin", _fin, _black, parent).transform.localRotation = Fast.Quaternion__Euler(0f, 0f, 45f + i * 90f);
+                Part("Fin", _fin, _black, parent).transform.localRotation = Quaternion.Euler(0f, 0f, 45f + i * 90f);
             }
             ParticleSystem fire = MakeFire(parent);
             GameObject flame = null;
@@ -512,17 +512,17 @@ internal static class Missile
             // case Live.Flame stays null, and Tick skips it.
             if (fire == null)
             {
-                flame = Part("Flame", _flame, Fx.UnlitMaterial(Fast.Color__new(1f, 0.5f, 0.12f)), parent);
+                flame = Part("Flame", _flame, Fx.UnlitMaterial(new Color(1f, 0.5f, 0.12f)), parent);
                 flame.GetComponent<MeshRenderer>().shadowCastingMode = ShadowCastingMode.Off;
             }
-            GameObject core = Part("FlameCore", _flame, Fx.UnlitMaterial(Fast.Color__new(1f, 0.93f, 0.7f)), parent);
+            GameObject core = Part("FlameCore", _flame, Fx.UnlitMaterial(new Color(1f, 0.93f, 0.7f)), parent);
             core.GetComponent<MeshRenderer>().shadowCastingMode = ShadowCastingMode.Off;
             // The core keeps its 0.5 × 0.5 × 0.3 base scale. Tick rewrites it each frame with the
             // same X/Y, so these values must match there.
-            core.transform.localScale = Fast.Vector3__new(0.5f, 0.5f, 0.3f);
+            core.transform.localScale = new Vector3(0.5f, 0.5f, 0.3f);
             GameObject glowObject = new GameObject("Glow");
             glowObject.transform.SetParent(parent, false);
-            glowObject.transform.localPosition = Fast.Vector3__new(0f, 0f, -0.5f);
+            glowObject.transform.localPosition = new Vector3(0f, 0f, -0.5f);
             Light glow = glowObject.AddComponent<Light>();
             // In lite mode the light is still created and configured, only disabled. Tick keeps
             // changing its intensity.
@@ -531,7 +531,7 @@ internal static class Missile
                 glow.enabled = false;
             }
             glow.type = LightType.Point;
-            glow.color = Fast.Color__new(1f, 0.6f, 0.25f);
+            glow.color = new Color(1f, 0.6f, 0.25f);
             glow.range = 9f;
             glow.intensity = 4f;
             glow.shadows = LightShadows.None;
@@ -569,7 +569,7 @@ internal static class Missile
         go.transform.localRotation = localRot;
         // Scale is reset so the template's own scale does not distort particle size under the
         // missile.
-        go.transform.localScale = Fast.Vector3__get_one();
+        go.transform.localScale = Vector3.one;
         ParticleSystem ps = go.GetComponent<ParticleSystem>();
         ps.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
         return ps;
@@ -641,7 +641,7 @@ internal static class Missile
         try
         {
             // The 180° turn about Y points the cone emitter backward, out of the nozzle.
-            ParticleSystem ps = CloneEmitter(template, parent, "RadioStrike_MissileFire", Fast.Vector3__new(0f, 0f, -0.02f), Fast.Quaternion__Euler(0f, 180f, 0f));
+            ParticleSystem ps = CloneEmitter(template, parent, "RadioStrike_MissileFire", new Vector3(0f, 0f, -0.02f), Quaternion.Euler(0f, 180f, 0f));
             ParticleSystem.MainModule main = ps.main;
             main.loop = true;
             main.duration = 1f;
@@ -663,7 +663,7 @@ internal static class Missile
             }
             // A real fire template gets a near-white tint so its own colours show. The plain smoke
             // template is tinted orange to pass as fire.
-            SmokeCloud.TrySetColor(main, isFire ? Fast.Color__new(1f, 0.9f, 0.75f, 1f) : Fast.Color__new(1f, 0.62f, 0.22f, 0.95f));
+            SmokeCloud.TrySetColor(main, isFire ? new Color(1f, 0.9f, 0.75f, 1f) : new Color(1f, 0.62f, 0.22f, 0.95f));
             try
             {
                 ParticleSystem.ShapeModule shape = ps.shape;
@@ -699,7 +699,7 @@ internal static class Missile
         }
         try
         {
-            ParticleSystem ps = CloneEmitter(template, parent, "RadioStrike_MissileTrail", Fast.Vector3__new(0f, 0f, -0.9f), Fast.Quaternion__Euler(0f, 180f, 0f));
+            ParticleSystem ps = CloneEmitter(template, parent, "RadioStrike_MissileTrail", new Vector3(0f, 0f, -0.9f), Quaternion.Euler(0f, 180f, 0f));
             ParticleSystem.MainModule main = ps.main;
             main.loop = true;
             main.duration = 5f;
@@ -718,7 +718,7 @@ internal static class Missile
             catch
             {
             }
-            SmokeCloud.TrySetColor(main, Fast.Color__new(0.94f, 0.93f, 0.91f, 0.62f));
+            SmokeCloud.TrySetColor(main, new Color(0.94f, 0.93f, 0.91f, 0.62f));
             try
             {
                 ParticleSystem.ShapeModule shape = ps.shape;
@@ -755,7 +755,7 @@ internal static class Missile
         }
         try
         {
-            ParticleSystem ps = CloneEmitter(template, parent, "RadioStrike_MissileSoot", Fast.Vector3__new(0f, 0f, -0.6f), Fast.Quaternion__Euler(0f, 180f, 0f));
+            ParticleSystem ps = CloneEmitter(template, parent, "RadioStrike_MissileSoot", new Vector3(0f, 0f, -0.6f), Quaternion.Euler(0f, 180f, 0f));
             ParticleSystem.MainModule main = ps.main;
             main.loop = true;
             main.duration = 5f;
@@ -766,7 +766,7 @@ internal static class Missile
             main.gravityModifierMultiplier = 0f;
             main.simulationSpace = ParticleSystemSimulationSpace.World;
             main.maxParticles = 300;
-            SmokeCloud.TrySetColor(main, Fast.Color__new(0.4f, 0.38f, 0.36f, 0.5f));
+            SmokeCloud.TrySetColor(main, new Color(0.4f, 0.38f, 0.36f, 0.5f));
             try
             {
                 ParticleSystem.ShapeModule shape = ps.shape;
@@ -828,7 +828,7 @@ internal static class Missile
     // Points the missile along its flight direction and rolls it at its own spin rate.
     public static void Orient(GameObject root, Vector3 flightDir)
     {
-        if (root == null || Fast.Vector3__get_sqrMagnitude(ref flightDir) < 1e-06f)
+        if (root == null || flightDir.sqrMagnitude < 1e-06f)
         {
             return;
         }
@@ -844,7 +844,7 @@ internal static class Missile
         }
         // LookRotation aims +Z along the flight path, and the Z roll is applied afterward in local
         // space, so it spins about the missile's own length axis.
-        root.transform.rotation = Fast.Quaternion__op_Multiply(Fast.Quaternion__LookRotation(Fast.Vector3__get_normalized(ref flightDir), Fast.Vector3__get_up()), Fast.Quaternion__Euler(0f, 0f, roll));
+        root.transform.rotation = Quaternion.LookRotation(flightDir.normalized, Vector3.up) * Quaternion.Euler(0f, 0f, roll);
     }
 
     // Flickers the flame and glow; without a trail emitter, drops smoke puffs behind the missile instead.
@@ -865,14 +865,14 @@ internal static class Missile
             {
                 // The flicker factor stays roughly within 0.78–1.22: a fast sine plus per-frame
                 // noise.
-                float flicker = 1f + Fast.Mathf__Sin(now * 47f) * 0.12f + Random.Range(-0.1f, 0.1f);
+                float flicker = 1f + Mathf.Sin(now * 47f) * 0.12f + Random.Range(-0.1f, 0.1f);
                 if (live.Flame != null)
                 {
-                    live.Flame.localScale = Fast.Vector3__new(1f, 1f, 1.1f * flicker);
+                    live.Flame.localScale = new Vector3(1f, 1f, 1.1f * flicker);
                 }
                 if (live.Core != null)
                 {
-                    live.Core.localScale = Fast.Vector3__new(0.5f, 0.5f, 0.3f * flicker);
+                    live.Core.localScale = new Vector3(0.5f, 0.5f, 0.3f * flicker);
                 }
                 if (live.Glow != null)
                 {
@@ -883,7 +883,7 @@ internal static class Missile
                 if (live.Trail == null && now >= live.NextPuff)
                 {
                     live.NextPuff = now + 0.03f;
-                    Fx.TrailPuff(Fast.Vector3__op_Addition(Fast.Vector3__op_Subtraction(live.Root.transform.position, Fast.Vector3__op_Multiply(live.Root.transform.forward, 0.9f)), Fast.Vector3__op_Multiply(Random.insideUnitSphere, 0.08f)), Fast.Vector3__op_Multiply(Random.insideUnitSphere, 0.4f), Random.Range(0.45f, 0.75f), Random.Range(1.6f, 2.6f));
+                    Fx.TrailPuff(live.Root.transform.position - live.Root.transform.forward * 0.9f + Random.insideUnitSphere * 0.08f, Random.insideUnitSphere * 0.4f, Random.Range(0.45f, 0.75f), Random.Range(1.6f, 2.6f));
                 }
             }
             catch

@@ -33,7 +33,7 @@ public class StrikeNetData : INetSerializable
         // always match in length.
         if (serializer.IsReader)
         {
-            count = Fast.Mathf__Clamp(count, 0, 64);
+            count = Mathf.Clamp(count, 0, 64);
             Impacts = new Vector3[count];
             Times = new float[count];
         }
@@ -101,16 +101,16 @@ public class StrikeNetData : INetSerializable
             Times = Times ?? System.Array.Empty<float>(),
             Params = new StrikeParams
             {
-                Damage = Fast.Mathf__Clamp(Damage, 0f, 20f),
-                Force = Fast.Mathf__Clamp(Force, 0f, 20f),
-                Radius = Fast.Mathf__Clamp(Radius, 0.1f, 10f),
-                Loudness = Fast.Mathf__Clamp(Loudness, 0f, 6f),
-                SoundRange = Fast.Mathf__Clamp(SoundRange, 1f, 2000f),
-                Debris = Fast.Mathf__Clamp(Debris, 0f, 10f),
-                NukeSize = Fast.Mathf__Clamp(NukeSize, 1f, 6f),
-                SmokeAmount = Fast.Mathf__Clamp(SmokeAmount, 0f, 6f),
-                SmokeSeconds = Fast.Mathf__Clamp(SmokeSeconds, 5f, 900f),
-                SmokeDuration = Fast.Mathf__Clamp(SmokeDuration, 0.2f, 20f),
+                Damage = Mathf.Clamp(Damage, 0f, 20f),
+                Force = Mathf.Clamp(Force, 0f, 20f),
+                Radius = Mathf.Clamp(Radius, 0.1f, 10f),
+                Loudness = Mathf.Clamp(Loudness, 0f, 6f),
+                SoundRange = Mathf.Clamp(SoundRange, 1f, 2000f),
+                Debris = Mathf.Clamp(Debris, 0f, 10f),
+                NukeSize = Mathf.Clamp(NukeSize, 1f, 6f),
+                SmokeAmount = Mathf.Clamp(SmokeAmount, 0f, 6f),
+                SmokeSeconds = Mathf.Clamp(SmokeSeconds, 5f, 900f),
+                SmokeDuration = Mathf.Clamp(SmokeDuration, 0.2f, 20f),
                 GroundSmoke = GroundSmoke && Settings.GroundSmoke.Value,
             },
         };

@@ -138,7 +138,7 @@ namespace RadioStrike
                 // Warm-up: the tube takes a beat to come alive
                 if (_warm < 1f)
                 {
-                    _warm = Fast.Mathf__Min(1f, _warm + Time.deltaTime / 0.6f);
+                    _warm = Mathf.Min(1f, _warm + Time.deltaTime / 0.6f);
                     Exposure();
                     RefreshCameras();
                 }
@@ -185,7 +185,7 @@ namespace RadioStrike
             var lp = l.transform.position;
             var rp = r.transform.position;
             // The floor on dt keeps the speed division finite on a zero-length frame.
-            float dt = Fast.Mathf__Max(Time.deltaTime, 0.0001f);
+            float dt = Mathf.Max(Time.deltaTime, 0.0001f);
             // Needs a previous frame. Every early return above clears _havePrev, so a hand jump
             // after a gap is not read as speed.
             if (_havePrev && (Flick(head, lp, _prevL, dt, Player.LeftHand)
@@ -247,14 +247,14 @@ namespace RadioStrike
             {
                 // A hinged thing accelerating: slow at first, quick at the end, and a touch of
                 // settle when it's home - it isn't a motor doing it.
-                float t = Fast.Mathf__Clamp01(since / 0.2f);
+                float t = Mathf.Clamp01(since / 0.2f);
                 // Quadratic ease-in over 0.2 s from -105 degrees to 0. At 0.1 s, t = 0.5, so the
                 // goggles are at -105 * (1 - 0.25), about -79 degrees: still mostly up.
-                a = Fast.Mathf__Lerp(UpAngle, 0f, t * t);
+                a = Mathf.Lerp(UpAngle, 0f, t * t);
                 // Once home, a damped wobble of at most 6 degrees. It rings at 40 rad/s and falls
                 // by e^-25 per second, so about 0.04 s later it is down to roughly a third.
                 if (t >= 1f)
-                    a = -6f * Fast.Mathf__Exp(-(since - 0.2f) * 25f) * Fast.Mathf__Sin((since - 0.2f) * 40f);
+                    a = -6f * Mathf.Exp(-(since - 0.2f) * 25f) * Mathf.Sin((since - 0.2f) * 40f);
                 // The click: the switch is thrown a beat before the tubes are in front of the eyes
                 if (!_switched && since >= 0.22f) { _switched = true; Switch(true); }
                 // From 0.3 s the goggles are on the eyes and the picture takes over, so the model
@@ -263,12 +263,12 @@ namespace RadioStrike
             }
             else
             {
-                float t = Fast.Mathf__Clamp01(since / 0.22f);
+                float t = Mathf.Clamp01(since / 0.22f);
                 // Ease-out for the way up: quick off the eyes, slowing toward -105 degrees by 0.22
                 // s.
-                a = Fast.Mathf__Lerp(0f, UpAngle, 1f - (1f - t) * (1f - t));
+                a = Mathf.Lerp(0f, UpAngle, 1f - (1f - t) * (1f - t));
             }
-            _flapSwing.localRotation = Fast.Quaternion__Euler(a, 0f, 0f);
+            _flapSwing.localRotation = Quaternion.Euler(a, 0f, 0f);
         }
 
         static void Switch(bool on)
@@ -293,8 +293,8 @@ namespace RadioStrike
                 {
                     if (_whineClip == null)
                         _whineClip = FpvGoggles.Synth("RS_NvgWhine", 1f,
-                            (t, rnd) => Fast.Mathf__Sin(t * Mathf.PI * 2f * 12000f) * 0.25f
-                                      + Fast.Mathf__Sin(t * Mathf.PI * 2f * 9000f) * 0.12f, false);
+                            (t, rnd) => Mathf.Sin(t * Mathf.PI * 2f * 12000f) * 0.25f
+                                      + Mathf.Sin(t * Mathf.PI * 2f * 9000f) * 0.12f, false);
                     if (_whine == null) _whine = MakeSource("RadioStrike_NvgWhine");
                     // The hiss starts silent. Tick sets its level from the volume setting each
                     // frame.
@@ -373,11 +373,11 @@ namespace RadioStrike
                 _vol.enabled = false;
                 _vol.weight = 0f;
                 _clickDown = FpvGoggles.Synth("RS_NvgDown", 0.12f,
-                    (t, rnd) => (t < 0.012f ? 1f : Fast.Mathf__Exp(-(t - 0.012f) * 90f)) * ((float)rnd.NextDouble() * 2f - 1f) * 0.9f
-                              + Fast.Mathf__Sin(t * Mathf.PI * 2f * 1800f) * Fast.Mathf__Exp(-t * 60f) * 0.4f, false);
+                    (t, rnd) => (t < 0.012f ? 1f : Mathf.Exp(-(t - 0.012f) * 90f)) * ((float)rnd.NextDouble() * 2f - 1f) * 0.9f
+                              + Mathf.Sin(t * Mathf.PI * 2f * 1800f) * Mathf.Exp(-t * 60f) * 0.4f, false);
                 _clickUp = FpvGoggles.Synth("RS_NvgUp", 0.10f,
-                    (t, rnd) => (t < 0.008f ? 1f : Fast.Mathf__Exp(-(t - 0.008f) * 110f)) * ((float)rnd.NextDouble() * 2f - 1f) * 0.8f
-                              + Fast.Mathf__Sin(t * Mathf.PI * 2f * 2400f) * Fast.Mathf__Exp(-t * 70f) * 0.3f, false);
+                    (t, rnd) => (t < 0.008f ? 1f : Mathf.Exp(-(t - 0.008f) * 110f)) * ((float)rnd.NextDouble() * 2f - 1f) * 0.8f
+                              + Mathf.Sin(t * Mathf.PI * 2f * 2400f) * Mathf.Exp(-t * 70f) * 0.3f, false);
                 Main.Log.Msg("Night vision ready (effects layer " + layer + ")");
                 return true;
             }
@@ -427,11 +427,11 @@ namespace RadioStrike
             if (_adj == null) return;
             // The gain is clamped to 0.3..2.5, so the full exposure ranges from 0.84 to 7 EV. At a
             // gain of 1 it is 2.8.
-            float ev = 2.8f * Fast.Mathf__Clamp(Settings.NvgBrightness.Value, 0.3f, 2.5f);
+            float ev = 2.8f * Mathf.Clamp(Settings.NvgBrightness.Value, 0.3f, 2.5f);
             // Squaring makes the warm-up slow at first. At a gain of 1 with _warm at 0.5, exposure
             // is -4 + 6.8 * 0.25 = -2.3 EV.
             float warm = _warm * _warm;
-            _adj.postExposure.Override(Fast.Mathf__Lerp(-4f, ev, warm));
+            _adj.postExposure.Override(Mathf.Lerp(-4f, ev, warm));
         }
 
         /// <summary>
@@ -500,7 +500,7 @@ namespace RadioStrike
                 _flap.transform.localPosition = new Vector3(0f, 0.085f, 0.06f);
                 _flap.transform.localRotation = Quaternion.identity;
                 // Start from where the goggles were: up when flipping down, down when flipping up
-                _flapSwing.localRotation = Fast.Quaternion__Euler(_flipDown ? UpAngle : 0f, 0f, 0f);
+                _flapSwing.localRotation = Quaternion.Euler(_flipDown ? UpAngle : 0f, 0f, 0f);
                 _flap.SetActive(true);
             }
             catch { }
@@ -653,7 +653,7 @@ namespace RadioStrike
                 _ir.range = 60f;
                 // The same 0.3..2.5 clamp as exposure, so the light runs from 0.66 to 5.5
                 // intensity.
-                _ir.intensity = 2.2f * Fast.Mathf__Clamp(Settings.NvgBrightness.Value, 0.3f, 2.5f);
+                _ir.intensity = 2.2f * Mathf.Clamp(Settings.NvgBrightness.Value, 0.3f, 2.5f);
                 _ir.enabled = true;
             }
             catch { }

@@ -141,7 +141,7 @@ namespace RadioStrike
                 return;
             }
             // Step 2: 5 seconds of circles, recording the reach per axis
-            for (int a = 0; a < 4; a++) { Min[a] = Fast.Mathf__Min(Min[a], v[a]); Max[a] = Fast.Mathf__Max(Max[a], v[a]); }
+            for (int a = 0; a < 4; a++) { Min[a] = Mathf.Min(Min[a], v[a]); Max[a] = Mathf.Max(Max[a], v[a]); }
             if (t < 5f)
                 return;
             string[] names = { "left stick left/right", "left stick up/down", "right stick left/right", "right stick up/down" };
@@ -161,8 +161,8 @@ namespace RadioStrike
                 }
                 // For example, a measured reach of 0.9 stores 0.855, so full deflection is reached
                 // a little before the physical edge. The result is limited to 0.25..1.5.
-                Pos[a] = Fast.Mathf__Clamp(up * 0.95f, 0.25f, 1.5f); // 5% tolerance below the outermost measured value
-                Neg[a] = Fast.Mathf__Clamp(down * 0.95f, 0.25f, 1.5f);
+                Pos[a] = Mathf.Clamp(up * 0.95f, 0.25f, 1.5f); // 5% tolerance below the outermost measured value
+                Neg[a] = Mathf.Clamp(down * 0.95f, 0.25f, 1.5f);
             }
             _loaded = true;
             Save();

@@ -31,13 +31,13 @@ internal static class Rumble
         var head = Player.Head;
         if (head == null) return;
 
-        var dist = Fast.Vector3__Distance(head.position, pos);
+        var dist = Vector3.Distance(head.position, pos);
         // Radius 4 gives a reach of max(4, 6) * 6 = 36 m, so blasts smaller than 6 m all feel the
         // same.
-        var reach = Fast.Mathf__Max(blastRadius, 6f) * 6f;                    // how far you could be and still feel it
+        var reach = Mathf.Max(blastRadius, 6f) * 6f;                    // how far you could be and still feel it
         // For example, 18 m away with a 36 m reach gives close = 0.5. At or beyond the reach it is
         // 0.
-        var close = Fast.Mathf__Clamp01(1f - dist / reach);              // linear falloff with distance
+        var close = Mathf.Clamp01(1f - dist / reach);              // linear falloff with distance
         if (close <= 0.02f) return;
 
         // 18 m at 343 m/s gives a delay of about 0.052 s.
@@ -48,7 +48,7 @@ internal static class Rumble
         try
         {
             // the push covers a smaller radius than the rumble
-            var push = Fast.Mathf__Max(blastRadius, 6f) * 3f;
+            var push = Mathf.Max(blastRadius, 6f) * 3f;
             // The inverted mask leaves out layer 8 and hits every other layer.
             var hits = Physics.OverlapSphere(pos, push, ~256, QueryTriggerInteraction.Ignore);
             var seen = new HashSet<int>();
@@ -84,7 +84,7 @@ internal static class Rumble
             var left = Player.LeftController;
             var right = Player.RightController;
             // several pulses with jitter, so it's a blast and not a buzz — arriving a hair after the flash
-            var pulses = 4 + Fast.Mathf__RoundToInt(close * 10f);
+            var pulses = 4 + Mathf.RoundToInt(close * 10f);
             // Pulses are 0.085 s apart and each lasts 0.085 s, so they play back to back.
             // Amplitude ramps down linearly, scaled by a random 75–100%.
             for (var i = 0; i < pulses; i++)
@@ -114,7 +114,7 @@ internal static class Rumble
             s.NextKick = now + 0.07f;
 
             // fade goes from 1 at Start to 0 at End.
-            var fade = 1f - Fast.Mathf__InverseLerp(s.Start, s.End, now);
+            var fade = 1f - Mathf.InverseLerp(s.Start, s.End, now);
             foreach (var rb in s.Bodies)
             {
                 try
@@ -123,14 +123,14 @@ internal static class Rumble
                     // since.
                     if (rb == null || rb.isKinematic) continue;
                     // Bodies that have moved outside the push radius get nothing.
-                    var f = 1f - Fast.Mathf__Clamp01(Fast.Vector3__Distance(rb.worldCenterOfMass, s.Center) / s.Radius);
+                    var f = 1f - Mathf.Clamp01(Vector3.Distance(rb.worldCenterOfMass, s.Center) / s.Radius);
                     if (f <= 0f) continue;
 
                     // The random direction always has an upward part of 0.2–1, so loose objects
                     // hop rather than sink.
                     kick = new Vector3(Random.Range(-0.6f, 0.6f), Random.Range(0.2f, 1f), Random.Range(-0.6f, 0.6f));
                     // VelocityChange ignores mass, so light and heavy objects jump alike.
-                    rb.AddForce(Fast.Vector3__op_Multiply(Fast.Vector3__op_Multiply(Fast.Vector3__op_Multiply(kick, s.Strength), f), fade), ForceMode.VelocityChange);
+                    rb.AddForce(kick * s.Strength * f * fade, ForceMode.VelocityChange);
                 }
                 catch { }
             }

@@ -30,10 +30,10 @@ internal static class SmokeCloud
 
             // The clamp keeps the cloud between half and three times size. For example, a Radius
             // of 10 gives scale 3, so the top puff sits at 48*3 = 144 units.
-            float scale   = Fast.Mathf__Clamp(P.Radius, 0.5f, 3f);                  // a bigger explosion -> a wider, taller cloud
+            float scale   = Mathf.Clamp(P.Radius, 0.5f, 3f);                  // a bigger explosion -> a wider, taller cloud
             // The duration is clamped to 0.2–20 so a zero or huge setting can't make clones that
             // vanish instantly or live forever.
-            float dur     = Fast.Mathf__Clamp(P.SmokeDuration, 0.2f, 20f);          // and a longer-lived column
+            float dur     = Mathf.Clamp(P.SmokeDuration, 0.2f, 20f);          // and a longer-lived column
             var puffs = new[]
             {
                 new Puff { Height = 1f,  Spread = 6f, Size = 0.9f, Speed = 0.35f, Lifetime = 3.0f, Delay = 0f,   Rate = 6, Rise = -0.01f },
@@ -50,8 +50,8 @@ internal static class SmokeCloud
             {
                 // The scatter is Spread × 0.3 × scale. For example, the top puff with Spread 14 at
                 // scale 3 lands within 12.6 units of the impact horizontally.
-                Vector2 ring = Fast.Vector2__op_Multiply(Fast.Vector2__op_Multiply(Fast.Vector2__op_Multiply(UnityEngine.Random.insideUnitCircle, p.Spread), Widen), scale);
-                var pos = Fast.Vector3__op_Addition(ground, Fast.Vector3__new(ring.x, p.Height * scale, ring.y));
+                Vector2 ring = UnityEngine.Random.insideUnitCircle * p.Spread * Widen * scale;
+                var pos = ground + new Vector3(ring.x, p.Height * scale, ring.y);
                 Emit(smoke, pos, p, scale, dur);
             }
         }
@@ -71,19 +71,19 @@ internal static class SmokeCloud
             if (smoke == null) return;
             // Radius is clamped to 10–60. Even a tiny blast gets a cloud spread of at least 8
             // units, from big*0.8.
-            float big = Fast.Mathf__Clamp(radius, 10f, 60f);
-            float dur = Fast.Mathf__Clamp(P.SmokeDuration, 0.2f, 20f);
+            float big = Mathf.Clamp(radius, 10f, 60f);
+            float dur = Mathf.Clamp(P.SmokeDuration, 0.2f, 20f);
 
             // A. "First clouds" — a handful of large puffs that roll up and spread right after landing (the air-strike burst).
             Vector2 jitter = UnityEngine.Random.insideUnitCircle;
             // Only the direction of the random circle point is kept. The drift speed then comes
             // from the 1.2–2.6 range on the next line. A zero-length jitter normalizes to zero,
             // which means no drift.
-            Vector2 windJitter = Fast.Vector2__get_normalized(ref jitter);
-            var roll = Fast.Vector3__op_Multiply(Fast.Vector3__new(windJitter.x, 0f, windJitter.y), UnityEngine.Random.Range(1.2f, 2.6f));
+            Vector2 windJitter = jitter.normalized;
+            var roll = new Vector3(windJitter.x, 0f, windJitter.y) * UnityEngine.Random.Range(1.2f, 2.6f);
             for (int i = 0; i < 6; i++)
             {
-                var pos = Fast.Vector3__op_Addition(SnapToGround(Fast.Vector3__op_Addition(ground, Scatter(big * 0.8f))), Fast.Vector3__op_Multiply(Fast.Vector3__get_up(), 1.2f));
+                var pos = SnapToGround(ground + Scatter(big * 0.8f)) + Vector3.up * 1.2f;
                 var clone = Clone(smoke, pos);
                 var ps = clone.GetComponent<ParticleSystem>();
                 var main = ps.main;
@@ -92,7 +92,7 @@ internal static class SmokeCloud
                 main.startDelayMultiplier = UnityEngine.Random.Range(0.5f, 3.0f);
                 // The prefab lifetime is floored at 1 before scaling, so an emitter with a short
                 // lifetime still gives puffs that live at least 3.5 seconds.
-                main.startLifetimeMultiplier = 3.5f * Fast.Mathf__Max(1f, main.startLifetimeMultiplier);
+                main.startLifetimeMultiplier = 3.5f * Mathf.Max(1f, main.startLifetimeMultiplier);
                 main.startSizeMultiplier *= UnityEngine.Random.Range(0.4f, 0.6f);
                 main.startSpeedMultiplier *= 0.02f;
                 main.gravityModifierMultiplier = -0.004f;     // rises across the whole ground
@@ -100,7 +100,7 @@ internal static class SmokeCloud
                 // downwind. In World space the puffs would stay behind.
                 main.simulationSpace = ParticleSystemSimulationSpace.Local;
                 main.maxParticles = 120;
-                SmokeCloud.TrySetColor(main, Fast.Color__new(0.86f, 0.86f, 0.84f, 0.42f));
+                SmokeCloud.TrySetColor(main, new Color(0.86f, 0.86f, 0.84f, 0.42f));
                 Spread(ps, big * 0.35f);
                 // The drift lasts for the emit duration plus the particle lifetime, and the
                 // destroy call below waits 8 seconds more. That way the clone stops moving before
@@ -114,14 +114,14 @@ internal static class SmokeCloud
             // B. A fan of long-running puffs that rise and spread — the classic blast cloud.
             for (int i = 0; i < 8; i++)
             {
-                var pos = Fast.Vector3__op_Addition(SnapToGround(Fast.Vector3__op_Addition(ground, Scatter(big))), Fast.Vector3__op_Multiply(Fast.Vector3__get_up(), 0.4f));
+                var pos = SnapToGround(ground + Scatter(big)) + Vector3.up * 0.4f;
                 var clone = Clone(smoke, pos);
                 var ps = clone.GetComponent<ParticleSystem>();
                 var main = ps.main;
                 main.loop = false;
                 main.duration = UnityEngine.Random.Range(40f, 70f) * dur;
                 main.startDelayMultiplier = UnityEngine.Random.Range(1.0f, 6.0f);
-                main.startLifetimeMultiplier = 1.8f * Fast.Mathf__Max(1f, main.startLifetimeMultiplier);
+                main.startLifetimeMultiplier = 1.8f * Mathf.Max(1f, main.startLifetimeMultiplier);
                 main.startSizeMultiplier *= UnityEngine.Random.Range(0.08f, 0.14f);
                 main.startSpeedMultiplier *= 0.02f;
                 main.gravityModifierMultiplier = -UnityEngine.Random.Range(0.025f, 0.04f);   // each puff rises at its own pace
@@ -130,8 +130,8 @@ internal static class SmokeCloud
                 main.simulationSpace = ParticleSystemSimulationSpace.World;
                 main.maxParticles = 90;
                 SmokeCloud.TrySetColor(main, (i % 3 == 0)
-                    ? Fast.Color__new(0.42f, 0.45f, 0.52f, 0.55f)
-                    : Fast.Color__new(0.8f, 0.8f, 0.79f, 0.5f));
+                    ? new Color(0.42f, 0.45f, 0.52f, 0.55f)
+                    : new Color(0.8f, 0.8f, 0.79f, 0.5f));
                 Spread(ps, 0.8f);
                 var em = ps.emission; em.enabled = true; em.rateOverTimeMultiplier = 2.5f;
                 ps.Play(true);
@@ -157,21 +157,21 @@ internal static class SmokeCloud
         {
             var smoke = FindSmoke(effect);
             if (smoke == null) return;
-            float amount = Fast.Mathf__Max(0f, P.SmokeAmount);
+            float amount = Mathf.Max(0f, P.SmokeAmount);
             // The count is clamped by radius first and then scaled by SmokeAmount, which is
             // floored at 0. An amount of 0 gives no wisps. For example, radius 20 → 9 × amount 1.5
             // → 14 wisps.
-            int count = Fast.Mathf__RoundToInt(Fast.Mathf__Clamp(radius * 0.45f, 3f, 16f) * amount);
-            float spread = Fast.Mathf__Clamp(radius * 0.75f, 3f, 40f);
+            int count = Mathf.RoundToInt(Mathf.Clamp(radius * 0.45f, 3f, 16f) * amount);
+            float spread = Mathf.Clamp(radius * 0.75f, 3f, 40f);
             // Wisp life is never under 5 seconds, which keeps the division in TickSeepers well
             // away from zero.
-            float life = Fast.Mathf__Max(5f, P.SmokeSeconds);
+            float life = Mathf.Max(5f, P.SmokeSeconds);
             for (int i = 0; i < count; i++)
             {
-                var pos = Fast.Vector3__op_Addition(SnapToGround(Fast.Vector3__op_Addition(ground, Scatter(spread))), Fast.Vector3__op_Multiply(Fast.Vector3__get_up(), 0.1f));   // ride the slope, little lift so the wisps sit on the ground (not floating, not buried)
+                var pos = SnapToGround(ground + Scatter(spread)) + Vector3.up * 0.1f;   // ride the slope, little lift so the wisps sit on the ground (not floating, not buried)
                 bool dark = UnityEngine.Random.value < 0.3f;
                 Wisp(smoke, pos, 1f, 2.2f, 0.03f, 0.06f, UnityEngine.Random.Range(3f, 5f), life * UnityEngine.Random.Range(0.75f, 1.25f),
-                    dark ? Fast.Color__new(0.45f, 0.46f, 0.5f, 0.6f) : Fast.Color__new(0.82f, 0.82f, 0.8f, 0.55f), UnityEngine.Random.Range(0.3f, 0.9f), 60);
+                    dark ? new Color(0.45f, 0.46f, 0.5f, 0.6f) : new Color(0.82f, 0.82f, 0.8f, 0.55f), UnityEngine.Random.Range(0.3f, 0.9f), 60);
             }
             Log("ground smoke: " + count + " wisps from '" + smoke.gameObject.name + "' for " + life.ToString("0") + "s");
         }
@@ -191,29 +191,29 @@ internal static class SmokeCloud
         {
             var smoke = FindSmoke(effect);
             if (smoke == null) return;
-            float amount = Fast.Mathf__Max(0f, P.SmokeAmount);
-            float life = Fast.Mathf__Max(5f, P.SmokeSeconds) * 1.3f;        // crater smoke outlasts the ground plume a bit
+            float amount = Mathf.Max(0f, P.SmokeAmount);
+            float life = Mathf.Max(5f, P.SmokeSeconds) * 1.3f;        // crater smoke outlasts the ground plume a bit
             float r = crater.Radius;
 
             // 1) A ring of wisps over the crater.
-            int ring = Fast.Mathf__RoundToInt(Fast.Mathf__Clamp(r * 0.9f, 3f, 18f) * amount);
+            int ring = Mathf.RoundToInt(Mathf.Clamp(r * 0.9f, 3f, 18f) * amount);
             for (int i = 0; i < ring; i++)
             {
-                var pos = Fast.Vector3__op_Addition(SnapToGround(Fast.Vector3__op_Addition(crater.Center, Scatter(r * 0.85f))), Fast.Vector3__op_Multiply(Fast.Vector3__get_up(), 0.1f));   // the crater, on the ground
+                var pos = SnapToGround(crater.Center + Scatter(r * 0.85f)) + Vector3.up * 0.1f;   // the crater, on the ground
                 Wisp(smoke, pos, 1f, 2f, 0.03f, 0.055f, UnityEngine.Random.Range(3f, 5f), life * UnityEngine.Random.Range(0.7f, 1.2f),
-                    UnityEngine.Random.value < 0.35f ? Fast.Color__new(0.45f, 0.46f, 0.5f, 0.6f) : Fast.Color__new(0.82f, 0.82f, 0.8f, 0.55f),
+                    UnityEngine.Random.value < 0.35f ? new Color(0.45f, 0.46f, 0.5f, 0.6f) : new Color(0.82f, 0.82f, 0.8f, 0.55f),
                     UnityEngine.Random.Range(0.3f, 0.9f), 60);
             }
 
             // 2) Dark raised pillar cores inside the crater, on the strike point — the smoke that looks like it
             //    comes out of the impact itself (a few wider columns that climb slowly).
-            int cores = Fast.Mathf__Max(1, Fast.Mathf__RoundToInt(((r > 8f) ? 3 : (r > 3f) ? 2 : 1) * Fast.Mathf__Max(0.5f, amount)));
+            int cores = Mathf.Max(1, Mathf.RoundToInt(((r > 8f) ? 3 : (r > 3f) ? 2 : 1) * Mathf.Max(0.5f, amount)));
             for (int i = 0; i < cores; i++)
             {
-                var pos = Fast.Vector3__op_Addition(SnapToGround(Fast.Vector3__op_Addition(crater.Center, Scatter(r * 0.3f))), Fast.Vector3__op_Multiply(Fast.Vector3__get_up(), 0.15f));   // the impact spot, on the ground (not floating)
+                var pos = SnapToGround(crater.Center + Scatter(r * 0.3f)) + Vector3.up * 0.15f;   // the impact spot, on the ground (not floating)
                 Wisp(smoke, pos, 2.2f, 4f, 0.045f, 0.07f, UnityEngine.Random.Range(3f, 5f), life * UnityEngine.Random.Range(0.9f, 1.3f),
-                    (i % 2 == 0) ? Fast.Color__new(0.33f, 0.34f, 0.37f, 0.7f) : Fast.Color__new(0.72f, 0.72f, 0.7f, 0.62f),
-                    Fast.Mathf__Clamp(r * 0.12f, 0.5f, 2.5f), 110);
+                    (i % 2 == 0) ? new Color(0.33f, 0.34f, 0.37f, 0.7f) : new Color(0.72f, 0.72f, 0.7f, 0.62f),
+                    Mathf.Clamp(r * 0.12f, 0.5f, 2.5f), 110);
             }
         }
         catch (Exception ex) { Main.Log.Warning("Hit-spot smoke failed: " + ex.Message); }
@@ -240,7 +240,7 @@ internal static class SmokeCloud
         main.simulationSpace = ParticleSystemSimulationSpace.World;
         // At least 8 particles are kept even when Perf.Particles is very low, so a wisp never
         // becomes empty.
-        main.maxParticles = Fast.Mathf__Max(8, (int)(maxParticles * Perf.Particles));
+        main.maxParticles = Mathf.Max(8, (int)(maxParticles * Perf.Particles));
         TrySetColor(main, color);
         Spread(ps, spread);
         var em = ps.emission; em.enabled = true; em.rateOverTimeMultiplier = rate * Perf.Particles;
@@ -303,7 +303,7 @@ internal static class SmokeCloud
             if (p >= 1f) { Retire(sp); continue; }
             // The rate eases out as (1-p)^1.6. At p=0.5 it runs at about 33% of BaseRate, and at
             // p=0.9 at about 2.5%, so the wisp thins out before Retire stops it.
-            try { var em = sp.Ps.emission; em.rateOverTimeMultiplier = sp.BaseRate * Fast.Mathf__Pow(1f - p, 1.6f); } catch { }
+            try { var em = sp.Ps.emission; em.rateOverTimeMultiplier = sp.BaseRate * Mathf.Pow(1f - p, 1.6f); } catch { }
         }
     }
 
@@ -331,8 +331,8 @@ internal static class SmokeCloud
         clone.name = "RadioStrike_Smoke";
         clone.transform.SetParent(null, true);
         clone.transform.position = pos;
-        clone.transform.rotation = Fast.Quaternion__get_identity();
-        clone.transform.localScale = Fast.Vector3__get_one();
+        clone.transform.rotation = Quaternion.identity;
+        clone.transform.localScale = Vector3.one;
         // The copied emitter is stopped and cleared, so any particles it carried over are dropped
         // and callers can tune it before Play.
         clone.GetComponent<ParticleSystem>().Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
@@ -354,7 +354,7 @@ internal static class SmokeCloud
             shape.radius = radius;
             // Sit on the ground: lay the emitter over so its plume spreads HORIZONTALLY along the terrain
             // instead of flying straight up; upward drift in the puffs still lifts them into a column.
-            ps.transform.rotation = Fast.Quaternion__Euler(90f, 0f, 0f);
+            ps.transform.rotation = Quaternion.Euler(90f, 0f, 0f);
         }
         catch { }
     }
@@ -387,7 +387,7 @@ internal static class SmokeCloud
             var t = d.Go.transform;
             // The move is scaled by dt so the drift speed is in units per second. For example, a
             // roll of 2 units/s moves the cloud about 90 units over a 45-second duration.
-            t.position = Fast.Vector3__op_Addition(t.position, Fast.Vector3__op_Multiply(d.Wind, dt));
+            t.position = t.position + d.Wind * dt;
         }
     }
 
@@ -411,8 +411,8 @@ internal static class SmokeCloud
 
     private static Vector3 Scatter(float r)
     {
-        var o = Fast.Vector2__op_Multiply(UnityEngine.Random.insideUnitCircle, r);
-        return Fast.Vector3__new(o.x, 0f, o.y);
+        var o = UnityEngine.Random.insideUnitCircle * r;
+        return new Vector3(o.x, 0f, o.y);
     }
 
     /// <summary>Drop an offset point onto the terrain by raycasting down; if it's missed, keep the AIM-POINT height (it can be high), never sea-level (0).</summary>
@@ -421,7 +421,7 @@ internal static class SmokeCloud
         // The ray starts 30 units above the point and reaches 80 units down, so it finds ground
         // from 30 above to 50 below the offset point. Layer 8 is left out of the mask, and trigger
         // colliders are ignored.
-        if (Physics.Raycast(Fast.Vector3__op_Addition(p, Fast.Vector3__op_Multiply(Fast.Vector3__get_up(), 30f)), Fast.Vector3__get_down(), out var hit, 80f, ~(1 << 8),
+        if (Physics.Raycast(p + Vector3.up * 30f, Vector3.down, out var hit, 80f, ~(1 << 8),
             QueryTriggerInteraction.Ignore))
             return hit.point;
         // On a miss the point keeps its own height, which is the aim point's height, so smoke is
@@ -578,7 +578,7 @@ internal static class SmokeCloud
                 // The material's _Blend value is rounded, and 2 is treated as additive. Glowing
                 // additive emitters are therefore kept out of the opaque fallback even when the
                 // shader name doesn't say Additive.
-                try { if (mat.HasProperty("_Blend")) add = Fast.Mathf__RoundToInt(mat.GetFloat("_Blend")) == 2; } catch { }      // 2 = additive
+                try { if (mat.HasProperty("_Blend")) add = Mathf.RoundToInt(mat.GetFloat("_Blend")) == 2; } catch { }      // 2 = additive
                 if (!add)
                 {
                     float life = 0f; try { life = ps.main.startLifetimeMultiplier; } catch { }
@@ -616,8 +616,8 @@ internal static class SmokeCloud
         clone.name = "RadioStrike_SmokeCloud";
         clone.transform.SetParent(null, true);
         clone.transform.position = pos;
-        clone.transform.rotation = Fast.Quaternion__LookRotation(Fast.Vector3__get_forward(), Fast.Vector3__get_up());
-        clone.transform.localScale = Fast.Vector3__get_one();
+        clone.transform.rotation = Quaternion.LookRotation(Vector3.forward, Vector3.up);
+        clone.transform.localScale = Vector3.one;
 
         var ps = clone.GetComponent<ParticleSystem>();
         ps.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
@@ -626,15 +626,15 @@ internal static class SmokeCloud
         main.loop = false;
         // The burst lasts at least 6 seconds even when dur is below 1. The lifetime on line 542
         // still uses the raw dur.
-        main.duration = 6f * Fast.Mathf__Max(1f, dur);                         // the burst phase (scales with smoke duration)
+        main.duration = 6f * Mathf.Max(1f, dur);                         // the burst phase (scales with smoke duration)
         main.startDelayMultiplier = p.Delay;                                    // staggered births for a live cloud
-        main.startLifetimeMultiplier = Fast.Mathf__Max(1f, main.startLifetimeMultiplier) * p.Lifetime * dur;
+        main.startLifetimeMultiplier = Mathf.Max(1f, main.startLifetimeMultiplier) * p.Lifetime * dur;
         main.startSizeMultiplier *= p.Size * scale;
         main.startSpeedMultiplier *= p.Speed;
         main.gravityModifierMultiplier = p.Rise;
         main.simulationSpace = ParticleSystemSimulationSpace.World;
         // At least 20 particles are allowed, so low perf settings still show a visible puff.
-        main.maxParticles = Fast.Mathf__Max(20, (int)(300f * Perf.Particles));
+        main.maxParticles = Mathf.Max(20, (int)(300f * Perf.Particles));
 
         var em = ps.emission;
         em.enabled = true;

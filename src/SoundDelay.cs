@@ -142,7 +142,7 @@ internal static class SoundDelay
             // The range never falls below the sound's own min_distance, and a pitch of 0 or less
             // plays at 1.
             Effects.PlayDistant(clip, pos, __instance.volume * blast.Loudness,
-                Fast.Mathf__Max(__instance.min_distance, blast.Range),
+                Mathf.Max(__instance.min_distance, blast.Range),
                 __instance.pitch <= 0f ? 1f : __instance.pitch);
             return false;
         }

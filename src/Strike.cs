@@ -46,7 +46,7 @@ internal sealed class Strike
         {
             float t = 0f;
             // Starts at 0, so with no local strike the result is 0.
-            foreach (Strike s in Active) if (s.IsLocal) t = Fast.Mathf__Max(t, s.EndTime);
+            foreach (Strike s in Active) if (s.IsLocal) t = Mathf.Max(t, s.EndTime);
             return t;
         }
     }
@@ -84,9 +84,9 @@ internal sealed class Strike
         StrikeProfile profile = StrikeProfile.For(type);
         TypeSettings s = Settings.For(type);
         // The type's own settings where it has them, else the profile's.
-        int rounds = s.HasRounds ? Fast.Mathf__Clamp(s.Rounds.Value, 1, 60) : profile.Rounds;
-        float spread = s.HasRounds ? Fast.Mathf__Max(0f, s.Spread.Value) : profile.Spread;
-        float interval = s.HasRounds ? Fast.Mathf__Max(0.05f, s.Interval.Value) : profile.Interval;
+        int rounds = s.HasRounds ? Mathf.Clamp(s.Rounds.Value, 1, 60) : profile.Rounds;
+        float spread = s.HasRounds ? Mathf.Max(0f, s.Spread.Value) : profile.Spread;
+        float interval = s.HasRounds ? Mathf.Max(0.05f, s.Interval.Value) : profile.Interval;
 
         Vector3 aim = aimDir;
         aim.y = 0f;
@@ -100,7 +100,7 @@ internal sealed class Strike
             Target = target,
             Aim = aim,
             Caller = playerPos,
-            NukeSize = Fast.Mathf__Clamp(Settings.NukeSize.Value, 1f, 6f),
+            NukeSize = Mathf.Clamp(Settings.NukeSize.Value, 1f, 6f),
             Params = StrikeParams.From(type),
             Impacts = new Vector3[rounds],
             Times = new float[rounds],
@@ -108,7 +108,7 @@ internal sealed class Strike
         AudioClip incClip = CustomSounds.Get(profile.Incoming);
         // The fall lasts at least the incoming clip, so the sample ends on the impact; 0.1 s is
         // added on top. For example, a 3 s fall with a 4 s clip gives a first round at 4.1 s.
-        float time = (incClip != null ? Fast.Mathf__Max(profile.FallTime, incClip.length) : profile.FallTime) + 0.1f;
+        float time = (incClip != null ? Mathf.Max(profile.FallTime, incClip.length) : profile.FallTime) + 0.1f;
         if (profile.IsNuke && Settings.JetFlyby.Value)
             time += 4.2f;
         if (type == StrikeType.PrecisionBomb && Settings.BomberFlyby.Value)
@@ -141,13 +141,13 @@ internal sealed class Strike
         Strike strike = new Strike(profile)
         {
             IsLocal = isLocal,
-            _size = profile.IsNuke ? Fast.Mathf__Clamp(plan.NukeSize, 1f, 6f) : 1f,
+            _size = profile.IsNuke ? Mathf.Clamp(plan.NukeSize, 1f, 6f) : 1f,
             _p = plan.Params ?? StrikeParams.From(plan.Type),
         };
         strike.Type = plan.Type;
         float now = Time.time;
         AudioClip incClip = CustomSounds.Get(profile.Incoming);
-        float fall = incClip != null ? Fast.Mathf__Max(profile.FallTime, incClip.length) : profile.FallTime;
+        float fall = incClip != null ? Mathf.Max(profile.FallTime, incClip.length) : profile.FallTime;
         // A receiver works out the flyby from the times alone: it needs Times[0] to exceed the
         // fall by the flyby lead, with 0.05 s of slack for float error.
         bool flyby = profile.IsNuke && plan.Times.Length > 0 && plan.Times[0] - fall >= 4.2f - 0.05f;
@@ -176,8 +176,8 @@ internal sealed class Strike
                 LaunchTime = impactTime - fall,
                 Arc = bomber,
             });
-            strike.EndTime = Fast.Mathf__Max(strike.EndTime, impactTime);
-            strike.FirstImpact = Fast.Mathf__Min(strike.FirstImpact, impactTime);
+            strike.EndTime = Mathf.Max(strike.EndTime, impactTime);
+            strike.FirstImpact = Mathf.Min(strike.FirstImpact, impactTime);
 
             // Expected blasts are only recorded in a lobby, keeping for 6 seconds after impact,
             // with a reach that grows with the nuke size.
@@ -313,7 +313,7 @@ internal sealed class Strike
             if (round.Shell != null)
             {
                 // f runs from 0 to 1 over the flight and is held at 1 after the impact time.
-                float f = Fast.Mathf__InverseLerp(round.LaunchTime, round.ImpactTime, now);
+                float f = Mathf.InverseLerp(round.LaunchTime, round.ImpactTime, now);
                 float progress = f * f; // Missiles accelerate as they close in
                 Vector3 pos = Vector3.Lerp(round.Launch, round.Impact, progress);
                 Vector3 dir = (round.Impact - round.Launch).normalized;
@@ -393,7 +393,7 @@ internal sealed class Strike
         {
             Made = _profile.CraterRadius > 0f,
             Center = p,
-            Radius = _profile.CraterRadius * (_profile.IsNuke ? Fast.Mathf__Sqrt(_size) : 1f) * Fast.Mathf__Sqrt(P.Radius),
+            Radius = _profile.CraterRadius * (_profile.IsNuke ? Mathf.Sqrt(_size) : 1f) * Mathf.Sqrt(P.Radius),
         };
         bool bigSmoke = _profile.BigSmoke;
         void Smoke(GameObject go)
@@ -425,7 +425,7 @@ internal sealed class Strike
         // No effect spawned: a simple fallback explosion.
         if (!atmosphere)
         {
-            Fx.Explosion(p, Fast.Mathf__Min(radius, 14f));
+            Fx.Explosion(p, Mathf.Min(radius, 14f));
             if (boom == null)
                 Sfx.Explosion(p, radius);
             Blast.Explode(p, _profile, P);
@@ -436,7 +436,7 @@ internal sealed class Strike
 
         if (Settings.DebrisEnabled.Value)
         {
-            try { Debris.Spawn(p, Fast.Mathf__Min(radius, 30f), _profile.DebrisCount, _profile.DebrisSize, _profile.DebrisSpeed, P.Debris); }
+            try { Debris.Spawn(p, Mathf.Min(radius, 30f), _profile.DebrisCount, _profile.DebrisSize, _profile.DebrisSpeed, P.Debris); }
             catch (System.Exception e) { if (Settings.DebugLogging.Value) Main.Log.Warning("Debris: " + e.Message); }
         }
         try { Rumble.At(p, radius); }
