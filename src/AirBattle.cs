@@ -297,11 +297,11 @@ namespace RadioStrike
             }
 
             // Leash: stay roughly around the patrol point instead of drifting off miles
-            Vector3 out2 = (p.Pos - (you + p.AnchorOff)).WithY(0f);
+            Vector3 fromAnchor = (p.Pos - (you + p.AnchorOff)).WithY(0f);
             // Past the 480 m leash the pull home blends in linearly, reaching full strength 220 m
             // further out.
-            if (out2.magnitude > Leash)
-                want = Vector3.Lerp(want, (-out2).normalized, Mathf.Clamp01((out2.magnitude - Leash) / 220f)).normalized;
+            if (fromAnchor.magnitude > Leash)
+                want = Vector3.Lerp(want, (-fromAnchor).normalized, Mathf.Clamp01((fromAnchor.magnitude - Leash) / 220f)).normalized;
 
             float agl = p.Pos.y - p.GroundY;
             // Low jets are nudged down above 60% of MaxH to keep them on the deck.
@@ -485,8 +485,8 @@ namespace RadioStrike
             // along is negative while inbound, so tBack is the seconds left until abeam; a speed
             // floor of 150 m/s keeps a slow jet from giving a huge delay.
             float tBack = -along / Mathf.Max(150f, p.Speed);   // along is negative when still inbound
-            Vector3 pas = p.PassPoint + Vector3.up * p.PassH;
-            ScheduleFlyby(p, now + tBack, (you - pas).magnitude);
+            Vector3 passAt = p.PassPoint + Vector3.up * p.PassH;
+            ScheduleFlyby(p, now + tBack, (you - passAt).magnitude);
         }
 
         // Point on the pass line, `along` metres from the pass point
@@ -522,10 +522,10 @@ namespace RadioStrike
                     // Looks ahead at least 450 m or 2 s of flight, so ridges on the line are
                     // climbed early.
                     Vector3 far = OnPassLine(p, along + Mathf.Max(450f, p.Speed * 2f));
-                    float g = Mathf.Max(p.GroundY, GroundBelow(far + Vector3.up * 300f, you));
+                    float groundY = Mathf.Max(p.GroundY, GroundBelow(far + Vector3.up * 300f, you));
                     // Higher over what's ahead far out, down to pass height near you
-                    float want2 = Mathf.Lerp(p.PassH, 120f, Mathf.Clamp01((-along - 300f) / 1200f));
-                    far.y = g + want2;
+                    float passAlt = Mathf.Lerp(p.PassH, 120f, Mathf.Clamp01((-along - 300f) / 1200f));
+                    far.y = groundY + passAlt;
                     want = (far - p.Pos).normalized; rateDeg = 26f;
                     // Under 14 m above ground an extra up push keeps the low pass from clipping
                     // terrain.
@@ -541,8 +541,8 @@ namespace RadioStrike
                 case 1:   // ingress: pop up and come down
                 {
                     // Pop-up point is 300 m short of the target and 260 m up for low jets,
-                    // otherwise the 480 m leash height.
-                    Vector3 pop = (p.AttackAt + Vector3.up * (p.Low ? 260f : Leash)) - hto.normalized * 300f;
+                    // otherwise 480 m up.
+                    Vector3 pop = (p.AttackAt + Vector3.up * (p.Low ? 260f : 480f)) - hto.normalized * 300f;
                     want = (pop - p.Pos).normalized;
                     // The dive starts only 700-1600 m out, high enough and lined up within 35
                     // degrees.
@@ -572,10 +572,9 @@ namespace RadioStrike
                     if (now >= p.NextStrafe && d < 1100f && d > 300f)
                     {
                         p.NextStrafe = now + 1.6f;
-                        // Copies are taken so the gun lambdas keep this plane and a fixed aim
-                        // spot.
-                        Plane q = p; Vector3 spot = p.AttackAt + RandomFlat(20f);
-                        FireGun(() => GunMuzzle(q), () => spot + RandomFlat(6f), () => q.Vel, 0.9f, 0.006f, spot.y);
+                        // The aim spot is picked once, so the gun lambdas keep a fixed spot.
+                        Vector3 spot = p.AttackAt + RandomFlat(20f);
+                        FireGun(() => GunMuzzle(p), () => spot + RandomFlat(6f), () => p.Vel, 0.9f, 0.006f, spot.y);
                     }
                     // Pull-out height grows with speed: at 280 m/s it is 45 + 34 = 79 m above the
                     // target.
@@ -584,8 +583,7 @@ namespace RadioStrike
                 }
                 default:  // climb out, then resume duty
                 {
-                    Vector3 up = (p.Vel.WithY(0f).normalized + Vector3.up * 1.3f).normalized;
-                    want = up; rateDeg = 42f;
+                    want = (p.Vel.WithY(0f).normalized + Vector3.up * 1.3f).normalized; rateDeg = 42f;
                     // Climb-out ends above 130 or 300 m; the next attack is 40-80 s away.
                     if (agl > (p.Low ? 130f : 300f)) { p.Attack = 0; p.PassSound = false; p.NextAttack = now + UnityEngine.Random.Range(40f, 80f); }
                     break;
@@ -621,23 +619,23 @@ namespace RadioStrike
             float r = v / 0.6981317f;   // turn radius at 40 deg per second
             // Starts 0.35 s ahead to allow for reaction lag.
             Vector3 c = p.Pos + p.Vel * 0.35f;
-            float misc = you.y - 1.7f;
+            float floorY = you.y - 1.7f;
             float gs = Mathf.Sin(gamma), gc = Mathf.Cos(gamma);
-            // 0.8727 rad is 50 degrees; tiltd is the ground distance spent curving up to that
-            // climb, and slide the height gained over it. Both are zero if already climbing
+            // 0.8727 rad is 50 degrees; pullUpDist is the ground distance spent curving up to that
+            // climb, and pullUpRise the height gained over it. Both are zero if already climbing
             // steeper.
-            float tiltd = gamma < 0.87266463f ? r * (Mathf.Sin(0.87266463f) - gs) : 0f;
-            float slide = gamma < 0.87266463f ? r * (gc - Mathf.Cos(0.87266463f)) : 0f;
-            float tt = Mathf.Tan(Mathf.Max(gamma, 0.87266463f));
+            float pullUpDist = gamma < 0.87266463f ? r * (Mathf.Sin(0.87266463f) - gs) : 0f;
+            float pullUpRise = gamma < 0.87266463f ? r * (gc - Mathf.Cos(0.87266463f)) : 0f;
+            float climbSlope = Mathf.Tan(Mathf.Max(gamma, 0.87266463f));
             // Looks at least 700 m or 5 s ahead, in 20 m steps.
             float range = Mathf.Max(700f, v * 5f);
             // Already under half clearance at the start point counts as a hit at once.
-            bool floor = c.y < MapScan.Height(c, misc) + clearance * 0.5f;
+            bool floor = c.y < MapScan.Height(c, floorY) + clearance * 0.5f;
             float s = 0f;
             while (!floor && s <= range)
             {
                 float y;
-                if (s <= tiltd)
+                if (s <= pullUpDist)
                 {
                     float cosTheta = Mathf.Clamp(gs + s / r, -1f, 1f);
                     // Height on the arc for a pull-up of radius r, starting from flight-path angle
@@ -645,8 +643,8 @@ namespace RadioStrike
                     y = c.y + r * (gc - Mathf.Sqrt(1f - cosTheta * cosTheta));
                 }
                 else
-                    y = c.y + slide + (s - tiltd) * tt;
-                if (MapScan.Height(c + h * s, misc) + clearance > y) floor = true;
+                    y = c.y + pullUpRise + (s - pullUpDist) * climbSlope;
+                if (MapScan.Height(c + h * s, floorY) + clearance > y) floor = true;
                 s += 20f;
             }
             if (!floor) return false;
@@ -658,10 +656,10 @@ namespace RadioStrike
         // Backstop: never below the terrain at our spot
         private static void KeepAboveGround(Plane p, Vector3 you)
         {
-            float ground2 = MapScan.Height(p.Pos, you.y - 1.7f) + 4f;
-            if (p.Pos.y < ground2)
+            float minY = MapScan.Height(p.Pos, you.y - 1.7f) + 4f;
+            if (p.Pos.y < minY)
             {
-                p.Pos.y = ground2;
+                p.Pos.y = minY;
                 // Clears a sinking velocity when the jet is pushed up, so it does not keep hitting
                 // the floor; a near-vertical dive falls back to the nose direction.
                 if (p.Vel.y < 0f) { Vector3 v = p.Vel; v.y = 0f; p.Vel = v.sqrMagnitude > 1f ? v.normalized * p.Speed : p.Rot * Vector3.forward * p.Speed; }
@@ -759,13 +757,13 @@ namespace RadioStrike
             float finish = passTime + closest / JetSoundSpeed;
             if (clip != null)
             {
-                float origTPass = FlybyPeaks[sel];
+                float clipPeak = FlybyPeaks[sel];
                 // Each clip peaks at its FlybyPeaks time; up to 2.8 s of that lead-in is played,
                 // starting the clip at peak minus shift so the peak lands on finish.
-                float preShift = Mathf.Min(2.8f, origTPass);   // keep the pass as close to real time as the file's lead-in allows
+                float preShift = Mathf.Min(2.8f, clipPeak);   // keep the pass as close to real time as the file's lead-in allows
                 // Volume 1.2 up close, falling to the 0.4 floor by about 900 m.
                 float vol = Mathf.Clamp(1.4f - closest / 900f, 0.4f, 1.2f);
-                p.Air.ScheduleClip(clip, finish - preShift, origTPass - preShift, vol, 0.9f);
+                p.Air.ScheduleClip(clip, finish - preShift, clipPeak - preShift, vol, 0.9f);
             }
             // The boom of a supersonic pass is tied to the heard pass time.
             if (p.Supersonic) p.BoomAt = finish;
@@ -782,12 +780,12 @@ namespace RadioStrike
             float passH = UnityEngine.Random.Range(30f, 90f);
             // supersonic is forced to 390 m/s.
             bool supersonic = UnityEngine.Random.value < 0.22f;   // then a sonic boom follows the pass
-            bool warns = UnityEngine.Random.value < 0.55f;        // drops a stick of bombs near you
+            bool dropsBombs = UnityEngine.Random.value < 0.55f;        // drops a stick of bombs near you
             float speed = supersonic ? 390f : UnityEngine.Random.Range(250f, 290f);
             int team = UnityEngine.Random.value < 0.5f ? 0 : 1;
-            float r2 = UnityEngine.Random.value;
+            float formationRoll = UnityEngine.Random.value;
             // Formation size: 75% single, 18% pair, 7% three.
-            int kind = r2 < 0.75f ? 1 : (r2 < 0.93f ? 2 : 3);   // mostly singles, sometimes a pair or three
+            int kind = formationRoll < 0.75f ? 1 : (formationRoll < 0.93f ? 2 : 3);   // mostly singles, sometimes a pair or three
             float chase = UnityEngine.Random.value < 0.5f ? -1f : 1f;
             // Bomb-release offset along the pass line, either 160-320 m before the player or
             // 170-380 m after.
@@ -808,7 +806,7 @@ namespace RadioStrike
                 p.Transit = true; p.Supersonic = supersonic;
                 p.PassDir = side; p.PassPoint = lanePos + lat.WithY(0f); p.PassH = passH + lat.y;
                 p.Speed = speed; p.Vel = side * speed;
-                if (warns)
+                if (dropsBombs)
                 {
                     p.BombsLeft = UnityEngine.Random.Range(4, 7);
                     // Release is brought forward by the fall time from pass height, plus 5%; at 60
@@ -829,9 +827,9 @@ namespace RadioStrike
             Plane lead = null;
             for (int i = 0; i < 2; i++)
             {
-                // The chaser starts 480 m further back, reusing the Leash value as that spacing,
+                // The chaser starts 480 m further back,
                 // and is 14 m/s faster, so it closes during the pass.
-                Vector3 start = pass - dir * (2700f + i * Leash);
+                Vector3 start = pass - dir * (2700f + i * 480f);
                 start.y = Mathf.Max(MapScan.Height(start, pass.y), pass.y) + h + 90f + i * 15f;
                 Plane p = Spawn(you, i == 0 ? team : 1 - team, Vector3.zero, true, start, dir);
                 if (p == null) break;
@@ -855,8 +853,7 @@ namespace RadioStrike
                 if (Vector3.Dot(h.Pos - h.PassPoint, h.PassDir) > -470f)
                 {
                     p.HunterFired = true;
-                    Plane hunter = p;
-                    FireGun(() => GunMuzzle(hunter), () => h.Pos + h.Vel * 0.3f, () => hunter.Vel, 1.1f, 0.003f);
+                    FireGun(() => GunMuzzle(p), () => h.Pos + h.Vel * 0.3f, () => p.Vel, 1.1f, 0.003f);
                     DelayedHit(h, 2, 0.35f); DelayedHit(h, 2, 0.75f);
                 }
             }
@@ -871,13 +868,13 @@ namespace RadioStrike
             }
             float along = Vector3.Dot(p.Pos - p.PassPoint, p.PassDir);
             Vector3 lead = OnPassLine(p, along + Mathf.Max(450f, p.Speed * 2f));
-            float g = Mathf.Max(p.GroundY, GroundBelow(lead + Vector3.up * 300f, you));
+            float groundY = Mathf.Max(p.GroundY, GroundBelow(lead + Vector3.up * 300f, you));
             // Higher far out on the approach, down to pass height over you,
             // then climbing away after the pass.
             float want = along < 0f
                 ? p.PassH + Mathf.Clamp01((-along - 500f) / 1500f) * 90f
                 : p.PassH + Mathf.Max(0f, along - 400f) * 0.22f;
-            lead.y = g + want;
+            lead.y = groundY + want;
             Vector3 o = (lead - p.Pos).normalized;
             float rateDeg = 18f;
             Avoid(p, you, ref o, ref rateDeg, 10f);
@@ -918,12 +915,11 @@ namespace RadioStrike
             if (now >= p.NextGun && dist < 1100f && aspect < 9f)
             {
                 p.NextGun = now + UnityEngine.Random.Range(2.2f, 3.8f);
-                Plane shooter = p, target = t;
                 float secs = UnityEngine.Random.Range(0.7f, 1.2f);
                 // Aim leads by one second per kilometre of range, matching the 1000 m/s round
                 // speed.
-                FireGun(() => GunMuzzle(shooter), () => target.Pos + target.Vel * (Vector3.Distance(shooter.Pos, target.Pos) / 1000f),
-                    () => shooter.Vel, secs, 0.004f + aspect * 0.0006f);
+                FireGun(() => GunMuzzle(p), () => t.Pos + t.Vel * (Vector3.Distance(p.Pos, t.Pos) / 1000f),
+                    () => p.Vel, secs, 0.004f + aspect * 0.0006f);
                 // Hit chance 0.68 falls with range and off-angle; at 500 m and 3 degrees it is
                 // about 0.37.
                 float chance = Mathf.Clamp01(0.68f - dist / 2600f - aspect / 28f);
@@ -1068,7 +1064,7 @@ namespace RadioStrike
                     // Flares are spread back along the flight path in proportion to speed,
                     // alternating sides.
                     Vector3 p = at + backDir * (i * 0.09f * vel.magnitude * 0.3f) + right * (side * 1.5f);
-                    Flare f = new Flare { Go = go, L = lt, Owner = owner, Pos = p,
+                    Flare f = new Flare { Go = go, Light = lt, Owner = owner, Pos = p,
                         Vel = vel * 0.75f + (downBack * 0.8f + right * (side * 0.7f)).normalized * UnityEngine.Random.Range(30f, 45f)
                             + UnityEngine.Random.insideUnitSphere * 6f, Die = Time.time + UnityEngine.Random.Range(3f, 4.5f) };
                     go.transform.position = p;
@@ -1112,7 +1108,7 @@ namespace RadioStrike
                 f.Go.transform.position = f.Pos;
                 // Shrinks to nothing over the last 0.6 s of life.
                 f.Go.transform.localScale = Vector3.one * 0.7f * flick * Mathf.Clamp01(life / 0.6f);
-                if (f.L != null) f.L.intensity = 4f * flick * Mathf.Clamp01(life / 0.6f);
+                if (f.Light != null) f.Light.intensity = 4f * flick * Mathf.Clamp01(life / 0.6f);
             }
         }
 
@@ -1336,8 +1332,7 @@ namespace RadioStrike
         // A gun burst at a ground point
         public static void Strafe(System.Func<Vector3> muzzle, Vector3 aim, System.Func<Vector3> shooterVel, float seconds)
         {
-            Vector3 spot = aim;
-            FireGun(muzzle, () => spot + RandomFlat(5f), shooterVel, seconds, 0.008f, aim.y);
+            FireGun(muzzle, () => aim + RandomFlat(5f), shooterVel, seconds, 0.008f, aim.y);
         }
 
         private static void Hit(Plane t, int damage, bool missile)
@@ -1388,7 +1383,7 @@ namespace RadioStrike
                 src.clip = clip; src.playOnAwake = false; src.priority = 30; src.spatialBlend = 1f;
                 src.rolloffMode = AudioRolloffMode.Logarithmic; src.minDistance = 70f; src.maxDistance = 3000f;
                 src.dopplerLevel = 0.5f; src.spread = 30f;
-                src.volume = Mathf.Clamp01(1.0f * Settings.Volume.Value);
+                src.volume = Mathf.Clamp01(Settings.Volume.Value);
                 // Starts the clip early by that fall time so its peak lands at impact.
                 src.time = Mathf.Clamp(FlybyPeaks[sel] - dive, 0f, clip.length - 0.5f);
                 src.pitch = 0.9f;
@@ -1476,7 +1471,7 @@ namespace RadioStrike
             Vector3 dir = v > 0.1f ? p.SkidVel / p.SkidVel.magnitude : Vector3.forward;
             p.SkidVel = dir * v;
             p.Pos += p.SkidVel * dt;
-            bool crest = false;
+            bool hitWall = false;
             if (now >= p.NextGroundCheck)
             {
                 p.NextGroundCheck = now + 0.08f;
@@ -1484,7 +1479,7 @@ namespace RadioStrike
                 if (UnityEngine.Physics.Raycast(new Vector3(p.Pos.x, p.SkidGround + 4f, p.Pos.z), Vector3.down, out var hit, 40f, ~(1 << 8), QueryTriggerInteraction.Ignore))
                     p.SkidGround = hit.point.y;
                 if (v > 5f && UnityEngine.Physics.Raycast(new Vector3(p.Pos.x, p.SkidGround + 1.2f, p.Pos.z), dir, out var wall, Mathf.Max(4f, v * 0.1f), ~(1 << 8), QueryTriggerInteraction.Ignore))
-                    crest = wall.normal.y < 0.5f;
+                    hitWall = wall.normal.y < 0.5f;
             }
             // Bounces up to 0.5 m while fast, settling as it slows.
             p.Pos.y = p.SkidGround + 0.9f + Mathf.Abs(Mathf.Sin(skid * 9f)) * 0.5f * Mathf.Clamp01(v / 80f);
@@ -1507,7 +1502,7 @@ namespace RadioStrike
                 Debris(p.Pos + Vector3.up * 1f, p.SkidVel * UnityEngine.Random.Range(0.4f, 0.9f) + UnityEngine.Random.insideUnitSphere * 14f + Vector3.up * UnityEngine.Random.Range(6f, 18f), UnityEngine.Random.Range(0.4f, 1.3f));
             }
             // Ends under 10 m/s, on a wall, or after 6 s.
-            if (v < 10f || crest || skid > 6f)
+            if (v < 10f || hitWall || skid > 6f)
             {
                 Vector3 at = new Vector3(p.Pos.x, p.SkidGround, p.Pos.z);
                 Boom.Ground(at, 8f, 25f);
@@ -1738,7 +1733,7 @@ namespace RadioStrike
 
         private sealed class Flare
         {
-            public GameObject Go; public Light L; public Vector3 Pos, Vel;
+            public GameObject Go; public Light Light; public Vector3 Pos, Vel;
             public float Die; public ParticleSystem Trail; public Plane Owner;
         }
 

@@ -22,7 +22,7 @@ namespace RadioStrike
 
         const string HandleBarcode = "c1534c5a-f6f9-4c96-b88e-91d74c656164";
 
-        static S _s = S.Off;
+        static State _state = State.Off;
         static float _stateAt;
 
         static GameObject _root;
@@ -169,7 +169,7 @@ namespace RadioStrike
             new Vector3(48f, 3f, -44f),
         };
 
-        public static bool Active { get => _s != S.Off; }
+        public static bool Active { get => _state != State.Off; }
         public static bool Aboard { get => _aboard; }
 
         public static void InitSettings(MelonPreferences_Category cat)
@@ -190,8 +190,8 @@ namespace RadioStrike
         {
             try
             {
-                if (_s == S.Remote) { Notify("Someone else's gunship is already up. Climb in!", 2.5f, true); return; }
-                if (_s != S.Off) { Notify("Already on the way. Use Take Off, Land & Get Off or Send It Home.", 2.5f, true); return; }
+                if (_state == State.Remote) { Notify("Someone else's gunship is already up. Climb in!", 2.5f, true); return; }
+                if (_state != State.Off) { Notify("Already on the way. Use Take Off, Land & Get Off or Send It Home.", 2.5f, true); return; }
                 var head = Player.Head;
                 if (head == null) return;
                 Vector3 fwd = head.forward;
@@ -207,7 +207,7 @@ namespace RadioStrike
                 // Spawn out on an open side of the map and fly in.
                 var dir = SpawnFrom(_lz, -fwd, out float dist);
                 _pos = _lz + dir * dist + Vector3.up * 70f;
-                _vel = -dir * StopWaitLobby;
+                _vel = -dir * 35f;
                 _heading = Mathf.Atan2(-dir.x, -dir.z) * Mathf.Rad2Deg;
                 Place(_pos, Quaternion.Euler(0f, _heading, 0f));
                 _leaveAfterLanding = false;
@@ -218,20 +218,20 @@ namespace RadioStrike
                 int extra = Mathf.Clamp(Wingmen.Value, 0, 4);
                 BuildWings(extra);
                 // Broadcast the formation size so the other machines build the same wingmen.
-                NetEvents.Send(12, Vector3.zero, Vector3.zero, extra, true);
+                NetEvents.Send(NetEvents.GunshipWings, Vector3.zero, Vector3.zero, extra, true);
 
                 // Climb to a transit height high enough to clear anything on the way in.
-                _transitAlt = Mathf.Max(_lz.y + StopWait, PathTop(_pos, _lz) + 14f);
+                _transitAlt = Mathf.Max(_lz.y + 25f, PathTop(_pos, _lz) + 14f);
                 _pos.y = Mathf.Max(_pos.y, _transitAlt);
                 Place(_pos, Quaternion.Euler(0f, _heading, 0f));
                 _orbitFloor = float.MinValue;
-                Set(S.Inbound);
+                Set(State.Inbound);
 
                 // Mark the LZ while it's out there.
                 try
                 {
                     Fx.MarkerSmoke(_lz + Vector3.up * 0.1f, 45f);
-                    NetEvents.Send(2, _lz, Vector3.zero, 0f, true);
+                    NetEvents.Send(NetEvents.GunshipLz, _lz, Vector3.zero, 0f, true);
                 }
                 catch { }
 
@@ -246,13 +246,13 @@ namespace RadioStrike
 
         public static void TakeOff()
         {
-            if (_s == S.Landed)
+            if (_state == State.Landed)
             {
                 _leaveAfterLanding = false;
-                Set(S.Lift);
+                Set(State.Lift);
                 Notify("Taking off. Hold on.", 2f, false);
             }
-            else if (_s == S.Remote)
+            else if (_state == State.Remote)
                 Notify("The player who called it flies it.", 2f, true);
         }
 
@@ -270,7 +270,7 @@ namespace RadioStrike
                     _havePrev = false;
                     _matchSteps = 5;    // full velocity match for the settling burst
                     _ffInit = false; // re-seed baseline
-                    if (_s != S.Landed)
+                    if (_state != State.Landed)
                     {
                         _aboard = true;
                         if (!_pinned) Pin();
@@ -283,24 +283,24 @@ namespace RadioStrike
 
         public static void LandAndGetOff()
         {
-            if (_s == S.Off || _s == S.Remote) return;
+            if (_state == State.Off || _state == State.Remote) return;
             _leaveAfterLanding = true;
-            if (_s == S.Landed) { _stateAt = Time.time; Notify("Hop out. It leaves in a bit.", 2f, false); return; }
+            if (_state == State.Landed) { _stateAt = Time.time; Notify("Hop out. It leaves in a bit.", 2f, false); return; }
 
             // Travelling to a spot still counts: reaching it makes this the end of the ride.
             _arrived = false;
             _hasDest = false;
-            if (_s != S.Inbound && _s != S.Descend)
+            if (_state != State.Inbound && _state != State.Descend)
             {
                 _transitAlt = Mathf.Max(_pos.y, Mathf.Max(_lz.y + 18f, PathTop(_pos, _lz) + 12f));
-                Set(S.Return);
+                Set(State.Return);
             }
             Notify("Heading back to the landing spot.", 2.5f, false);
         }
 
         public static void SendHome()
         {
-            if (_s == S.Off || _s == S.Remote) return;
+            if (_state == State.Off || _state == State.Remote) return;
 
             if (_aboard) { LandAndGetOff(); return; }
             Depart();
@@ -651,7 +651,7 @@ namespace RadioStrike
                 if (score > bestClear) { bestClear = score; best = dir; }
             }
             _departDir = best;
-            Set(S.Depart);
+            Set(State.Depart);
         }
 
         // Near the map edge, bend the flight path back toward the map and slow down a little.
@@ -699,14 +699,14 @@ namespace RadioStrike
             return pref;
         }
 
-        static void Set(S s) { _s = s; _stateAt = Time.time; if (s == S.Lift) _liftTried = false; }
+        static void Set(State s) { _state = s; _stateAt = Time.time; if (s == State.Lift) _liftTried = false; }
 
         // ---------------------------------------------------------------- simulation
 
         public static void FixedTick()
         {
-            if (_s == S.Off || _root == null || _rb == null)
-            { if (_s != S.Off && _root == null) Clear(); return; }
+            if (_state == State.Off || _root == null || _rb == null)
+            { if (_state != State.Off && _root == null) Clear(); return; }
 
             float dt = Time.fixedDeltaTime;
             // Fixed-step sim for the caller's aircraft; a follower only eases toward the received
@@ -714,7 +714,7 @@ namespace RadioStrike
             // leaves a live state behind.
             float t = Time.time;
 
-            if (_s == S.Remote)
+            if (_state == State.Remote)
             {
                 // The pose arrives in bursts, so extrapolate by its age (capped) and ease toward it.
                 Vector3 ahead = _remotePos + _remoteVel * Mathf.Min(t - _lastRemote, 0.25f);
@@ -737,16 +737,16 @@ namespace RadioStrike
             bool move = true;
             Vector3 aimWorld = Vector3.zero;
 
-            switch (_s)
+            switch (_state)
             {
-                case S.Inbound:
+                case State.Inbound:
                 {
                     bool here = Cruise(_lz, Mathf.Max(_lz.y + 18f, _transitAlt), 40f, dt);
-                    if (here) Set(S.Descend);
+                    if (here) Set(State.Descend);
                     break;
                 }
 
-                case S.Descend:
+                case State.Descend:
                 {
                     // Straight down onto the marker.
                     var dv = _lz - _pos;
@@ -772,7 +772,7 @@ namespace RadioStrike
                         // 1.35, and Attitude decays it at 1.1 per second.
                         _settle = Mathf.Clamp01(-_vel.y / 2.5f) + 0.35f;     // touchdown bob
                         _vel = Vector3.zero;
-                        Set(S.Landed);
+                        Set(State.Landed);
                         // Whoever got in on the way counts as boarding from touchdown, so the
                         // boarding wait still gives the others their time.
                         _aboardSince = t;
@@ -784,7 +784,7 @@ namespace RadioStrike
                     break;
                 }
 
-                case S.Landed:
+                case State.Landed:
                     _vel = Vector3.zero;
                     move = false;
                     // Order matters: a drop-off wait comes first, then somebody leaving, then
@@ -813,7 +813,7 @@ namespace RadioStrike
                             _arrived = false;
                             // With nobody aboard but a queued destination it still lifts off;
                             // otherwise it leaves.
-                            if (_aboard || _hasDest) { Set(S.Lift); Notify("Taking off for the next spot.", 2f, false); Info(3, _pos); }
+                            if (_aboard || _hasDest) { Set(State.Lift); Notify("Taking off for the next spot.", 2f, false); Info(3, _pos); }
                             else Depart();
                         }
                     }
@@ -832,7 +832,7 @@ namespace RadioStrike
                         _lastCount = n;
                         if (left <= 0f)
                         {
-                            Set(S.Lift);
+                            Set(State.Lift);
                             Notify("Taking off. Grab the door gun, or sit tight.", 2.5f, false);
                             Info(3, _pos);
                         }
@@ -844,7 +844,7 @@ namespace RadioStrike
                     }
                     break;
 
-                case S.Lift:
+                case State.Lift:
                 {
                     Vector3 want = _lz + Vector3.up * alt;
                     Vector3 accel = want - _pos;
@@ -872,13 +872,13 @@ namespace RadioStrike
                         {
                             _orbitAlt = _pos.y;
                             _orbitFloor = RingTop(_center, radius);
-                            Set(S.Orbit);
+                            Set(State.Orbit);
                         }
                     }
                     break;
                 }
 
-                case S.Travel:
+                case State.Travel:
                 {
                     // Out over the world to the chosen spot, then descend onto it.
                     if (Cruise(_dest, Mathf.Max(_dest.y + 18f, _transitAlt), 44f, dt))
@@ -890,12 +890,12 @@ namespace RadioStrike
                         _hasDest = false;
                         _arrived = true;
                         _arrivedSaid = false;
-                        Set(S.Descend);
+                        Set(State.Descend);
                     }
                     break;
                 }
 
-                case S.Orbit:
+                case State.Orbit:
                 {
                     // Circle the centre with the nose along the tangent.
                     var rel0 = Flat(_pos - _center);
@@ -939,11 +939,11 @@ namespace RadioStrike
                     break;
                 }
 
-                case S.Return:
-                    if (Cruise(_lz, Mathf.Max(_lz.y + 18f, _transitAlt), 30f, dt)) Set(S.Descend);
+                case State.Return:
+                    if (Cruise(_lz, Mathf.Max(_lz.y + 18f, _transitAlt), 30f, dt)) Set(State.Descend);
                     break;
 
-                case S.Depart:
+                case State.Depart:
                 {
                     // Near the edge, turn back toward the map at 70 degrees a second and climb harder.
                     if (_edgeOut)
@@ -959,10 +959,10 @@ namespace RadioStrike
                     {
                         var head = Player.Head;
                         float away = head != null ? Flat(_pos - head.position).magnitude : 999f;
-                        // Removed once out of sight: past StopWait seconds and over 200 m from the
+                        // Removed once out of sight: past 25 s and over 200 m from the
                         // player's head, over 220 m while heading off the map, or after 45 s
                         // regardless. It is never removed with the player aboard.
-                        if (((t - _stateAt > StopWait) && away > 200f) || (_edgeOut && away > 220f) || (t - _stateAt > 45f))
+                        if (((t - _stateAt > 25f) && away > 200f) || (_edgeOut && away > 220f) || (t - _stateAt > 45f))
                         {
                             Clear();
                             return;
@@ -990,7 +990,7 @@ namespace RadioStrike
                 _nextSend = t + 0.033f;
                 try
                 {
-                    Net.SendPilotState(NetTag, _pos, _vel, new Vector3(_pitch, _heading, _roll), _s == S.Landed);
+                    Net.SendPilotState(NetTag, _pos, _vel, new Vector3(_pitch, _heading, _roll), _state == State.Landed);
                 }
                 catch { }
             }
@@ -1010,7 +1010,7 @@ namespace RadioStrike
             try { TickWings(dt); } catch { }
 
             // On the ground the door bars open and the steps appear.
-            bool ground = _s == S.Landed || (_s == S.Remote && _remoteLanded);
+            bool ground = _state == State.Landed || (_state == State.Remote && _remoteLanded);
             // Door bars are the inverse of the steps: bars are solid only in the air, steps only
             // on the ground.
             foreach (var bar in _doorBars)
@@ -1068,10 +1068,10 @@ namespace RadioStrike
                 var local = Quaternion.Inverse(Quaternion.Euler(0f, _heading, 0f)) * (head.position - _pos);
                 // The box is widened 35 cm once aboard, so the head must clearly leave before
                 // _aboard clears, and brushing the edge doesn't toggle it every step.
-                float m2 = _aboard ? 0.35f : 0f;   // hysteresis: a hovering or slightly-tilted heli no longer drops riders
-                return local.x > CabinMin.x - m2 && local.x < CabinMax.x + m2 &&
-                       local.y > CabinMin.y - m2 && local.y < CabinMax.y + m2 &&
-                       local.z > CabinMin.z - m2 && local.z < CabinMax.z + m2;
+                float margin = _aboard ? 0.35f : 0f;   // hysteresis: a hovering or slightly-tilted heli no longer drops riders
+                return local.x > CabinMin.x - margin && local.x < CabinMax.x + margin &&
+                       local.y > CabinMin.y - margin && local.y < CabinMax.y + margin &&
+                       local.z > CabinMin.z - margin && local.z < CabinMax.z + margin;
             }
             catch { return false; }
         }
@@ -1163,9 +1163,9 @@ namespace RadioStrike
                     0f, 0.575f, 0.53f, 0.56f);
                 if (s != null) { _seats.Add(s); made++; }
             }
-            for (int s = -1; s <= 1; s += 2)
+            for (int side = -1; side <= 1; side += 2)
             {
-                var seat = SeatKit.Make(_root.transform, _rb, new Vector3(0.645f * s, 1.42f, 1.455f), 180f,
+                var seat = SeatKit.Make(_root.transform, _rb, new Vector3(0.645f * side, 1.42f, 1.455f), 180f,
                     0.57f, 0.53f, 0.56f);
                 if (seat != null) { _seats.Add(seat); made++; }
             }
@@ -1298,10 +1298,10 @@ namespace RadioStrike
 
         static void BeginTravel()
         {
-            // Travel height is at least the current height and StopWait metres over the
+            // Travel height is at least the current height and 25 m over the
             // destination, and 14 m over the highest ground on the way.
-            _transitAlt = Mathf.Max(_pos.y, Mathf.Max(_dest.y + StopWait, PathTop(_pos, _dest) + 14f));
-            Set(S.Travel);
+            _transitAlt = Mathf.Max(_pos.y, Mathf.Max(_dest.y + 25f, PathTop(_pos, _dest) + 14f));
+            Set(State.Travel);
             float dist = Flat(_dest - _pos).magnitude;
             Notify($"Flying to the drop-off, {Mathf.RoundToInt(dist)} m out.", 2.5f, false);
             Info(1, _dest);
@@ -1412,14 +1412,14 @@ namespace RadioStrike
                 Notify("Look at the ground where you want to go.", 2f, true);
                 return;
             }
-            if (_s == S.Remote)
+            if (_state == State.Remote)
             {
                 // A follower can't steer; it asks the caller, whose RemoteGoto runs SetDest.
-                NetEvents.Send(13, aim, Vector3.zero, 0f, true);
+                NetEvents.Send(NetEvents.GunshipGoto, aim, Vector3.zero, 0f, true);
                 Notify("Asked the pilot to fly there.", 2f, false);
                 return;
             }
-            if (_s == S.Off)
+            if (_state == State.Off)
             {
                 Notify("Call the gunship first.", 2f, true);
                 return;
@@ -1430,7 +1430,7 @@ namespace RadioStrike
         public static void RemoteGoto(byte sender, Vector3 aim)
         {
             // Only the caller's machine accepts these requests.
-            if (_s == S.Off || _s == S.Remote) return;
+            if (_state == State.Off || _state == State.Remote) return;
             SetDest(aim, Net.PlayerName(sender));
         }
 
@@ -1451,17 +1451,17 @@ namespace RadioStrike
             _leaveAfterLanding = false;
             if (who != null) Notify(who + " picked the next drop-off.", 2f, false);
 
-            switch (_s)
+            switch (_state)
             {
-                case S.Landed:
+                case State.Landed:
                     _arrived = false;
-                    Set(S.Lift);
+                    Set(State.Lift);
                     Info(3, _pos);
                     break;
-                case S.Orbit:
-                case S.Return:
-                case S.Depart:
-                case S.Travel:
+                case State.Orbit:
+                case State.Return:
+                case State.Depart:
+                case State.Travel:
                     BeginTravel();
                     break;
                 // Inbound and Descend keep their current leg. The destination is used by the next
@@ -1474,7 +1474,7 @@ namespace RadioStrike
 
         public static void CircleHere()
         {
-            if (_s != S.Travel && _s != S.Orbit && _s != S.Return)
+            if (_state != State.Travel && _state != State.Orbit && _state != State.Return)
             {
                 Notify("It has to be in the air for that.", 2f, true);
                 return;
@@ -1485,7 +1485,7 @@ namespace RadioStrike
             _center = new Vector3(_pos.x, GroundAt(_pos, _pos.y - 30f), _pos.z);
             _orbitAlt = _pos.y;
             _orbitFloor = RingTop(_center, Mathf.Clamp(OrbitRadius.Value, 15f, 200f));
-            Set(S.Orbit);
+            Set(State.Orbit);
             Notify("Circling here.", 2f, false);
         }
 
@@ -1493,12 +1493,12 @@ namespace RadioStrike
         {
             // Code 1 is flying to a drop-off, 2 a drop-off reached, 3 taking off. RemoteInfo shows
             // the matching notice on the other machines.
-            NetEvents.Send(14, at, Vector3.zero, code, true);
+            NetEvents.Send(NetEvents.GunshipInfo, at, Vector3.zero, code, true);
         }
 
         public static void RemoteInfo(int code, Vector3 at)
         {
-            if (_s != S.Remote) return;
+            if (_state != State.Remote) return;
             switch (code)
             {
                 case 1:
@@ -1521,7 +1521,7 @@ namespace RadioStrike
             _remoteWings = count;
             // Rebuilt only when the count differs, so a repeated message doesn't tear down wingmen
             // with riders in their seats.
-            if (_s == S.Remote && _wings.Count != count) BuildWings(count);
+            if (_state == State.Remote && _wings.Count != count) BuildWings(count);
         }
 
         static int SideSeats(Transform root, Rigidbody rb, List<Seat> into)
@@ -1845,10 +1845,10 @@ namespace RadioStrike
                 }
             }
 
-            float floor = Down(from);
+            float floor = GroundBelow(from);
             // Also samples 2.5 s ahead, so it starts climbing before a rise arrives under it.
             Vector3 ahead = from + Flat(_vel) * 2.5f;
-            floor = Mathf.Max(floor, Down(ahead));
+            floor = Mathf.Max(floor, GroundBelow(ahead));
             if (floor > float.MinValue)
             {
                 float minY = floor + 7f;
@@ -1857,7 +1857,7 @@ namespace RadioStrike
             }
         }
 
-        static float Down(Vector3 from)
+        static float GroundBelow(Vector3 from)
         {
             float y = float.MinValue;
             float nearest = float.MaxValue;
@@ -1945,7 +1945,7 @@ namespace RadioStrike
             var inv = Quaternion.Inverse(Quaternion.Euler(0f, _heading, 0f));
             Vector3 lv = inv * _vel;
             Vector3 la = inv * _acc;
-            bool landed = _s == S.Landed;
+            bool landed = _state == State.Landed;
             float pitch, roll;
             if (landed)
             {
@@ -2091,8 +2091,8 @@ namespace RadioStrike
             {
                 // The caller's own aircraft ignores incoming poses. A follower adopts the first
                 // sender and keeps that owner until cleared.
-                if (_s != S.Off && _s != S.Remote) continue;
-                if (_s == S.Off)
+                if (_state != State.Off && _state != State.Remote) continue;
+                if (_state == State.Off)
                 {
                     // The first pose builds the aircraft and places it at once, so it doesn't ease
                     // in from the origin.
@@ -2101,7 +2101,7 @@ namespace RadioStrike
                     _pos = st.Pos;
                     _heading = st.Euler.y;
                     Place(_pos, Quaternion.Euler(0f, _heading, 0f));
-                    Set(S.Remote);
+                    Set(State.Remote);
                     // Uses the caller's formation count if it has arrived; otherwise this
                     // machine's own setting.
                     BuildWings(_remoteWings >= 0 ? _remoteWings : Mathf.Clamp(Wingmen.Value, 0, 4));
@@ -2119,7 +2119,7 @@ namespace RadioStrike
             }
             // Three seconds with no pose from the owner means the caller is gone, so the copy is
             // removed.
-            if (_s == S.Remote && now - _lastRemote > 3f) Clear();
+            if (_state == State.Remote && now - _lastRemote > 3f) Clear();
         }
 
         // ---------------------------------------------------------------- per-frame
@@ -2135,7 +2135,7 @@ namespace RadioStrike
             HandleInbox(now);
             TickGrenades(now, dt);
             SeatKit.Tick();
-            if (_s == S.Off || _root == null) return;
+            if (_state == State.Off || _root == null) return;
 
             if (!_seatsMade)
             {
@@ -2241,7 +2241,7 @@ namespace RadioStrike
             if (_gunCol != null)
             {
                 // On the ground the gun only collides while held, so it doesn't block the door.
-                bool ground = _s == S.Landed || (_s == S.Remote && _remoteLanded);
+                bool ground = _state == State.Landed || (_state == State.Remote && _remoteLanded);
                 bool on = left || right || !ground;
                 if (_gunCol.enabled != on) _gunCol.enabled = on;
             }
@@ -2255,7 +2255,7 @@ namespace RadioStrike
                     _nextAimSend = now + 0.1f;
                     try
                     {
-                        NetEvents.Send(4, _root.transform.InverseTransformDirection(_gunRoot.transform.forward), Vector3.zero, 0f, false);
+                        NetEvents.Send(NetEvents.GunshipAim, _root.transform.InverseTransformDirection(_gunRoot.transform.forward), Vector3.zero, 0f, false);
                     }
                     catch { }
                 }
@@ -2358,7 +2358,7 @@ namespace RadioStrike
             // The aircraft's velocity is added, so rounds fired sideways in flight keep its
             // forward motion.
             Grenades.Add(new Grenade { Go = go, Pos = muzzle, Vel = dir * MuzzleVel + _vel, Born = now });
-            try { NetEvents.Send(3, muzzle, dir * MuzzleVel + _vel, 0f, true); } catch { }
+            try { NetEvents.Send(NetEvents.GunshipShot, muzzle, dir * MuzzleVel + _vel, 0f, true); } catch { }
 
             _flashUntil = now + 0.045f;
             _mflash?.Trigger();
@@ -2582,7 +2582,7 @@ namespace RadioStrike
         public static void Clear()
         {
             Destroy();
-            _s = S.Off;
+            _state = State.Off;
         }
 
         // Scene change: everything is already gone, so only forget the references.
@@ -2605,7 +2605,7 @@ namespace RadioStrike
             _handlesRequested = false;
             _hasDest = _arrived = _arrivedSaid = false;
             _dest = Vector3.zero;
-            _s = S.Off;
+            _state = State.Off;
             while (Inbox.TryDequeue(out _)) { }
             foreach (var g in Grenades)
             {
@@ -2657,7 +2657,7 @@ namespace RadioStrike
             public bool Landed;
         }
 
-        enum S
+        enum State
         {
             Off = 0,
             Inbound = 1,

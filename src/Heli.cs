@@ -60,8 +60,7 @@ namespace RadioStrike
                     // The rotor sound follows the recorded track with the sound's travel time,
                     // like the jets'; the track keeps 10 s, so the look-back stays within 9.
                     Record(s, now);
-                    Ship ss = s;
-                    s.Air = new AirSound((float t, out Vector3 v) => Sample(ss, t, out v), now, 0f,
+                    s.Air = new AirSound((float t, out Vector3 v) => Sample(s, t, out v), now, 0f,
                         CustomSounds.Get("heliloop") ?? Sfx.RotorClip(), 0.6f, AirSound.SpeedOfSound, true) { MaxLookback = 9f };
                     Ships.Add(s);
                 }
@@ -149,10 +148,9 @@ namespace RadioStrike
             if (!s.Fired && along > -450f && along < -150f)
             {
                 s.Fired = true;
-                Ship q = s;
                 Vector3 spot = AirBattle.PickGroundSpot(you, 25f, 90f);
-                AirBattle.Strafe(() => q.Root != null ? q.Root.transform.TransformPoint(new Vector3(0f, 0.5f, 6f)) : q.Pos, spot,
-                    () => q.Vel, UnityEngine.Random.Range(1f, 1.8f));
+                AirBattle.Strafe(() => s.Root != null ? s.Root.transform.TransformPoint(new Vector3(0f, 0.5f, 6f)) : s.Pos, spot,
+                    () => s.Vel, UnityEngine.Random.Range(1f, 1.8f));
                 if (UnityEngine.Random.value < 0.5f)
                     for (int k = -1; k <= 1; k += 2)
                         AirBattle.GroundRocket(s.Root.transform.TransformPoint(new Vector3(1.8f * k, 0.8f, 1f)), s.Vel, spot + Vector3.Cross(Vector3.up, s.Dir) * (4f * k));
@@ -282,7 +280,7 @@ namespace RadioStrike
                 }
                 catch { }
                 try { h.Wash = Boom.MakeWash(); } catch { h.Wash = null; }
-                Set(h, H.Inbound);
+                Set(h, HawkState.Inbound);
                 Hawks.Add(h);
                 Radio.Notify("Black Hawk", "Inbound. It lands near you.", false, 2.5f);
             }
@@ -326,9 +324,9 @@ namespace RadioStrike
         {
             Vector3 to = (h.Lz - h.Pos).WithY(0f);
             float dist = to.magnitude;
-            switch (h.S)
+            switch (h.State)
             {
-                case H.Inbound:
+                case HawkState.Inbound:
                 {
                     // Braking curve v = sqrt(2ad) with a = 3 m/s², at most 40 m/s; from 60 m up it
                     // eases down to 15 m over the spot in the last 250 m, never under 12 m over the ground.
@@ -338,10 +336,10 @@ namespace RadioStrike
                     float wantY = Mathf.Max(h.Lz.y + Mathf.Lerp(15f, 60f, b * b * (3f - 2f * b)), MapScan.Height(h.Pos, h.Lz.y) + 12f);
                     hv.y = Mathf.MoveTowards(h.Vel.y, Mathf.Clamp((wantY - h.Pos.y) * 0.6f, -6f, 6f), 4f * dt);
                     h.Vel = hv;
-                    if (dist < 3f && h.Vel.magnitude < 3f) Set(h, H.Descend);
+                    if (dist < 3f && h.Vel.magnitude < 3f) Set(h, HawkState.Descend);
                     break;
                 }
-                case H.Descend:
+                case HawkState.Descend:
                 {
                     // Straight down onto the spot, slowing near the ground but never under 0.55 m/s, as the gunship.
                     float sink = Mathf.Clamp((h.Lz.y - h.Pos.y) * 0.85f, -5f, -0.55f);
@@ -350,19 +348,19 @@ namespace RadioStrike
                     {
                         h.Pos = h.Lz;
                         h.Vel = Vector3.zero;
-                        Set(h, H.Landed);
+                        Set(h, HawkState.Landed);
                         Radio.Notify("Black Hawk", "Landed. It lifts off again in " + Mathf.RoundToInt(LandedFor) + " s.", false, 2.5f);
                     }
                     break;
                 }
-                case H.Landed:
+                case HawkState.Landed:
                     h.Vel = Vector3.zero;
-                    if (now - h.StateAt > LandedFor) Set(h, H.Lift);
+                    if (now - h.StateAt > LandedFor) Set(h, HawkState.Lift);
                     break;
-                case H.Lift:
+                case HawkState.Lift:
                     // Straight up to 25 m, then on along the way it faces.
                     h.Vel = Vector3.MoveTowards(h.Vel, Vector3.up * 5f, 3f * dt);
-                    if (h.Pos.y > h.Lz.y + 25f) Set(h, H.Leave);
+                    if (h.Pos.y > h.Lz.y + 25f) Set(h, HawkState.Leave);
                     break;
                 default:
                 {
@@ -389,9 +387,9 @@ namespace RadioStrike
             return false;
         }
 
-        static void Set(Hawk h, H s)
+        static void Set(Hawk h, HawkState s)
         {
-            h.S = s;
+            h.State = s;
             h.StateAt = Time.time;
         }
 
@@ -475,10 +473,10 @@ namespace RadioStrike
             public Boom.WashFx Wash;
             public Vector3 Pos, Vel, Lz;
             public float Heading, Pitch, StateAt;
-            public H S;
+            public HawkState State;
         }
 
-        enum H
+        enum HawkState
         {
             Inbound,
             Descend,
