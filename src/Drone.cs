@@ -85,7 +85,7 @@ namespace RadioStrike {
             Inbox.Enqueue(new NetMsg { What = 2, Id = id, Part = part, Sender = sender });
         }
 
-        private static void Event(Fpv d, NetKind kind, Vector3 pos) {
+        private static void SendEvent(Fpv d, NetKind kind, Vector3 pos) {
             if (!d.Remote && HostSync) {
                 Net.SendDroneEvent(d.Id, (byte)kind, pos);
             }
@@ -116,7 +116,7 @@ namespace RadioStrike {
             if (!Settings.FpvDrones.Value && !_manual) {
                 for (int i = Drones.Count - 1; i >= 0; i--) {
                     if (!Drones[i].Remote) {
-                        Event(Drones[i], NetKind.Remove, Drones[i].Pos);
+                        SendEvent(Drones[i], NetKind.Remove, Drones[i].Pos);
                         Kill(Drones[i]);
                         Drones.RemoveAt(i);
                     }
@@ -138,7 +138,7 @@ namespace RadioStrike {
                         Main.Log.Warning("FPV drone: " + ex.Message);
                     }
                     gone = true;
-                    Event(d, NetKind.Remove, d.Pos);
+                    SendEvent(d, NetKind.Remove, d.Pos);
                 }
                 if (gone) {
                     Kill(d);
@@ -228,7 +228,7 @@ namespace RadioStrike {
                 // Starts level at 20 m/s toward the target, so it closes in instead of hovering.
                 d.Vel = VecExt.WithY(aim - pos, 0f).normalized * 20f;
                 if (Spawn(d)) {
-                    Event(d, NetKind.Spawn, pos);
+                    SendEvent(d, NetKind.Spawn, pos);
                     if (target != Local && HostSync) {
                         Radio.Notify("FPV Drone", "A drone is hunting " + Net.PlayerName(target) + ".", NotificationType.Information, 2f);
                     }
@@ -377,7 +377,7 @@ namespace RadioStrike {
             // damage the player, because atTarget is false.
             if (now - d.Born > 75f) {
                 Detonate(d, d.Pos, false);
-                Event(d, NetKind.Detonate, d.Pos);
+                SendEvent(d, NetKind.Detonate, d.Pos);
                 return true;
             }
             // Ground is re-sampled every 0.15 s, about 0.6 s ahead along the flat velocity, so the
@@ -430,7 +430,7 @@ namespace RadioStrike {
             if (d.Pos.y < d.Ground + 0.4f) {
                 if (d.Diving) {
                     Detonate(d, d.Pos, true);
-                    Event(d, NetKind.Detonate, d.Pos);
+                    SendEvent(d, NetKind.Detonate, d.Pos);
                     return true;
                 }
                 d.Pos.y = d.Ground + 0.4f;
@@ -444,7 +444,7 @@ namespace RadioStrike {
             // Proximity fuse: 1.4 m from the aim point or 1.2 m from the head.
             if ((d.Pos - aim).magnitude < 1.4f || (d.Pos - you).magnitude < 1.2f) {
                 Detonate(d, d.Pos, true);
-                Event(d, NetKind.Detonate, d.Pos);
+                SendEvent(d, NetKind.Detonate, d.Pos);
                 return true;
             }
             HitByThings(d);
@@ -542,17 +542,17 @@ namespace RadioStrike {
                 // an impact effect. It hurts only within 6 m of the target.
                 if (Random.value < 0.55f) {
                     Detonate(d, impact, (impact - you).magnitude < 6f);
-                    Event(d, NetKind.Detonate, impact);
+                    SendEvent(d, NetKind.Detonate, impact);
                 } else {
                     Boom.Impact(impact);
-                    Event(d, NetKind.Remove, impact);
+                    SendEvent(d, NetKind.Remove, impact);
                 }
                 return true;
             }
             // A drone still falling after 12 s (for example, when no ground is found) is removed
             // quietly.
             if (now - d.DownSince > 12f) {
-                Event(d, NetKind.Remove, d.Pos);
+                SendEvent(d, NetKind.Remove, d.Pos);
                 return true;
             }
             return false;
@@ -601,7 +601,7 @@ namespace RadioStrike {
             }
             d.Vel = d.Vel * 0.5f + Random.insideUnitSphere * 4f + Vector3.up * 2f;
             Downed(d, bullet);
-            Event(d, NetKind.Down, d.Pos);
+            SendEvent(d, NetKind.Down, d.Pos);
         }
 
         private static void Downed(Fpv d, bool smoke = false) {
@@ -625,7 +625,7 @@ namespace RadioStrike {
             Vector3 target = TargetPos(d, BoneLib.Player.Head != null ? BoneLib.Player.Head.position : d.Pos);
             bool close = (d.Pos - target).magnitude < 5f;
             Detonate(d, d.Pos, close);
-            Event(d, NetKind.BlowUp, d.Pos);
+            SendEvent(d, NetKind.BlowUp, d.Pos);
             if (d.Root != null) {
                 d.Root.SetActive(false);
             }
@@ -655,10 +655,10 @@ namespace RadioStrike {
             return (onSeg - onRay).magnitude;
         }
 
-        private static void GunFired(Gun __instance) {
+        private static void GunFired(Gun gun) {
             try {
-                if (__instance == null) return;
-                Transform firePoint = __instance.firePointTransform;
+                if (gun == null) return;
+                Transform firePoint = gun.firePointTransform;
                 if (firePoint == null) return;
                 Vector3 muzzle = firePoint.position;
                 Vector3 forward = firePoint.forward;
@@ -904,7 +904,7 @@ namespace RadioStrike {
 
         public static void Clear() {
             foreach (Fpv d in Drones) {
-                Event(d, NetKind.Remove, d.Pos);
+                SendEvent(d, NetKind.Remove, d.Pos);
                 Kill(d);
             }
             Drones.Clear();

@@ -42,17 +42,17 @@ namespace RadioStrike
             Osd.PText(CX - Osd.PWidth("CONNECTING", 3, 12) / 2, 185, "CONNECTING" + dots, Wht, -1, 3, 12);
             Osd.PText(CX, 245, s.Fiber ? "FIBER LINK" : "R:1:600  5.8G", Wht, 0, 2, 12);
         }
-        public static void Connected(in OsdState s, float c)
+        public static void Connected(in OsdState s, float t)
         {
             Flying(s);
-            bool bl = Blink(c, 2f);
+            bool bl = Blink(t, 2f);
             int w = Osd.PWidth("CONNECTED", 3, 12);
             // The dot and text are placed from the width of "CONNECTED" alone, and shifted 16 px
             // right to leave room for the dot on the left.
             int bx = CX - w / 2;
-            int dx = bx + 16;
-            Osd.PDot(dx - 26, 117, 5, bl ? Osd.Green : Osd.DimGreen, 2);
-            Osd.PText(dx, 102, "CONNECTED", Osd.Green, -1, 3, 12);
+            int x = bx + 16;
+            Osd.PDot(x - 26, 117, 5, bl ? Osd.Green : Osd.DimGreen, 2);
+            Osd.PText(x, 102, "CONNECTED", Osd.Green, -1, 3, 12);
         }
 
         public static void Flying(in OsdState s)

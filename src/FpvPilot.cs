@@ -143,7 +143,7 @@ namespace RadioStrike
             public Quaternion Rot;
             public bool Tumble;
             public float Since;
-            public float Explode;
+            public float ExplodeChance;
             public float PropAngle;
             public int Serial;
         }
@@ -303,7 +303,7 @@ namespace RadioStrike
         {
             if (_phase != Phase.Off)
             {
-                Radio.Notify("FPV Drone", "You're already flying one.", NotificationType.Warning, VideoOnAt, true);
+                Radio.Notify("FPV Drone", "You're already flying one.", NotificationType.Warning, 1.5f, true);
                 return;
             }
             if (!Settings.Enabled.Value)
@@ -336,7 +336,7 @@ namespace RadioStrike
                 fwd.Normalize();
 
                 // Right in front of the face, a little below the eyes.
-                Vector3 want = head.position + fwd * VideoOnAt - Vector3.up * 0.25f;
+                Vector3 want = head.position + fwd * 1.5f - Vector3.up * 0.25f;
                 Vector3 tip = want - head.position;
                 RaycastHit hit;
                 if (Physics.SphereCast(head.position, 0.2f, tip.normalized, out hit,
@@ -456,7 +456,7 @@ namespace RadioStrike
         {
             if (_phase == Phase.Off) return;
             EndNow(true);
-            Radio.Notify("FPV Drone", "Disconnected.", NotificationType.Warning, VideoOnAt, true);
+            Radio.Notify("FPV Drone", "Disconnected.", NotificationType.Warning, 1.5f, true);
         }
 
         // ================================================================
@@ -898,13 +898,12 @@ namespace RadioStrike
                 if (_props[i] != null) _props[i].localRotation = Quaternion.Euler(0f, (i % 2 == 0 ? 1f : -1f) * _propAngle + i * 45f, 0f);
             if (_led != null) _led.SetActive(_powered && (!_armed || Mathf.Repeat(now, 1f) < 0.5f));
 
-            float propThr = Mathf.Clamp01(_thrust / 25.506f);
             if (_buzz != null)
             {
-                _buzz.pitch = (0.8f + propThr * 0.45f + _vel.magnitude / 140f) * Mathf.Lerp(0.35f, 1f, spin);
+                _buzz.pitch = (0.8f + propT * 0.45f + _vel.magnitude / 140f) * Mathf.Lerp(0.35f, 1f, spin);
                 _buzz.volume = Mathf.Clamp01(0.9f * Settings.Volume.Value) * spin * (DroneEars.Active ? 0f : 1f);
             }
-            FpvGoggles.Motor(propThr, spin);
+            FpvGoggles.Motor(propT, spin);
 
             // The pilot hears from the drone once the picture is up
             if (t >= VideoOnAt && !_falling && !DroneEars.Active && Settings.PilotHearDrone.Value) DroneEars.Attach();
@@ -993,10 +992,10 @@ namespace RadioStrike
                     _padSimple = true;     // the OSD folds down to just what's on this setup
                     _thermalReq = Pad.ThermalPressed;
                     // The sticks swap hands between the two flight modes.
-                    Vector2 gRight = Shape(Pad.Left), gLeft = Shape(Pad.Right);
+                    Vector2 padLeft = Shape(Pad.Left), padRight = Shape(Pad.Right);
                     // In acro the physical left stick turns and pitches, in level mode it is the
                     // throttle and yaw side.
-                    if (_acro) { ls = gRight; rs = gLeft; } else { rs = gRight; ls = gLeft; }
+                    if (_acro) { ls = padLeft; rs = padRight; } else { rs = padLeft; ls = padRight; }
                     turbo = Pad.RT;
                     trig = Pad.Boom ? 1f : 0f;
                     exit = Pad.ExitPressed;
@@ -1007,12 +1006,12 @@ namespace RadioStrike
                 {
                     // A radio adds to the controllers: the larger deflection wins.
                     // Absolute-throttle radios always set the throttle.
-                    Vector2 r = Pad.Active == Pad.Kind.Radio ? Pad.Left : Shape(Pad.Left);
-                    Vector2 rr = Pad.Active == Pad.Kind.Radio ? Pad.Right : Shape(Pad.Right);
-                    if (Pad.AbsoluteThrottle) ls.y = r.y; else if (Mathf.Abs(r.y) > Mathf.Abs(ls.y)) ls.y = r.y;
-                    if (Mathf.Abs(r.x) > Mathf.Abs(ls.x)) ls.x = r.x;
+                    Vector2 padLeft = Pad.Active == Pad.Kind.Radio ? Pad.Left : Shape(Pad.Left);
+                    Vector2 padRight = Pad.Active == Pad.Kind.Radio ? Pad.Right : Shape(Pad.Right);
+                    if (Pad.AbsoluteThrottle) ls.y = padLeft.y; else if (Mathf.Abs(padLeft.y) > Mathf.Abs(ls.y)) ls.y = padLeft.y;
+                    if (Mathf.Abs(padLeft.x) > Mathf.Abs(ls.x)) ls.x = padLeft.x;
                     // The other stick: whichever deflects more.
-                    if (rr.sqrMagnitude > rs.sqrMagnitude) rs = rr;
+                    if (padRight.sqrMagnitude > rs.sqrMagnitude) rs = padRight;
                     trig = Mathf.Max(trig, Pad.Detonate);
                     turbo = Mathf.Max(turbo, Pad.Turbo);
                     exit |= Pad.ExitPressed;
@@ -1143,9 +1142,9 @@ namespace RadioStrike
             RaycastHit hit;
             if (Physics.SphereCast(_pos, Radius, dir, out hit, dist, Mask, QueryTriggerInteraction.Ignore))
             {
-                // cos is the speed into the surface in m/s, not a cosine; everything below
-                // compares it to impact speeds.
-                float cos = -Vector3.Dot(_vel, hit.normal);
+                // intoSpeed is the speed into the surface in m/s; everything below compares it
+                // to impact speeds.
+                float intoSpeed = -Vector3.Dot(_vel, hit.normal);
 
                 Rigidbody rb = hit.collider != null ? hit.collider.attachedRigidbody : null;
                 bool target = rb != null && !rb.isKinematic;
@@ -1153,18 +1152,18 @@ namespace RadioStrike
 
                 // A warhead goes off on a nose-first hit above 1.2 m/s, any head-on hit above 5.5
                 // m/s, or a loose physics object hit above 2.5 m/s.
-                if (flying && _powered && _armed && Bomb && ((nose && _vel.magnitude > 1.2f) || cos > 5.5f || (target && _vel.magnitude > 2.5f)))
+                if (flying && _powered && _armed && Bomb && ((nose && _vel.magnitude > 1.2f) || intoSpeed > 5.5f || (target && _vel.magnitude > 2.5f)))
                 { Detonate(hit.point + hit.normal * 0.15f, target ? "TARGET HIT" : "IMPACT"); return; }
-                if (flying && _powered && !Bomb && cos > 6.5f) { Crash(hit.point, "CRASHED"); return; }
+                if (flying && _powered && !Bomb && intoSpeed > 6.5f) { Crash(hit.point, "CRASHED"); return; }
 
                 _pos += dir * Mathf.Max(0f, hit.distance - 0.01f);
                 // Speed into the surface is removed; what remains keeps 55% on a hard hit or 92%
                 // on a graze, then a hit above 2.5 m/s bounces back.
-                _vel = Vector3.ProjectOnPlane(_vel, hit.normal) * (cos > 2f ? 0.55f : 0.92f);
-                if (cos > 2.5f) { _vel += hit.normal * cos * 0.25f; _bumpAt = Time.time; }
+                _vel = Vector3.ProjectOnPlane(_vel, hit.normal) * (intoSpeed > 2f ? 0.55f : 0.92f);
+                if (intoSpeed > 2.5f) { _vel += hit.normal * intoSpeed * 0.25f; _bumpAt = Time.time; }
 
                 // At the very end of a fall the ground or a wall stops it dead
-                if (!flying && cos > 2f) { GoLost("DISCONNECTED", _fallReason, _tumble, true); return; }
+                if (!flying && intoSpeed > 2f) { GoLost("DISCONNECTED", _fallReason, _tumble, true); return; }
             }
             else _pos += step;
         }
@@ -1213,8 +1212,8 @@ namespace RadioStrike
             Move(dt, false);
 
             // A tumble lasts at most 1.4 s before the Lost screen; a plain fall with no ground hit
-            // lasts ConnectedFor, 2.2 s.
-            if (_phase != Phase.Lost && now - _fallSince > (_tumble ? 1.4f : ConnectedFor))
+            // lasts 2.2 s.
+            if (_phase != Phase.Lost && now - _fallSince > (_tumble ? 1.4f : 2.2f))
                 GoLost("DISCONNECTED", _fallReason, _tumble, true);
         }
 
@@ -1298,7 +1297,7 @@ namespace RadioStrike
                 Rot = _rot,
                 Tumble = tumble,
                 Since = Time.time,
-                Explode = explodeChance,
+                ExplodeChance = explodeChance,
                 PropAngle = _propAngle,
                 Serial = _serial
             };
@@ -1338,7 +1337,7 @@ namespace RadioStrike
 
                     // explodeChance works as a probability: the 0.35 from GoLost means about one
                     // landing in three detonates; 0 never does.
-                    if (Random.value < w.Explode)
+                    if (Random.value < w.ExplodeChance)
                     {
                         // A wreck's blast counts as the pilot's own, so it still does damage under
                         // the usual settings.
@@ -1400,7 +1399,7 @@ namespace RadioStrike
             try { BaseController left = Player.LeftController; if (left != null) thr = left.GetPrimaryInteractionButtonAxis(); } catch { }
 
             float sv = now - _startedAt - VideoOnAt;
-            OsdState s = new OsdState
+            return new OsdState
             {
                 Now = now, SinceVideo = sv,
                 Battery = _battery, Signal = _signal, Alt = _agl,
@@ -1414,11 +1413,10 @@ namespace RadioStrike
                 ShowHelp = sv < 8.2f,
                 FallReason = _fallReason, LostTitle = _lostTitle, LostReason = _lostReason,
                 Armed = _armed, Heading = Mathf.Repeat(_yaw, 360f), Pitch = _pitch, Roll = _roll,
-                Vario = _vel.y, EscTemp = _escTemp, Sats = Mathf.Min(16, 4 + (int)((now - _startedAt) / VideoOnAt)),
+                Vario = _vel.y, EscTemp = _escTemp, Sats = Mathf.Min(16, 4 + (int)((now - _startedAt) / 1.5f)),
                 Lat = 47.123456 + (_pos.z - _home.z) / 111320.0, Lon = 8.456789 + (_pos.x - _home.x) / 75800.0, MaxSpeed = _maxSpeed, MaxAlt = _maxAlt, MaxDist = _maxDist, MinCell = _minCell,
                 PlayStation = _padSimple && Pad.PlayStation, Thermal = FpvGoggles.Thermal, Fiber = Fiber, Craft = _info != null ? _info.Craft : null, Kind = _kind
             };
-            return s;
         }
 
         // How far home is off from where the nose points, in degrees (- to one side, + to the other).

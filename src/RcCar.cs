@@ -53,8 +53,8 @@ namespace RadioStrike
         private static float _wheelSpin;
         private static readonly Vector3[] WheelLocal = new Vector3[]
         {
-            new Vector3(-0.175f, -0.02f, +0.19f), new Vector3(+0.175f, -0.02f, +0.19f),
-            new Vector3(-0.175f, -0.02f, -0.19f), new Vector3(+0.175f, -0.02f, -0.19f),
+            new Vector3(-TrackX, AnchorY, +AxleZ), new Vector3(+TrackX, AnchorY, +AxleZ),
+            new Vector3(-TrackX, AnchorY, -AxleZ), new Vector3(+TrackX, AnchorY, -AxleZ),
         };
         /// <summary>
         /// Suspension ray reach is Rest + WheelR = 0.14 m below each wheel anchor. _dist moves
@@ -168,7 +168,7 @@ namespace RadioStrike
                 Part(root, PrimitiveType.Cube,
                     new Vector3(side * 0.1f, -0.025f, AxleZ), new Vector3(0.13f, 0.012f, 0.030f), Chassis);
                 Part(root, PrimitiveType.Cube,
-                    new Vector3(side * 0.1f, -0.025f, -0.190f), new Vector3(0.13f, 0.012f, 0.030f), Chassis);
+                    new Vector3(side * 0.1f, -0.025f, -AxleZ), new Vector3(0.13f, 0.012f, 0.030f), Chassis);
             }
 
             // Shell strapped to the top, nose slanting
@@ -221,13 +221,13 @@ namespace RadioStrike
             // Side pipes with collars
             for (int side = -1; side <= 1; side += 2)
             {
-                RodZ(root, new Vector3(side * 0.105f, 0.030f, AnchorY),
+                RodZ(root, new Vector3(side * 0.105f, 0.030f, -0.02f),
                     0.040f, 0.260f, Pipe, 90f);
                 // collars
                 RodZ(root, new Vector3(side * 0.105f, 0.030f, 0.115f), 0.046f, 0.012f, Alu, 90f);
                 RodZ(root, new Vector3(side * 0.105f, 0.030f, -0.155f), 0.046f, 0.012f, Alu, 90f);
                 Part(root, PrimitiveType.Cube,
-                    new Vector3(side * 0.105f, 0.030f, AnchorY), new Vector3(0.050f, 0.050f, 0.012f), Tape);
+                    new Vector3(side * 0.105f, 0.030f, -0.02f), new Vector3(0.050f, 0.050f, 0.012f), Tape);
             }
 
             // Receiver box with its status light, and three wires leading back
@@ -237,7 +237,7 @@ namespace RadioStrike
             Part(root, PrimitiveType.Cube,
                 new Vector3(0f, 0.0635f, 0.09f), new Vector3(0.050f, 0.004f, 0.020f),
                 new Color(0.05f, 0.35f, 0.12f), unlit: true);
-            RodZ(root, new Vector3(AnchorY, 0.070f, -0.010f),
+            RodZ(root, new Vector3(-0.02f, 0.070f, -0.010f),
                 0.005f, 0.160f, new Color(0.85f, 0.1f, 0.08f), 80f);
             RodZ(root, new Vector3(0.015f, 0.068f, -0.010f),
                 0.005f, 0.160f, new Color(0.15f, 0.3f, 0.9f), 80f);
@@ -748,7 +748,7 @@ namespace RadioStrike
                     float upward = Mathf.Max(0f, squash * 1100f - Vector3.Dot(pv, up) * 60f);
                     _rb.AddForceAtPosition(up * upward, origin, ForceMode.Force);
 
-                    Vector3 heading = (i < 2) ? (Quaternion.AngleAxis(_steer, up) * t.forward) : (Vector3)t.forward;
+                    Vector3 heading = (i < 2) ? (Quaternion.AngleAxis(_steer, up) * t.forward) : t.forward;
                     Vector3 side = Vector3.Cross(up, heading);
                     Vector3 point = hit.point + up * 0.03f;
 
@@ -835,36 +835,36 @@ namespace RadioStrike
         /// spot a crash, and queues the blast if it finds one.</summary>
         private static void CheckHit(float dt)
         {
-            Vector3 now = _rb.velocity;
+            Vector3 vel = _rb.velocity;
             if (!_hadLastVel)
             {
-                _lastVel = now;
+                _lastVel = vel;
                 _hadLastVel = true;
                 return;
             }
             Vector3 before = _lastVel;
-            _lastVel = now;
+            _lastVel = vel;
             // Crash checks pause for 1.2 s after a spawn or flip, so the drop into place and the
             // reset jolt don't count. _lastVel keeps updating during that time so the next
             // comparison stays fresh.
             if (_pendingBoom || !ExplodeOnHit.Value || Time.time - _spawnTime < 1.2f) { return; }
             float thresh = Mathf.Clamp(HitSpeed.Value, 1f, 30f);
-            Vector3 b = new Vector3(before.x, 0f, before.z);
-            Vector3 a = new Vector3(now.x, 0f, now.z);
+            Vector3 flatBefore = new Vector3(before.x, 0f, before.z);
+            Vector3 flatNow = new Vector3(vel.x, 0f, vel.z);
             // Only horizontal speed counts for wall hits. With the default 3.5 threshold, a car
             // over 3.5 m/s has to lose more than about 1.93 m/s sideways or forward in one step to
             // go off.
-            float knock = b.magnitude;
+            float knock = flatBefore.magnitude;
             // A sharp change in horizontal speed — it ran into something.
-            if (knock > thresh && (b - a).magnitude > thresh * 0.55f) { QueueBoom(_car.transform.position); return; }
+            if (knock > thresh && (flatBefore - flatNow).magnitude > thresh * 0.55f) { QueueBoom(_car.transform.position); return; }
             // A hard landing after a fast fall.
-            if (before.y < -thresh * 2.5f && now.y > before.y * 0.3f) { QueueBoom(_car.transform.position); return; }
+            if (before.y < -thresh * 2.5f && vel.y > before.y * 0.3f) { QueueBoom(_car.transform.position); return; }
             // Going fast toward a wall or a loose object right in front of it
             // counts too — the four rays only ever test straight down.
             if (knock > thresh * 0.7f)
             {
                 Transform t = _car.transform;
-                Vector3 dir = b / knock;
+                Vector3 dir = flatBefore / knock;
                 RaycastHit hit;
                 // The look-ahead is 0.3 m plus twice one step's travel, so it reaches further the
                 // faster the car goes.
@@ -956,8 +956,8 @@ namespace RadioStrike
             {
                 Boom.Ground(h.point, 2.3f, 6f);
             }
-            AudioClip cb = CustomSounds.Get("mortarboom");
-            if (cb != null) { Effects.PlayDistant(cb, at, 1.6f, 40f, UnityEngine.Random.Range(1.05f, 1.20f)); }
+            AudioClip boom = CustomSounds.Get("mortarboom");
+            if (boom != null) { Effects.PlayDistant(boom, at, 1.6f, 40f, UnityEngine.Random.Range(1.05f, 1.20f)); }
             try { Boom.Sparks(at, 1.5f); } catch { }
         }
 
@@ -975,7 +975,7 @@ namespace RadioStrike
             // 25003.2; packed/1000 rounds to 25 and 3.2 is what is left. This holds only while the
             // speed stays under 500 m/s.
             float steer = Mathf.Round(packed / 1000f);
-            float rest = packed - steer * 1000f;
+            float speed = packed - steer * 1000f;
             float now = Time.time;
             Ghost g;
             // First we've heard of it, or its body is gone: build a copy.
@@ -1003,7 +1003,7 @@ namespace RadioStrike
             // Anything over 60 m/s is treated as a jump, not a real speed, and zeroed.
             if (g.Vel.sqrMagnitude > 60f * 60f) { g.Vel = Vector3.zero; }   // a respawn/teleport reads as a position jump, not a real speed
             g.Rot = Quaternion.Euler(euler);
-            g.Speed = rest;   // forward speed, negative in reverse
+            g.Speed = speed;   // forward speed, negative in reverse
             g.Steer = steer;
             g.Heard = now;
         }
@@ -1047,9 +1047,9 @@ namespace RadioStrike
                 }
                 if (g.Motor != null)
                 {
-                    float kk = Mathf.Clamp01(Mathf.Abs(g.Speed) / 12f);
-                    g.Motor.volume = (0.06f + 0.35f * kk) * Mathf.Clamp01(Settings.Volume.Value);
-                    g.Motor.pitch = 1.4f + 1.8f * kk;
+                    float speed01 = Mathf.Clamp01(Mathf.Abs(g.Speed) / 12f);
+                    g.Motor.volume = (0.06f + 0.35f * speed01) * Mathf.Clamp01(Settings.Volume.Value);
+                    g.Motor.pitch = 1.4f + 1.8f * speed01;
                 }
             }
             // Removal goes through RemoteGone with boom false, so a dropped ghost is destroyed
