@@ -214,20 +214,20 @@ namespace RadioStrike
         }
 
         // A one-shot: the emitter runs a tenth of a second, and Tick reaps it once its last particle is gone.
-        private static ParticleSystem Burst(ParticleSystem cate, string name, Vector3 at, int count, float life, float size, float speed,
+        private static ParticleSystem Burst(ParticleSystem template, string name, Vector3 at, int count, float life, float size, float speed,
             float gravity, Color c)
-            => Make(cate, name, null, at, false, life, size, speed, gravity, c, count * 10f);
+            => Make(template, name, null, at, false, life, size, speed, gravity, c, count * 10f);
 
         // A clone of the template (a plain emitter while none is loaded) at the offset, local to
         // the parent or world without one, retuned and playing. Lifetime, size and speed run from
         // 60%, 50% and 50% of the given value up to it. World space, so the puffs stay where they
         // were born.
-        private static ParticleSystem Make(ParticleSystem cate, string name, Transform parent, Vector3 at, bool loop,
+        private static ParticleSystem Make(ParticleSystem template, string name, Transform parent, Vector3 at, bool loop,
             float life, float size, float speed, float gravity, Color c, float rate)
         {
             try
             {
-                var g = cate != null ? UnityEngine.Object.Instantiate(cate.gameObject) : Plain();
+                var g = template != null ? UnityEngine.Object.Instantiate(template.gameObject) : Plain();
                 g.name = name;
                 g.SetActive(true);
                 g.transform.SetParent(parent, false);

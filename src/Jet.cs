@@ -38,10 +38,10 @@ namespace RadioStrike
             public float     Seed;
             public bool      Boom;
             public System.Random Rng;
-            public Vector3   A, Right, Side, BreakAway;
+            public Vector3   Approach, Right, Side, BreakAway;
         }
 
-        private static Design Plan(Vector3 L, Vector3 approach)
+        private static Design Plan(Vector3 release, Vector3 approach)
         {
             Vector3 a = approach;
             a.y = 0f;
@@ -54,36 +54,36 @@ namespace RadioStrike
                 // vertically, so strikes at the same spot fly the same path. The unchecked block
                 // lets the hash multiplications wrap instead of throwing.
                 System.Random rng = new System.Random(
-                    Mathf.RoundToInt(L.x * 7f) * 73856093 ^
-                    Mathf.RoundToInt(L.z * 7f) * 19349663 ^
-                    Mathf.RoundToInt(L.y * 3f));
+                    Mathf.RoundToInt(release.x * 7f) * 73856093 ^
+                    Mathf.RoundToInt(release.z * 7f) * 19349663 ^
+                    Mathf.RoundToInt(release.y * 3f));
                 // Picks which side of the approach line the curve swings out to.
                 float pullDir = rng.NextDouble() < 0.5 ? 1f : -1f;
-                Vector3 rt = Vector3.Cross(up, a); var right = rt.normalized;
+                Vector3 right = Vector3.Cross(up, a).normalized;
                 Vector3 side = right * pullDir;
-                // About 70% of the time isq is -1, so the climb-out turns back across the approach
-                // side rather than carrying on away from it.
-                float isq = rng.NextDouble() < 0.7 ? -1f : 1f;
+                // About 70% of the time breakSign is -1, so the climb-out turns back across the
+                // approach side rather than carrying on away from it.
+                float breakSign = rng.NextDouble() < 0.7 ? -1f : 1f;
                 float osc = 0.8f + (float)rng.NextDouble() * 0.5f;
                 // Nine control points: 0 to 2 are the approach, 3 is the release point, and 4 to 8
                 // are the pull-out and climb. P[3] must stay at index 3 because the ground clamp,
                 // the time shift and the trimming below all rely on it.
                 Design d = new Design
                 {
-                    A = a, Right = right, Side = side,
-                    BreakAway = -side * isq,
+                    Approach = a, Right = right, Side = side,
+                    BreakAway = -side * breakSign,
                     Rng = rng,
                     P = new[]
                 {
-                    L - a*1300f + up*320f + side*420f*osc,
-                    L - a*850f  + up*170f + side*230f*osc,
-                    L - a*420f  + up*58f  + side*80f,
-                    L           + up*3f,
-                    L + a*275f  - up*Len  + side*6f,
-                    L + a*570f  + up*40f  - side*50f*isq,
-                    L + a*820f + up*195f - side*210f*isq,
-                    L + a*1010f + up*470f - side*500f*isq,
-                    L + a*1200f + up*960f - side*980f*isq
+                    release - a*1300f + up*320f + side*420f*osc,
+                    release - a*850f  + up*170f + side*230f*osc,
+                    release - a*420f  + up*58f  + side*80f,
+                    release           + up*3f,
+                    release + a*275f  - up*15f  + side*6f,
+                    release + a*570f  + up*40f  - side*50f*breakSign,
+                    release + a*820f + up*195f - side*210f*breakSign,
+                    release + a*1010f + up*470f - side*500f*breakSign,
+                    release + a*1200f + up*960f - side*980f*breakSign
                 }
                 };
                 // Every point but the release point keeps a minimum clearance above the ground.
@@ -94,7 +94,7 @@ namespace RadioStrike
                     // The release point stays exactly where the strike needs it, even if that is
                     // close to the ground.
                     if (i == 3) continue;
-                    float ground = MapScan.Height(d.P[i], L.y - 90f);
+                    float ground = MapScan.Height(d.P[i], release.y - 90f);
                     float min = need[i];
                     // A negative or zero entry turns the clamp off; only points below ground + min
                     // are lifted.
@@ -368,15 +368,15 @@ namespace RadioStrike
                 {
                     try
                     {
-                        float speed = Place(f, now, dt);
+                        float gLoad = Place(f, now, dt);
                         // The afterburner runs at 75% until 0.8 s after release.
-                        float f1 = ft < 0.8f ? 0.75f : 1f;
+                        float throttle = ft < 0.8f ? 0.75f : 1f;
                         float flick = 1f + Mathf.Sin(now * 53f) * 0.08f + UnityEngine.Random.Range(-0.06f, 0.06f);
-                        if (f.Flame != null) f.Flame.localScale = new Vector3(1f, 1f, (0.6f + f1 * 1.1f) * flick);
-                        if (f.Burner != null) f.Burner.intensity = (3f + f1 * 5f) * flick;
-                        if (f.Fire != null) f.Fire.emission.rateOverTimeMultiplier = 120f + f1 * 220f;
+                        if (f.Flame != null) f.Flame.localScale = new Vector3(1f, 1f, (0.6f + throttle * 1.1f) * flick);
+                        if (f.Burner != null) f.Burner.intensity = (3f + throttle * 5f) * flick;
+                        if (f.Fire != null) f.Fire.emission.rateOverTimeMultiplier = 120f + throttle * 220f;
                         // Wingtip vapour only under hard manoeuvring.
-                        float vap = Mathf.Clamp01((speed - 3f) / 5f);
+                        float vap = Mathf.Clamp01((gLoad - 3f) / 5f);
                         if (f.VaporL != null) f.VaporL.emission.rateOverTimeMultiplier = vap * 220f;
                         if (f.VaporR != null) f.VaporR.emission.rateOverTimeMultiplier = vap * 220f;
                         if (!f.Boomed && ft >= f.BoomAt)
@@ -433,9 +433,9 @@ namespace RadioStrike
         {
             try
             {
-                ParticleSystem cate = SmokeCloud.Template;
-                if (cate == null) return;
-                var g = UnityEngine.Object.Instantiate(cate.gameObject);
+                ParticleSystem template = SmokeCloud.Template;
+                if (template == null) return;
+                var g = UnityEngine.Object.Instantiate(template.gameObject);
                 g.name = "RadioStrike_VaporCone";
                 g.SetActive(true);
                 // Parenting first positions and aims the cone from the jet's tail. It is then
@@ -490,9 +490,8 @@ namespace RadioStrike
             if (t < 0.58f) return Rad;
             if (t < 0.80f) return Rad * Mathf.Lerp(1f, 0.72f, (t - 0.58f) / 0.22f);
             float u = (t - 0.8f) / 0.2f;
-            // At u = 0 this equals Rad * 0.72, which continues the previous piece. It reaches 0 at
-            // the nose tip.
-            return 0.78f * 0.72f * Mathf.Pow(Mathf.Max(0f, 1f - u * u), 0.7f);
+            // At u = 0 this continues the previous piece. It reaches 0 at the nose tip.
+            return Rad * 0.72f * Mathf.Pow(Mathf.Max(0f, 1f - u * u), 0.7f);
         }
 
         private static Mesh Lathe(Func<float, float> r, float from, float to, int rings,
@@ -653,7 +652,7 @@ namespace RadioStrike
                 _fin = Plate(new Vector2[]
                 {
                     new Vector2(0.55f, 0.6f), new Vector2(0.55f, 4.5f),
-                    new Vector2(Lead, 1.95f), new Vector2(Lead, 0.9f)
+                    new Vector2(4.2f, 1.95f), new Vector2(4.2f, 0.9f)
                 }, 0.05f, true, false);
             if (_ventral == null)
                 _ventral = Plate(new Vector2[]
@@ -748,11 +747,11 @@ namespace RadioStrike
                 Part("Nozzle", _nozzle, _metal, m);
                 Part("NozzleInner", _nozzleInner, _metal, m).transform.localPosition = new Vector3(0f, 0f, -0.05f);
 
-                var cany = Part("Canopy", _canopy, _glass, m);
-                cany.transform.localPosition = new Vector3(0f, Rad * 0.66f, 0.32f * Len * 2f);
-                cany.transform.localScale = new Vector3(1f, 1.05f, 1f);
+                var canopy = Part("Canopy", _canopy, _glass, m);
+                canopy.transform.localPosition = new Vector3(0f, Rad * 0.66f, 0.32f * Len * 2f);
+                canopy.transform.localScale = new Vector3(1f, 1.05f, 1f);
                 foreach (float z in new[] { 0.35f, 1.1f, 2f })
-                    Part("CanopyFrame", _frame, _darkGrey, cany.transform)
+                    Part("CanopyFrame", _frame, _darkGrey, canopy.transform)
                         .transform.localPosition = new Vector3(0f, 0f, z);
 
                 Part("Wings", _wing, _grey, m);
@@ -828,11 +827,11 @@ namespace RadioStrike
         // Afterburner particles out of the nozzle, using the fire template when there is one.
         private static ParticleSystem Afterburner(Transform parent)
         {
-            var cate = SmokeCloud.FireTemplate ?? SmokeCloud.Template;
-            if (cate == null) return null;
+            var template = SmokeCloud.FireTemplate ?? SmokeCloud.Template;
+            if (template == null) return null;
             try
             {
-                var g = UnityEngine.Object.Instantiate(cate.gameObject);
+                var g = UnityEngine.Object.Instantiate(template.gameObject);
                 g.name = "RadioStrike_JetFire";
                 g.SetActive(true);
                 g.transform.SetParent(parent, false);
@@ -878,11 +877,11 @@ namespace RadioStrike
         // A wingtip vapour trail in world space; its rate is driven from Tick.
         private static ParticleSystem Vapor(Transform parent, Vector3 at)
         {
-            var cate = SmokeCloud.Template;
-            if (cate == null) return null;
+            var template = SmokeCloud.Template;
+            if (template == null) return null;
             try
             {
-                var g = UnityEngine.Object.Instantiate(cate.gameObject);
+                var g = UnityEngine.Object.Instantiate(template.gameObject);
                 g.name = "RadioStrike_WingVapor";
                 g.SetActive(true);
                 g.transform.SetParent(parent, false);

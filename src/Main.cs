@@ -423,7 +423,7 @@ namespace RadioStrike
             Page rides = root.CreatePage("Drones & Vehicles", green, 0, true);
             Page foes = root.CreatePage("Enemies", red, 0, true);
             Page gear = root.CreatePage("Gear", green, 0, true);
-            Page cloud = root.CreatePage("Multiplayer", cyan, 0, true);
+            Page net = root.CreatePage("Multiplayer", cyan, 0, true);
             Page setup = root.CreatePage("Settings", Color.cyan, 0, true);
 
             // ---- Support: the things you call in for yourself.
@@ -659,7 +659,6 @@ namespace RadioStrike
             nightPage.CreateFunction("(Keyboard: N)", Color.gray, () => { });
 
             // The whole threat list: the air battle and the enemy drones.
-            Page foe = foes;
             Page air = foes.CreatePage("Air Battle", red, 0, true);
             air.CreateBool("Air Battle On", red, Settings.AirBattle.Value,
                 v => { Settings.AirBattle.Value = v; Settings.Save();
@@ -677,7 +676,7 @@ namespace RadioStrike
                 if (h != null) Heli.Flyover(h.position);
             });
             // The FPV drones that come at the player.
-            Page drones = foe.CreatePage("Enemy Drones", new Color(1f, 0.8f, 0.2f), 0, true);
+            Page drones = foes.CreatePage("Enemy Drones", new Color(1f, 0.8f, 0.2f), 0, true);
             drones.CreateBool("FPV Drones Attack You", new Color(1f, 0.8f, 0.2f), Settings.FpvDrones.Value,
                 v => { Settings.FpvDrones.Value = v; Settings.Save();
                     Radio.Notify("FPV Drones", v ? "Drones incoming. Shoot them down!" : "No more drones.", NotificationType.Information, 2f); });
@@ -685,14 +684,13 @@ namespace RadioStrike
                 v => { Settings.DroneDamage.Value = v; Settings.Save(); });
             drones.CreateFunction("Send An Enemy Drone Now", Color.yellow, Drone.SendNow);
             drones.CreateFunction("Clear Enemy Drones", Color.white, Drone.Clear);
-            foe.CreateFunction("Clear The Sky Now", Color.yellow, () =>
+            foes.CreateFunction("Clear The Sky Now", Color.yellow, () =>
             {
                 AirBattle.Clear(); Drone.Clear();
                 Radio.Notify("Air Battle", "Sky cleared.", NotificationType.Information, 1.5f);
             });
 
             // ---- Multiplayer.
-            Page net = cloud;
             // Whether the mod runs in lobbies hosted by other people.
             net.CreateBool("Use In Other Lobbies", Color.cyan, Settings.InOtherLobbies.Value,
                 v => { Settings.InOtherLobbies.Value = v; Settings.Save();

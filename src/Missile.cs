@@ -74,53 +74,50 @@ internal static class Missile
     // A solid of revolution: for each ring along the length, push the profile radius out.
     private static Mesh Lathe(float from, float to, int rings, float grow, bool capStart, bool capEnd)
     {
-        List<Vector3> list = new List<Vector3>();
-        List<int> list2 = new List<int>();
-        int num;
-        for (int num2 = 0; num2 <= rings; num2++)
+        List<Vector3> verts = new List<Vector3>();
+        List<int> tris = new List<int>();
+        int ringStride;
+        for (int ring = 0; ring <= rings; ring++)
         {
-            float num3 = Mathf.Lerp(from, to, (float)num2 / (float)rings);
-            float num4 = Profile(num3) * grow;
+            float u = Mathf.Lerp(from, to, (float)ring / (float)rings);
+            float radius = Profile(u) * grow;
             // The ring runs to Sides inclusive, so the last vertex repeats the first at angle 2π.
             // This gives the seam its own UVs, and the quads below never wrap back to index 0.
-            for (int num5 = 0; num5 <= Sides; num5++)
+            for (int side = 0; side <= Sides; side++)
             {
-                // The divisor 28f repeats Sides as a literal. If Sides changes, this must change
-                // too, or the ring will not close.
-                float num6 = (float)num5 / 28f * (float)Math.PI * 2f;
-                list.Add(new Vector3(Mathf.Cos(num6) * num4, Mathf.Sin(num6) * num4, num3 * Length));
+                float angle = side / (float)Sides * (float)Math.PI * 2f;
+                verts.Add(new Vector3(Mathf.Cos(angle) * radius, Mathf.Sin(angle) * radius, u * Length));
             }
         }
-        // Each ring holds Sides + 1 vertices (29), so this is the index stride between rings. It
-        // must stay in step with the inner loop bound above if Sides changes.
-        num = 29;
-        for (int num7 = 0; num7 < rings; num7++)
+        // Each ring holds Sides + 1 vertices, so this is the index stride between rings.
+        ringStride = Sides + 1;
+        for (int ring = 0; ring < rings; ring++)
         {
-            for (int num8 = 0; num8 < Sides; num8++)
+            for (int side = 0; side < Sides; side++)
             {
-                // Each quad joins vertex num8 and num8+1 on ring num7 to the same two on the next
+                // Each quad joins vertices side and side+1 on this ring to the same two on the next
                 // ring. It is split into two triangles wound so the outside faces outward.
-                int num9 = num7 * num + num8;
-                int num10 = num9 + 1;
-                int num11 = num9 + num;
-                int num12 = num11 + 1;
-                list2.Add(num9);
-                list2.Add(num10);
-                list2.Add(num11);
-                list2.Add(num10);
-                list2.Add(num12);
-                list2.Add(num11);
+                int i00 = ring * ringStride + side;
+                int i01 = i00 + 1;
+                int i10 = i00 + ringStride;
+                int i11 = i10 + 1;
+                tris.Add(i00);
+                tris.Add(i01);
+                tris.Add(i10);
+                tris.Add(i01);
+                tris.Add(i11);
+                tris.Add(i10);
             }
         }
         if (capStart)
         {
-            Cap(list, list2, from, grow, false);
+            Cap(verts, tris, from, grow, false);
         }
         if (capEnd)
         {
-            Cap(list, list2, to, grow, true);
+            Cap(verts, tris, to, grow, true);
         }
-        return Build(list, list2, "RadioStrike_MissileBody");
+        return Build(verts, tris, "RadioStrike_MissileBody");
     }
 
     // Closes one end of a lathed section with a triangle fan around its centre.
@@ -128,17 +125,16 @@ internal static class Missile
     {
         // The centre vertex index is taken before any cap vertices are added. The fan triangles
         // below refer back to it.
-        int count = verts.Count;
+        int centre = verts.Count;
         verts.Add(new Vector3(0f, 0f, t * Length));
-        float num = Profile(t) * grow;
+        float radius = Profile(t) * grow;
         // The cap gets its own ring of vertices instead of reusing the side ring. This way normals
         // from RecalculateNormals stay flat across the disc and do not blend with the side.
-        int count2 = verts.Count;
+        int rimFirst = verts.Count;
         for (int i = 0; i <= Sides; i++)
         {
-            // The literal 28f must match Sides, as in Lathe.
-            float num2 = (float)i / 28f * (float)Math.PI * 2f;
-            verts.Add(new Vector3(Mathf.Cos(num2) * num, Mathf.Sin(num2) * num, t * Length));
+            float angle = i / (float)Sides * (float)Math.PI * 2f;
+            verts.Add(new Vector3(Mathf.Cos(angle) * radius, Mathf.Sin(angle) * radius, t * Length));
         }
         for (int j = 0; j < Sides; j++)
         {
@@ -146,15 +142,15 @@ internal static class Missile
             // at the start.
             if (facingForward)
             {
-                tris.Add(count);
-                tris.Add(count2 + j);
-                tris.Add(count2 + j + 1);
+                tris.Add(centre);
+                tris.Add(rimFirst + j);
+                tris.Add(rimFirst + j + 1);
             }
             else
             {
-                tris.Add(count);
-                tris.Add(count2 + j + 1);
-                tris.Add(count2 + j);
+                tris.Add(centre);
+                tris.Add(rimFirst + j + 1);
+                tris.Add(rimFirst + j);
             }
         }
     }
@@ -164,76 +160,74 @@ internal static class Missile
     {
         // The root sits at 0.152, just inside Radius 0.16, so the fin meets the hull without a
         // visible gap. The span is 0.2 and the half-thickness is 0.008.
-        float num = 0.152f;
-        float num2 = 0.19999999f;
-        float num3 = 0.008f;
-        Vector2[] array = new Vector2[4]
+        float root = 0.152f;
+        float span = 0.19999999f;
+        float halfThickness = 0.008f;
+        Vector2[] outline = new Vector2[4]
         {
-            new Vector2(num, 0f),
-            new Vector2(num, 0.46799996f),
-            new Vector2(num + num2, 0.126f),
-            new Vector2(num + num2, -0.036f)
+            new Vector2(root, 0f),
+            new Vector2(root, 0.46799996f),
+            new Vector2(root + span, 0.126f),
+            new Vector2(root + span, -0.036f)
         };
-        List<Vector3> list = new List<Vector3>();
-        List<int> list2 = new List<int>();
+        List<Vector3> verts = new List<Vector3>();
+        List<int> tris = new List<int>();
         // The same outline is emitted twice, offset ±thickness along X, to form the two faces of
         // the plate.
-        foreach (float item in new float[2] { num3, 0f - num3 })
+        foreach (float x in new float[2] { halfThickness, -halfThickness })
         {
-            int count = list.Count;
-            Vector2[] array2 = array;
-            for (int i = 0; i < array2.Length; i++)
+            int faceFirst = verts.Count;
+            foreach (Vector2 p in outline)
             {
-                Vector2 vector = array2[i];
-                list.Add(new Vector3(item, vector.x, vector.y));
+                verts.Add(new Vector3(x, p.x, p.y));
             }
             // The two faces use opposite winding so each face looks away from the plate's
             // mid-plane.
-            if (item < 0f)
+            if (x < 0f)
             {
-                list2.Add(count);
-                list2.Add(count + 1);
-                list2.Add(count + 2);
-                list2.Add(count);
-                list2.Add(count + 2);
-                list2.Add(count + 3);
+                tris.Add(faceFirst);
+                tris.Add(faceFirst + 1);
+                tris.Add(faceFirst + 2);
+                tris.Add(faceFirst);
+                tris.Add(faceFirst + 2);
+                tris.Add(faceFirst + 3);
             }
             else
             {
-                list2.Add(count);
-                list2.Add(count + 2);
-                list2.Add(count + 1);
-                list2.Add(count);
-                list2.Add(count + 3);
-                list2.Add(count + 2);
+                tris.Add(faceFirst);
+                tris.Add(faceFirst + 2);
+                tris.Add(faceFirst + 1);
+                tris.Add(faceFirst);
+                tris.Add(faceFirst + 3);
+                tris.Add(faceFirst + 2);
             }
         }
         // Edge strips join each outline edge j to the next one, wrapping with %4. Every strip is
         // added in both windings, so the rim shows from either side.
         for (int j = 0; j < 4; j++)
         {
-            int num4 = (j + 1) % 4;
-            int count2 = list.Count;
+            int next = (j + 1) % 4;
+            int edgeFirst = verts.Count;
             // The rim gets its own four vertices per edge, so its normals are not averaged with
             // the faces.
-            list.Add(new Vector3(num3, array[j].x, array[j].y));
-            list.Add(new Vector3(num3, array[num4].x, array[num4].y));
-            list.Add(new Vector3(0f - num3, array[j].x, array[j].y));
-            list.Add(new Vector3(0f - num3, array[num4].x, array[num4].y));
-            list2.Add(count2);
-            list2.Add(count2 + 2);
-            list2.Add(count2 + 1);
-            list2.Add(count2 + 1);
-            list2.Add(count2 + 2);
-            list2.Add(count2 + 3);
-            list2.Add(count2);
-            list2.Add(count2 + 1);
-            list2.Add(count2 + 2);
-            list2.Add(count2 + 1);
-            list2.Add(count2 + 3);
-            list2.Add(count2 + 2);
+            verts.Add(new Vector3(halfThickness, outline[j].x, outline[j].y));
+            verts.Add(new Vector3(halfThickness, outline[next].x, outline[next].y));
+            verts.Add(new Vector3(-halfThickness, outline[j].x, outline[j].y));
+            verts.Add(new Vector3(-halfThickness, outline[next].x, outline[next].y));
+            tris.Add(edgeFirst);
+            tris.Add(edgeFirst + 2);
+            tris.Add(edgeFirst + 1);
+            tris.Add(edgeFirst + 1);
+            tris.Add(edgeFirst + 2);
+            tris.Add(edgeFirst + 3);
+            tris.Add(edgeFirst);
+            tris.Add(edgeFirst + 1);
+            tris.Add(edgeFirst + 2);
+            tris.Add(edgeFirst + 1);
+            tris.Add(edgeFirst + 3);
+            tris.Add(edgeFirst + 2);
         }
-        return Build(list, list2, "RadioStrike_MissileFin");
+        return Build(verts, tris, "RadioStrike_MissileFin");
     }
 
     // The flame: a double-sided pointed cone trailing back from the nozzle, length 1.
@@ -241,16 +235,16 @@ internal static class Missile
     {
         List<Vector3> list = new List<Vector3>();
         List<int> list2 = new List<int>();
-        float num = 0.111999996f;
-        float num2 = 1f;
+        float baseRadius = 0.111999996f;
+        float length = 1f;
         // The apex lies at z = −1, behind the nozzle, so scaling Z on the transform stretches the
         // flame length directly.
-        list.Add(new Vector3(0f, 0f, 0f - num2));
+        list.Add(new Vector3(0f, 0f, -length));
         for (int i = 0; i <= Sides; i++)
         {
-            float num3 = (float)i / 28f * (float)Math.PI * 2f;
+            float angle = i / (float)Sides * (float)Math.PI * 2f;
             // Base radius 0.112 is 70% of Radius, so the flame sits inside the nozzle.
-            list.Add(new Vector3(Mathf.Cos(num3) * num, Mathf.Sin(num3) * num, 0f));
+            list.Add(new Vector3(Mathf.Cos(angle) * baseRadius, Mathf.Sin(angle) * baseRadius, 0f));
         }
         for (int j = 0; j < Sides; j++)
         {
@@ -269,27 +263,26 @@ internal static class Missile
     // Turns vertex and triangle lists into a mesh with generated UVs, normals, tangents and bounds.
     internal static Mesh Build(List<Vector3> verts, List<int> tris, string name)
     {
-        Mesh val = new Mesh();
-        val.name = name;
-        Mesh val2 = val;
-        val2.vertices = new Il2CppStructArray<Vector3>(verts.ToArray());
-        val2.triangles = new Il2CppStructArray<int>(tris.ToArray());
-        val2.uv = new Il2CppStructArray<Vector2>(AutoUV(verts));
-        val2.RecalculateNormals();
+        Mesh mesh = new Mesh();
+        mesh.name = name;
+        mesh.vertices = new Il2CppStructArray<Vector3>(verts.ToArray());
+        mesh.triangles = new Il2CppStructArray<int>(tris.ToArray());
+        mesh.uv = new Il2CppStructArray<Vector2>(AutoUV(verts));
+        mesh.RecalculateNormals();
         // A failure to generate tangents is swallowed. The mesh still works, only without
         // tangents.
         try
         {
-            val2.RecalculateTangents();
+            mesh.RecalculateTangents();
         }
         catch
         {
         }
-        val2.RecalculateBounds();
+        mesh.RecalculateBounds();
         // This flag keeps the shared mesh from being unloaded by an unused-asset sweep while it is
         // only referenced from these static fields.
-        val2.hideFlags = HideFlags.DontUnloadUnusedAsset;
-        return val2;
+        mesh.hideFlags = HideFlags.DontUnloadUnusedAsset;
+        return mesh;
     }
 
     // Generates UVs from the bounding box: flat pieces get a planar projection along their thinnest
@@ -303,61 +296,61 @@ internal static class Missile
         {
             return array;
         }
-        Vector3 val = v[0];
-        Vector3 val2 = v[0];
+        Vector3 min = v[0];
+        Vector3 max = v[0];
         foreach (Vector3 item in v)
         {
-            val = Vector3.Min(val, item);
-            val2 = Vector3.Max(val2, item);
+            min = Vector3.Min(min, item);
+            max = Vector3.Max(max, item);
         }
-        Vector3 val3 = val2 - val;
-        Vector3 val4 = (val + val2) * 0.5f;
-        float num = Mathf.Min(val3.x, Mathf.Min(val3.y, val3.z));
-        float num2 = Mathf.Max(val3.x, Mathf.Max(val3.y, val3.z));
+        Vector3 size = max - min;
+        Vector3 centre = (min + max) * 0.5f;
+        float thinnest = Mathf.Min(size.x, Mathf.Min(size.y, size.z));
+        float longest = Mathf.Max(size.x, Mathf.Max(size.y, size.z));
         // A piece counts as flat when its thinnest extent is under 18% of its longest. The fin,
         // for example, is 0.016 thick against roughly 0.5 long, so it gets a planar projection.
-        bool flag = num < num2 * 0.18f;
+        bool flat = thinnest < longest * 0.18f;
         for (int i = 0; i < v.Count; i++)
         {
-            Vector3 val5 = v[i] - val4;
-            if (flag)
+            Vector3 local = v[i] - centre;
+            if (flat)
             {
-                // Exact float comparison is fine here because num was chosen from these very
+                // Exact float comparison is fine here because thinnest was chosen from these very
                 // components. When two axes tie, Y wins first, then X.
-                if (val3.y == num)
+                if (size.y == thinnest)
                 {
-                    array[i] = new Vector2(val5.x, val5.z);
+                    array[i] = new Vector2(local.x, local.z);
                 }
-                else if (val3.x == num)
+                else if (size.x == thinnest)
                 {
-                    array[i] = new Vector2(val5.y, val5.z);
+                    array[i] = new Vector2(local.y, local.z);
                 }
                 else
                 {
-                    array[i] = new Vector2(val5.x, val5.y);
+                    array[i] = new Vector2(local.x, local.y);
                 }
             }
-            else if (val3.z >= val3.x && val3.z >= val3.y)
+            else if (size.z >= size.x && size.z >= size.y)
             {
-                Vector2 val6 = new Vector2(val5.x, val5.y);
+                Vector2 radial = new Vector2(local.x, local.y);
                 // The Z-long case covers the lathed body pieces, whose length runs along local +Z.
-                float num3 = val6.magnitude;
+                float radialLen = radial.magnitude;
                 // Angle times radius gives an arc length, so texel size stays roughly even around
                 // the circumference. The 0.05 floor keeps vertices near the axis, such as the nose
                 // point, from collapsing to a single U.
-                array[i] = new Vector2(Mathf.Abs(Mathf.Atan2(val5.y, val5.x)) * Mathf.Max(num3, 0.05f), val5.z);
+                array[i] = new Vector2(Mathf.Abs(Mathf.Atan2(local.y, local.x)) * Mathf.Max(radialLen, 0.05f), local.z);
             }
-            else if (val3.x >= val3.y)
+            else if (size.x >= size.y)
             {
-                Vector2 val7 = new Vector2(val5.y, val5.z);
-                float num4 = val7.magnitude;
-                array[i] = new Vector2(Mathf.Abs(Mathf.Atan2(val5.y, val5.z)) * Mathf.Max(num4, 0.05f), val5.x);
+                Vector2 radial = new Vector2(local.y, local.z);
+                float radialLen = radial.magnitude;
+                array[i] = new Vector2(Mathf.Abs(Mathf.Atan2(local.y, local.z)) * Mathf.Max(radialLen, 0.05f), local.x);
             }
             else
             {
-                Vector2 val8 = new Vector2(val5.x, val5.z);
-                float num5 = val8.magnitude;
-                array[i] = new Vector2(Mathf.Abs(Mathf.Atan2(val5.x, val5.z)) * Mathf.Max(num5, 0.05f), val5.y);
+                Vector2 radial = new Vector2(local.x, local.z);
+                float radialLen = radial.magnitude;
+                array[i] = new Vector2(Mathf.Abs(Mathf.Atan2(local.x, local.z)) * Mathf.Max(radialLen, 0.05f), local.y);
             }
         }
         return array;

@@ -534,15 +534,14 @@ namespace RadioStrike
             _flap = new GameObject("RadioStrike_NVG");
             UnityEngine.Object.DontDestroyOnLoad(_flap);
             var swing = new GameObject("Swing").transform;   // pivots on the hinge axis, at the bottom
-            UnityEngine.Transform swingRoot = swing;
-            GameObject P(string o, Mesh p, Material mat, Vector3 pos, Vector3 scale, Vector3 euler)
+            GameObject Piece(string name, Mesh mesh, Material mat, Vector3 pos, Vector3 scale, Vector3 euler)
             {
-                var g = new GameObject(o);
-                g.transform.SetParent(swingRoot, false);
+                var g = new GameObject(name);
+                g.transform.SetParent(swing, false);
                 g.transform.localPosition = pos;
                 g.transform.localRotation = Quaternion.Euler(euler);
                 g.transform.localScale = scale;
-                g.AddComponent<MeshFilter>().sharedMesh = p;
+                g.AddComponent<MeshFilter>().sharedMesh = mesh;
                 var mr = g.AddComponent<MeshRenderer>();
                 mr.sharedMaterial = mat;
                 mr.shadowCastingMode = ShadowCastingMode.Off;
@@ -554,16 +553,16 @@ namespace RadioStrike
             // Where the tubes sit relative to the hinge
             var tube = new Vector3(0f, -0.085f, -0.06f);
             var lie = new Vector3(90f, 0f, 0f);   // cylinders stand up by default
-            bool glass = false;
+            bool hasModel = false;
             try
             {
                 var kit = new GameObject("Binocular").transform;
-                kit.SetParent(swingRoot, false);
+                kit.SetParent(swing, false);
                 kit.localPosition = new Vector3(0f, -0.075f, 0.072f);
                 // When the model kit builds, it replaces the primitive tubes, bridge, knob, LED
                 // and dovetail. The arm and mount are always built.
-                glass = ModelKit.Build("nvg", kit, null);
-                if (glass)
+                hasModel = ModelKit.Build("nvg", kit, null);
+                if (hasModel)
                 {
                     foreach (var r in kit.GetComponentsInChildren<MeshRenderer>(true))
                     {
@@ -573,45 +572,45 @@ namespace RadioStrike
                 }
                 else UnityEngine.Object.Destroy(kit.gameObject);
             }
-            catch { glass = false; }
+            catch { hasModel = false; }
             // Without the kit, one tube set for each eye, 3.2 cm to either side of the centre
             // line.
-            foreach (float s in (glass ? new float[0] : new[] { -1f, 1f }))
+            foreach (float s in (hasModel ? new float[0] : new[] { -1f, 1f }))
             {
                 float sx = 0.032f * s;
-                P("Tube", _cyl, _housing, tube + new Vector3(sx, 0f, 0.10f),
+                Piece("Tube", _cyl, _housing, tube + new Vector3(sx, 0f, 0.10f),
                   new Vector3(.042f, .042f, .042f), lie);
-                P("Eyecup", _cyl, _rubber, tube + new Vector3(sx, 0f, 0.052f),
+                Piece("Eyecup", _cyl, _rubber, tube + new Vector3(sx, 0f, 0.052f),
                   new Vector3(.046f, .008f, .046f), lie);
-                P("FocusRing", _cyl, _rubber, tube + new Vector3(sx, 0f, 0.128f),
+                Piece("FocusRing", _cyl, _rubber, tube + new Vector3(sx, 0f, 0.128f),
                   new Vector3(.046f, .006f, .046f), lie);
-                P("Objective", _cyl, _housing, tube + new Vector3(sx, 0f, 0.150f),
+                Piece("Objective", _cyl, _housing, tube + new Vector3(sx, 0f, 0.150f),
                   new Vector3(.047f, .012f, .047f), lie);
-                P("Lens", _cyl, _lens, tube + new Vector3(sx, 0f, 0.1625f),
+                Piece("Lens", _cyl, _lens, tube + new Vector3(sx, 0f, 0.1625f),
                   new Vector3(.038f, .0015f, .038f), lie);
             }
-            if (!glass)
+            if (!hasModel)
             {
-                P("Bridge", _box, _housing, tube + new Vector3(0f, 0.004f, 0.10f),
+                Piece("Bridge", _box, _housing, tube + new Vector3(0f, 0.004f, 0.10f),
                   new Vector3(.03f, .03f, .06f), Vector3.zero);       // the nose piece between the eyes
-                P("PowerKnob", _cyl, _rubber, tube + new Vector3(0f, 0.024f, 0.09f),
+                Piece("PowerKnob", _cyl, _rubber, tube + new Vector3(0f, 0.024f, 0.09f),
                   new Vector3(.016f, .006f, .016f), Vector3.zero);
-                P("IRLed", _cyl, _lens, tube + new Vector3(0f, 0.004f, 0.131f),
+                Piece("IRLed", _cyl, _lens, tube + new Vector3(0f, 0.004f, 0.131f),
                   new Vector3(.010f, .0020f, .010f), lie);
             }
 
             // The arm down from the hinge, and the dovetail the goggles hang on
-            P("Arm", _box, _metal, new Vector3(0f, -0.040f, 0.022f),
+            Piece("Arm", _box, _metal, new Vector3(0f, -0.040f, 0.022f),
               new Vector3(.018f, .075f, .010f), new Vector3(-18f, 0f, 0f));
-            if (!glass)
-                P("Dovetail", _box, _metal, tube + new Vector3(0f, 0.022f, 0.085f),
+            if (!hasModel)
+                Piece("Dovetail", _box, _metal, tube + new Vector3(0f, 0.022f, 0.085f),
                   new Vector3(.020f, .012f, .030f), Vector3.zero);
 
             // The mount on the helmet: a shoe, then on the shoe the hinge
             var mount = new GameObject("Mount").transform;
             mount.SetParent(_flap.transform, false);
-            P("Shoe", _box, _metal, new Vector3(0f, 0.008f, -0.010f), new Vector3(.045f, .030f, .022f), Vector3.zero).transform.SetParent(mount, false);
-            P("Hinge", _cyl, _metal, Vector3.zero, new Vector3(.012f, .025f, .012f),
+            Piece("Shoe", _box, _metal, new Vector3(0f, 0.008f, -0.010f), new Vector3(.045f, .030f, .022f), Vector3.zero).transform.SetParent(mount, false);
+            Piece("Hinge", _cyl, _metal, Vector3.zero, new Vector3(.012f, .025f, .012f),
               new Vector3(0f, 0f, 90f)).transform.SetParent(mount, false);
 
             _flap.SetActive(false);

@@ -411,8 +411,7 @@ internal static class Pad
     {
         // Dividing by 32767 lets -32768 come out slightly below -1, so the clamp keeps the result
         // in -1..1.
-        float f = v / 32767f;
-        return Mathf.Clamp(f, -1f, 1f);
+        return Mathf.Clamp(v / 32767f, -1f, 1f);
     }
 
     private static bool ReadJoy(Dev d, float now, bool apply)
@@ -441,7 +440,7 @@ internal static class Pad
                 if (l.sqrMagnitude > 0.09f || r.sqrMagnitude > 0.09f || buttons != 0)
                     d.LastActive = now;
                 if (!apply) return true;
-                uint dp = buttons & ~d.LastButtons;
+                uint justPressed = buttons & ~d.LastButtons;
                 d.LastButtons = buttons;
                 Left = l; Right = r;
                 // Button bits 16 and 32 act as full trigger pulls, so a trigger given as buttons
@@ -451,10 +450,10 @@ internal static class Pad
                 LT = Mathf.Max(0, zt);
                 RT = Mathf.Max(0, -zt);
                 Boom = (buttons & 36u) != 0;
-                ArmPressed = (dp & 1u) != 0;
-                ExitPressed = (dp & 66u) != 0;
-                StartPressed = (dp & 136u) != 0;
-                ThermalPressed = (dp & 8u) != 0;
+                ArmPressed = (justPressed & 1u) != 0;
+                ExitPressed = (justPressed & 66u) != 0;
+                StartPressed = (justPressed & 136u) != 0;
+                ThermalPressed = (justPressed & 8u) != 0;
                 AbsoluteThrottle = false;
                 return true;
             }

@@ -75,12 +75,11 @@ internal static class SmokeCloud
             float dur = Mathf.Clamp(P.SmokeDuration, 0.2f, 20f);
 
             // A. "First clouds" — a handful of large puffs that roll up and spread right after landing (the air-strike burst).
-            Vector2 jitter = UnityEngine.Random.insideUnitCircle;
             // Only the direction of the random circle point is kept. The drift speed then comes
-            // from the 1.2–2.6 range on the next line. A zero-length jitter normalizes to zero,
+            // from the 1.2–2.6 range on the next line. A zero-length point normalizes to zero,
             // which means no drift.
-            Vector2 windJitter = jitter.normalized;
-            var roll = new Vector3(windJitter.x, 0f, windJitter.y) * UnityEngine.Random.Range(1.2f, 2.6f);
+            Vector2 windJitter = UnityEngine.Random.insideUnitCircle.normalized;
+            var wind = new Vector3(windJitter.x, 0f, windJitter.y) * UnityEngine.Random.Range(1.2f, 2.6f);
             for (int i = 0; i < 6; i++)
             {
                 var pos = SnapToGround(ground + Scatter(big * 0.8f)) + Vector3.up * 1.2f;
@@ -105,7 +104,7 @@ internal static class SmokeCloud
                 // The drift lasts for the emit duration plus the particle lifetime, and the
                 // destroy call below waits 8 seconds more. That way the clone stops moving before
                 // it is removed.
-                Drift(clone, roll, main.duration + main.startLifetimeMultiplier);
+                Drift(clone, wind, main.duration + main.startLifetimeMultiplier);
                 var em = ps.emission; em.enabled = true; em.rateOverTimeMultiplier = 1.2f;
                 ps.Play(true);
                 UnityEngine.Object.Destroy(clone, main.duration + main.startLifetimeMultiplier + 8f);
@@ -386,7 +385,7 @@ internal static class SmokeCloud
             if (d.Go == null || now > d.Until) { Drifters.RemoveAt(i); continue; }
             var t = d.Go.transform;
             // The move is scaled by dt so the drift speed is in units per second. For example, a
-            // roll of 2 units/s moves the cloud about 90 units over a 45-second duration.
+            // wind of 2 units/s moves the cloud about 90 units over a 45-second duration.
             t.position = t.position + d.Wind * dt;
         }
     }
@@ -439,14 +438,14 @@ internal static class SmokeCloud
         {
             var ps = all[i]; if (ps == null) continue;
             string oName = ps.gameObject.name ?? "";
-            var rend0 = ps.GetComponent<ParticleSystemRenderer>();
-            string matName0 = (rend0 != null && rend0.sharedMaterial != null) ? (rend0.sharedMaterial.name ?? "") : "";
-            if (Has(oName, "Smoke") || Has(matName0, "Smoke")) continue;                    // no smoke
+            var rend = ps.GetComponent<ParticleSystemRenderer>();
+            string matName = (rend != null && rend.sharedMaterial != null) ? (rend.sharedMaterial.name ?? "") : "";
+            if (Has(oName, "Smoke") || Has(matName, "Smoke")) continue;                     // no smoke
             if (Has(oName, "Spark") || Has(oName, "Debris") || Has(oName, "Dust")) continue; // no flying bits
             // the flame emitter itself: a looping fire source (named FIRE / FLAME / EXPLOSION on BaBaCorp effects).
-            int sc = (Has(oName, "Flame") || Has(matName0, "Flame")) ? 3 :
-                     (Has(oName, "Fire")  || Has(matName0, "Fire"))  ? 2 :
-                     (Has(oName, "Explosion") || Has(matName0, "Explosion")) ? 1 : 0;
+            int sc = (Has(oName, "Flame") || Has(matName, "Flame")) ? 3 :
+                     (Has(oName, "Fire")  || Has(matName, "Fire"))  ? 2 :
+                     (Has(oName, "Explosion") || Has(matName, "Explosion")) ? 1 : 0;
             // Only a strictly higher score replaces the best, so among ties the first emitter
             // found wins. An emitter that scores 0 is never chosen.
             if (sc > bestScore) { bestScore = sc; best = ps; }
@@ -574,12 +573,12 @@ internal static class SmokeCloud
             if (mat != null && !Has(shaderName, "Additive")
                 && !Has(matName, "Fire") && !Has(matName, "Spark") && !Has(matName, "Flash") && !Has(matName, "Glow"))
             {
-                bool add = false;
+                bool additive = false;
                 // The material's _Blend value is rounded, and 2 is treated as additive. Glowing
                 // additive emitters are therefore kept out of the opaque fallback even when the
                 // shader name doesn't say Additive.
-                try { if (mat.HasProperty("_Blend")) add = Mathf.RoundToInt(mat.GetFloat("_Blend")) == 2; } catch { }      // 2 = additive
-                if (!add)
+                try { if (mat.HasProperty("_Blend")) additive = Mathf.RoundToInt(mat.GetFloat("_Blend")) == 2; } catch { }      // 2 = additive
+                if (!additive)
                 {
                     float life = 0f; try { life = ps.main.startLifetimeMultiplier; } catch { }
                     // Among the fallback candidates the longest start lifetime wins. The first
