@@ -70,7 +70,7 @@ internal static class Bomber
                 tip - fwd * 680f  + up * 20f + lat * 45f,     // closing in, lower
                 tip,                                            // passes directly over the release point
                 tip + fwd * 680f  + up * 8f - lat * 30f * flip, // past, low, crossing to the other side
-                tip + fwd * 1280f + up * 60f - lat * ReleaseHeight * flip, // egress off in the distance
+                tip + fwd * 1280f + up * 60f - lat * 230f * flip, // egress off in the distance
                 tip + fwd * 1800f + up * 200f - lat * 680f * flip };       // ...climbing away
             // T holds path times in seconds relative to releaseTime and must stay strictly
             // increasing and the same length as P; PathAt and Tangent divide by their differences.
@@ -115,7 +115,7 @@ internal static class Bomber
         {
             AirSound.PathFn path = (float t, out Vector3 v) => PathAt(f, t, out v);
             float t0 = f.T[0], t1 = f.T[f.T.Length - 1] + 4f;
-            f.Air = new AirSound(path, t0, f.Release, Sfx.JetRoarClip(), 0.14f, 343f, estimateCaps: false);
+            f.Air = new AirSound(path, t0, f.Release, Sfx.JetRoarClip(), 0.14f, AirSound.SpeedOfSound, estimateCaps: false);
             Transform hd = BoneLib.Player.Head;
             // Without a player head the overhead waypoint stands in as the listener position.
             Vector3 head = hd != null ? hd.position : f.P[2];
@@ -129,7 +129,7 @@ internal static class Bomber
                 // pass: release time plus the path time of closest approach plus the sound travel
                 // time at 343 m/s, minus the clip's peak offset. Example: closest at +0.5 s and
                 // 686 m away, slot 0 gives wait = Release + 0.5 + 2 - 7.4 = Release - 4.9.
-                float wait = f.Release + tWhoosh + dWhoosh / 343f - FlybyPeak[slot];
+                float wait = f.Release + tWhoosh + dWhoosh / AirSound.SpeedOfSound - FlybyPeak[slot];
                 float offset = 0f, earliest = f.Release + t0;
                 // A clip may not start before the path's first time; if the computed start is
                 // earlier, the clip starts late and skips its head by the same amount so the peak
@@ -190,10 +190,10 @@ internal static class Bomber
         // Acceleration estimated over the finite-difference span plus gravity gives the lift direction,
         // which becomes the aircraft's up — so turns bank and pull-ups pitch.
         Vector3 acc = (vn - vp) / 0.6f + Vector3.up * 9.81f;
-        // despin is a slow two-sine wobble seeded per flight, used both as a small height bob and
+        // wobble is a slow two-sine sway seeded per flight, used both as a small height bob and
         // as extra pitch and roll.
-        float despin = Mathf.Sin((now + f.Seed) * 0.9f) * 0.5f + Mathf.Sin((now + f.Seed) * 2.3f) * 0.2f;
-        f.Root.transform.position = pos + Vector3.up * despin * 0.8f;
+        float wobble = Mathf.Sin((now + f.Seed) * 0.9f) * 0.5f + Mathf.Sin((now + f.Seed) * 2.3f) * 0.2f;
+        f.Root.transform.position = pos + Vector3.up * wobble * 0.8f;
         // Below 1 m/s there is no reliable heading, so only the position is updated and the last
         // rotation is kept.
         if (vel.sqrMagnitude < 1f) return;
@@ -203,7 +203,7 @@ internal static class Bomber
         // valid up vector.
         if (lift.sqrMagnitude < 0.01f) lift = Vector3.up;
         Quaternion attitude = Quaternion.LookRotation(fwd, lift.normalized)
-                              * Quaternion.Euler(despin * 0.6f, 0f, despin * 1.2f);
+                              * Quaternion.Euler(wobble * 0.6f, 0f, wobble * 1.2f);
         if (!f.HasRot || dt <= 0f) { f.LastRot = attitude; f.HasRot = true; }
         else f.LastRot = Quaternion.Slerp(f.LastRot, attitude, 1f - Mathf.Exp(-dt * 3f));
         f.Root.transform.rotation = f.LastRot;
@@ -291,9 +291,9 @@ internal static class Bomber
     {
         float ax = Mathf.Abs(x);
         float baseT = Mathf.Lerp(0.95f, 0.07f, ax / Span);
-        float duct = 1.55f * Mathf.Exp(-(x / 2.1f) * (x / 2.1f));
-        float uhf = 0.95f * Mathf.Exp(-((ax - 4.6f) / 1.5f) * ((ax - 4.6f) / 1.5f));
-        return baseT + duct + uhf;
+        float hump = 1.55f * Mathf.Exp(-(x / 2.1f) * (x / 2.1f));
+        float engineLobe = 0.95f * Mathf.Exp(-((ax - 4.6f) / 1.5f) * ((ax - 4.6f) / 1.5f));
+        return baseT + hump + engineLobe;
     }
 
     // Chordwise profile: 0 at trailing and leading edge, peaking in between.
@@ -436,9 +436,9 @@ internal static class Bomber
             // navigation lights at the wingtips and two flashing beacons on the centerline
             Box("NavLight", null, root, new Vector3(-25.4f, -0.38f, -7.6f), Vector3.one * 0.18f, Vector3.zero).GetComponent<MeshRenderer>().sharedMaterial = Fx.UnlitMaterial(new Color(1f, 0.12f, 0.08f)); // red, port wingtip
             Box("NavLight", null, root, new Vector3(25.4f, -0.38f, -7.6f), Vector3.one * 0.18f, Vector3.zero).GetComponent<MeshRenderer>().sharedMaterial = Fx.UnlitMaterial(new Color(0.15f, 1f, 0.3f)); // green, starboard
-            foreach (float by0 in new[] { 1.9f, -1.64f })
+            foreach (float beaconY in new[] { 1.9f, -1.64f })
             {
-                var bc = Box("Beacon", null, root, new Vector3(0f, by0, 3f), Vector3.one * 0.32f, Vector3.zero);
+                var bc = Box("Beacon", null, root, new Vector3(0f, beaconY, 3f), Vector3.one * 0.32f, Vector3.zero);
                 bc.GetComponent<MeshRenderer>().sharedMaterial = Fx.UnlitMaterial(new Color(1f, 0.08f, 0.05f));
                 f.Beacons.Add(bc.transform);
             }
@@ -452,10 +452,10 @@ internal static class Bomber
         // ---- cockpit glazing, either side of the centerline
         foreach (float s in new[] { -1f, 1f })
         {
-            float x = 7.7f, gx = 0.42f * s;
-            Box("Window", _glass, root, new Vector3(gx, TopY(gx, x) - 0.06f, x), new Vector3(0.62f, 0.10f, 0.85f), new Vector3(-30f, 14f * s, 0f));
-            float x2 = 7.0f, gx2 = 1.05f * s;
-            Box("SideWindow", _glass, root, new Vector3(gx2, TopY(gx2, x2) - 0.07f, x2), new Vector3(0.45f, 0.10f, 0.55f), new Vector3(-18f, 38f * s, 0f));
+            float z = 7.7f, gx = 0.42f * s;
+            Box("Window", _glass, root, new Vector3(gx, TopY(gx, z) - 0.06f, z), new Vector3(0.62f, 0.10f, 0.85f), new Vector3(-30f, 14f * s, 0f));
+            float z2 = 7.0f, gx2 = 1.05f * s;
+            Box("SideWindow", _glass, root, new Vector3(gx2, TopY(gx2, z2) - 0.07f, z2), new Vector3(0.45f, 0.10f, 0.55f), new Vector3(-18f, 38f * s, 0f));
         }
         Box("WindowFrame", _dark, root, new Vector3(0f, TopY(0f, 7.7f) - 0.02f, 7.7f), new Vector3(0.12f, 0.10f, 0.9f), new Vector3(-30f, 0f, 0f));
         Box("RefuelDoor", _edge, root, new Vector3(0f, TopY(0f, 5f) - 0.03f, 5f), new Vector3(0.7f, 0.06f, 0.9f), new Vector3(-14f, 0f, 0f));
@@ -527,9 +527,9 @@ internal static class Bomber
         // on top of the centre body and one beneath
         Box("NavLight", null, root, new Vector3(-25.6f, 0.05f, LeadingEdge(-25.6f) - 0.3f), Vector3.one * 0.18f, Vector3.zero).GetComponent<MeshRenderer>().sharedMaterial = Fx.UnlitMaterial(new Color(1.0f, 0.12f, 0.08f));
         Box("NavLight", null, root, new Vector3(25.6f, 0.05f, LeadingEdge(25.6f) - 0.3f), Vector3.one * 0.18f, Vector3.zero).GetComponent<MeshRenderer>().sharedMaterial = Fx.UnlitMaterial(new Color(0.15f, 1.0f, 0.30f));
-        foreach (float by0 in new[] { TopY(0f, 3f) + 0.05f, -0.5f })
+        foreach (float beaconY in new[] { TopY(0f, 3f) + 0.05f, -0.5f })
         {
-            var bcn = Box("Beacon", null, root, new Vector3(0f, by0, 3f), Vector3.one * 0.32f, Vector3.zero);
+            var bcn = Box("Beacon", null, root, new Vector3(0f, beaconY, 3f), Vector3.one * 0.32f, Vector3.zero);
             bcn.GetComponent<MeshRenderer>().sharedMaterial = Fx.UnlitMaterial(new Color(1f, 0.08f, 0.05f));
             f.Beacons.Add(bcn.transform);
         }

@@ -199,21 +199,21 @@ namespace RadioStrike
                 renderer.sharedMaterial = material;
             }
 
-            var body2 = chunk.AddComponent<Rigidbody>();
+            var body = chunk.AddComponent<Rigidbody>();
             var volume = scale.x * scale.y * scale.z;
             // Mass tracks volume but stays between 0.2 and 25. A 0.04 cube weighs 0.14 by volume
             // and so is raised to 0.2.
-            body2.mass = Mathf.Clamp(volume * 2200f, 0.2f, 25f); // light
-            body2.drag = 0.05f;
-            body2.angularDrag = 0.2f;
+            body.mass = Mathf.Clamp(volume * 2200f, 0.2f, 25f); // light
+            body.drag = 0.05f;
+            body.angularDrag = 0.2f;
 
             // Mostly up and out, like spalling.
             var horizontal = Random.insideUnitCircle.normalized;
             // The horizontal part is normalised, so when insideUnitCircle returns zero the chunk
             // just goes straight up the normal.
             var direction = (batch.Up * Random.Range(0.7f, 1.6f) + new Vector3(horizontal.x, 0f, horizontal.y) * Random.Range(0.3f, 1f)).normalized;
-            body2.velocity = direction * Random.Range(6f, 17f) * batch.SpeedScale;
-            body2.angularVelocity = Random.insideUnitSphere * 15f;
+            body.velocity = direction * Random.Range(6f, 17f) * batch.SpeedScale;
+            body.angularVelocity = Random.insideUnitSphere * 15f;
 
             // Lifetime is never below 2 s, and each chunk varies it by 20% either way so a batch
             // does not vanish all at once.
@@ -306,7 +306,7 @@ namespace RadioStrike
                 // 1. The game's ImpactProperties -> SurfaceData: a per-SURFACE name and particle tint,
                 //    one colour per slate/brick/wood panel rather than a random pixel out of a texture.
                 //    Null = unknown to that table (Terrain...).
-                Color? surfaceName = null;
+                Color? surfaceTint = null;
                 try
                 {
                     var props = collider.GetComponent<ImpactProperties>() ?? collider.GetComponentInParent<ImpactProperties>();
@@ -319,7 +319,7 @@ namespace RadioStrike
                         var c = data.ParicleColorTint;
                         // Tints that are nearly transparent, pure white or pure black are treated
                         // as unset and skipped.
-                        if (c.a > 0.05f && !IsNearWhite(c) && !IsNearBlack(c)) surfaceName = c;
+                        if (c.a > 0.05f && !IsNearWhite(c) && !IsNearBlack(c)) surfaceTint = c;
                     }
                 }
                 catch { }
@@ -374,7 +374,7 @@ namespace RadioStrike
                 s.Color = ColorFromName(s.Name)
                           ?? ColorFromName((Object)material != null ? material.name : null)
                           ?? ColorFromName(collider.name)
-                          ?? surfaceName
+                          ?? surfaceTint
                           ?? (material != null && TryMaterialColor(material, out var c3) ? c3 : s.Color);
 
                 s.Flat = LitMaterial(s.Color, tex);
@@ -438,10 +438,9 @@ namespace RadioStrike
             if (Tinted.TryGetValue(id, out var cached) && cached != null) return cached;
             try
             {
-                var copy = new Material(m);
+                cached = new Material(m);
                 // Kept across unused-asset unloads, because chunks and the cache keep using it.
-                copy.hideFlags = HideFlags.DontUnloadUnusedAsset;
-                cached = copy;
+                cached.hideFlags = HideFlags.DontUnloadUnusedAsset;
                 // Both colour properties are darkened to 65% when both exist, whichever one the
                 // shader reads.
                 if (cached.HasProperty("_BaseColor")) cached.SetColor("_BaseColor", cached.GetColor("_BaseColor") * 0.65f);
@@ -467,10 +466,9 @@ namespace RadioStrike
             if (LitCache.TryGetValue(key, out var cached) && cached != null) return cached;
             try
             {
-                var material = new Material(shader);
-                material.hideFlags = HideFlags.DontUnloadUnusedAsset;
-                material.name = "RadioStrike_Debris";
-                cached = material;
+                cached = new Material(shader);
+                cached.hideFlags = HideFlags.DontUnloadUnusedAsset;
+                cached.name = "RadioStrike_Debris";
 
                 // On a texture the colour only nudges the tint, so the texture's own colours show through.
                 var tint = tex != null ? Color.Lerp(Color.white, c, 0.25f) * 0.85f : c;

@@ -110,12 +110,12 @@ namespace RadioStrike
             }
             // The start cap is wound opposite to the end cap so each disc faces outward along its
             // own end of the axis.
-            foreach ((float f, bool opened) in new[] { (from, false), (to, true) })
+            foreach ((float f, bool atEnd) in new[] { (from, false), (to, true) })
             {
-                if (opened ? !capEnd : !capStart) continue;
+                if (atEnd ? !capEnd : !capStart) continue;
                 // Cap rims get their own copies of the rim vertices rather than reusing the ring
                 // ones, so the disc does not share vertices with the side wall.
-                int cNear = v.Count;
+                int centre = v.Count;
                 v.Add(new Vector3(0f, 0f, f * length));
                 int rimNear = v.Count;
                 float rr = r(f);
@@ -126,8 +126,8 @@ namespace RadioStrike
                 }
                 for (int s = 0; s < Sides; s++)
                 {
-                    if (opened) { t.Add(cNear); t.Add(rimNear + s); t.Add(rimNear + s + 1); }
-                    else { t.Add(cNear); t.Add(rimNear + s + 1); t.Add(rimNear + s); }
+                    if (atEnd) { t.Add(centre); t.Add(rimNear + s); t.Add(rimNear + s + 1); }
+                    else { t.Add(centre); t.Add(rimNear + s + 1); t.Add(rimNear + s); }
                 }
             }
             return Missile.Build(v, t, "RadioStrike_FighterPart");
@@ -264,13 +264,13 @@ namespace RadioStrike
             Part("Radome", radome, dark, model).transform.localScale = new Vector3(
                 kind == Kind.NextGen ? 1.25f : 1.1f, sp.FlatY, 1f);
 
-            // This is a length along the body, not a fraction: L * (NoseStart - 0.08), the same
-            // spot the canopy is placed in Build.
-            float noseFrac = L * (sp.NoseStart - 0.08f);
+            // This is a length along the body: L * (NoseStart - 0.08), the same spot the canopy
+            // is placed in Build.
+            float canopyZ = L * (sp.NoseStart - 0.08f);
             // Same height as the canopy in Build, so the frame hoops sit around the glass.
             float canopyY = R * sp.FlatY * 0.72f;
             foreach (float f in new[] { 0.5f, 1.4f, 2.4f })
-                Part("CanopyFrame", _frame, _black, model).transform.localPosition = new Vector3(0f, canopyY, noseFrac + f);
+                Part("CanopyFrame", _frame, _black, model).transform.localPosition = new Vector3(0f, canopyY, canopyZ + f);
 
             foreach (float side in new[] { -1f, 1f })
             {
@@ -364,16 +364,16 @@ namespace RadioStrike
                 // A single engine sits on the centreline; with two, index 0 goes left and 1 goes
                 // right.
                 float ex = sp.Engines == 1 ? 0f : (i == 0 ? -sp.EngineX : sp.EngineX);
-                GameObject rk = Part("NozzleRing", _ring, dark, model);
-                rk.transform.localPosition = new Vector3(ex, sp.Nacelles ? -R * 0.3f : 0f, -0.75f);
-                rk.transform.localScale = new Vector3(sp.NozzleR, sp.NozzleR, 1f);
+                GameObject ring = Part("NozzleRing", _ring, dark, model);
+                ring.transform.localPosition = new Vector3(ex, sp.Nacelles ? -R * 0.3f : 0f, -0.75f);
+                ring.transform.localScale = new Vector3(sp.NozzleR, sp.NozzleR, 1f);
             }
 
             if (sp.Nacelles)
             {
-                GameObject sk = Part("Stinger", _stinger, dark, model);
-                sk.transform.localPosition = new Vector3(0f, 0f, -0.2f);
-                sk.transform.localRotation = Quaternion.Euler(0f, 180f, 0f);
+                GameObject stinger = Part("Stinger", _stinger, dark, model);
+                stinger.transform.localPosition = new Vector3(0f, 0f, -0.2f);
+                stinger.transform.localRotation = Quaternion.Euler(0f, 180f, 0f);
             }
         }
 
@@ -459,11 +459,11 @@ namespace RadioStrike
                         // DontUnloadUnusedAsset keeps the cached copy alive while no renderer uses
                         // it, so it is not unloaded between spawns.
                         tinted = new Material(mat) { name = mat.name + "_Aggressor", hideFlags = HideFlags.DontUnloadUnusedAsset };
-                        Color warm = new(0.58f, 0.62f, 0.70f, 1f);
+                        Color tint = new(0.58f, 0.62f, 0.70f, 1f);
                         // Both colour properties are tinted because shaders differ in which one
                         // they expose.
-                        if (tinted.HasProperty("_BaseColor")) tinted.SetColor("_BaseColor", tinted.GetColor("_BaseColor") * warm);
-                        if (tinted.HasProperty("_Color")) tinted.SetColor("_Color", tinted.GetColor("_Color") * warm);
+                        if (tinted.HasProperty("_BaseColor")) tinted.SetColor("_BaseColor", tinted.GetColor("_BaseColor") * tint);
+                        if (tinted.HasProperty("_Color")) tinted.SetColor("_Color", tinted.GetColor("_Color") * tint);
                         EnemyMats[key] = tinted;
                     }
                     mr.sharedMaterial = tinted;
@@ -596,16 +596,16 @@ namespace RadioStrike
                     GameObject nacelle = Part("Nacelle", m[4], mt[1], model);
                     nacelle.transform.localPosition = new Vector3(ex, -sp.Rad * 0.3f, -0.4f);
                 }
-                GameObject ns = Part("Nozzle", _nozzle, _metal, model);
-                ns.transform.localPosition = new Vector3(ex, sp.Nacelles ? -sp.Rad * 0.3f : 0f, -0.55f);
-                ns.transform.localScale = new Vector3(sp.NozzleR, sp.NozzleR, 1f);
+                GameObject nozzle = Part("Nozzle", _nozzle, _metal, model);
+                nozzle.transform.localPosition = new Vector3(ex, sp.Nacelles ? -sp.Rad * 0.3f : 0f, -0.55f);
+                nozzle.transform.localScale = new Vector3(sp.NozzleR, sp.NozzleR, 1f);
 
                 // Afterburner: elongated cone with a hot white core, shadows off.
                 GameObject flame = Part("Afterburner", _flame, Fx.UnlitMaterial(new Color(1.0f, 0.6f, 0.22f)), model);
                 flame.GetComponent<MeshRenderer>().shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 // The flame starts at the nozzle and is turned 180 degrees so its cone points
                 // rearward.
-                flame.transform.localPosition = ns.transform.localPosition;
+                flame.transform.localPosition = nozzle.transform.localPosition;
                 flame.transform.localRotation = Quaternion.Euler(0f, 180f, 0f);
                 flame.transform.localScale = new Vector3(sp.NozzleR * 0.85f, sp.NozzleR * 0.85f, 2.2f);
                 GameObject core = Part("Core", _flame, Fx.UnlitMaterial(new Color(1.0f, 0.93f, 0.78f)), flame.transform);

@@ -166,7 +166,7 @@ namespace RadioStrike
             // Notifies only on an actual change, and only for a joined player, so the periodic
             // rules resend does not repeat the popup.
             if (allowed != _hostAllowsPilots && InLobby && !IsHost)
-                Denials.Enqueue(allowed ? "+The host lets you fly FPV drones in this lobby." : "-The host turned off FPV drones for players.");
+                Notices.Enqueue(allowed ? "+The host lets you fly FPV drones in this lobby." : "-The host turned off FPV drones for players.");
             _hostAllowsPilots = allowed;
         }
 
@@ -177,14 +177,14 @@ namespace RadioStrike
         public static void SetAllowedByHost(bool allowed)
         {
             if (allowed != _allowedByHost && InLobby && !IsHost)
-                Denials.Enqueue(allowed ? "+The host gave you the radio. Hand to your ear + trigger to call strikes." : "-The host took the radio away.");
+                Notices.Enqueue(allowed ? "+The host gave you the radio. Hand to your ear + trigger to call strikes." : "-The host took the radio away.");
             _allowedByHost = allowed;
         }
 
         public static void ReceiveDeny(string reason)
         {
             // The "-" prefix marks it as a refusal for Tick's popup.
-            if (!string.IsNullOrEmpty(reason)) Denials.Enqueue("-" + reason);
+            if (!string.IsNullOrEmpty(reason)) Notices.Enqueue("-" + reason);
         }
 
         public static void RulesChanged() { _rulesDirty = true; }
@@ -458,7 +458,7 @@ namespace RadioStrike
                 while (Requests.TryDequeue(out var r))
                     try { HandleRequest(r); } catch (System.Exception e) { Main.Log.Warning("Strike request failed: " + e.Message); }
                 // Messages for this machine: denials and the host's rule changes.
-                while (Denials.TryDequeue(out var why))
+                while (Notices.TryDequeue(out var why))
                 {
                     // Each message carries a leading "+" or "-", which is cut off before display
                     // and picks the title and icon.
@@ -489,7 +489,7 @@ namespace RadioStrike
 
         // Messages for this machine, starting with "+" when something was granted and "-"
         // when refused, e.g. "Out of range".
-        private static readonly ConcurrentQueue<string> Denials = new();
+        private static readonly ConcurrentQueue<string> Notices = new();
 
         public static void Clear()
         {

@@ -282,7 +282,7 @@ namespace RadioStrike
                 // The ground probe starts 40 m above the point and reaches 80 m below it, using a
                 // different layer mask from the other probes. If nothing is hit, the point stays
                 // at head height.
-                if (Physics.Raycast(tgt + Vector3.up * 40f, Vector3.down, out var h0, 120f, -257, QueryTriggerInteraction.Ignore)) tgt = h0.point;
+                if (Physics.Raycast(tgt + Vector3.up * 40f, Vector3.down, out var groundHit, 120f, -257, QueryTriggerInteraction.Ignore)) tgt = groundHit.point;
                 CallSpecial(Settings.CurrentStrike, tgt, dir);
                 return;
             }
@@ -294,24 +294,24 @@ namespace RadioStrike
                 Vector3 d = head.forward; d.y = 0;
                 if (d.sqrMagnitude < 0.001f) d = Vector3.forward;
                 d = d.normalized;
-                Vector3 t2 = head.position + d * metres;
-                if (Physics.Raycast(t2 + Vector3.up * 30f, Vector3.down, out var h2, 80f, AimMask, QueryTriggerInteraction.Ignore)) t2 = h2.point;
-                Net.RequestStrike(Settings.CurrentStrike, t2, d);
+                Vector3 requestTarget = head.position + d * metres;
+                if (Physics.Raycast(requestTarget + Vector3.up * 30f, Vector3.down, out var requestHit, 80f, AimMask, QueryTriggerInteraction.Ignore)) requestTarget = requestHit.point;
+                Net.RequestStrike(Settings.CurrentStrike, requestTarget, d);
                 Notify("Fire mission sent", "Waiting on the host.", NotificationType.Information, 1.5f);
                 return;
             }
 
-            Vector3 dir2 = head.forward; dir2.y = 0;
-            if (dir2.sqrMagnitude < 0.001f) dir2 = Vector3.forward;
-            dir2 = dir2.normalized;
+            Vector3 facing = head.forward; facing.y = 0;
+            if (facing.sqrMagnitude < 0.001f) facing = Vector3.forward;
+            facing = facing.normalized;
 
-            Vector3 target = head.position + dir2 * metres;
+            Vector3 target = head.position + facing * metres;
             // Snap to whatever is under it so a wall does not eat the barrage.
             if (Physics.Raycast(target + Vector3.up * 30f, Vector3.down, out var hit, 80f, AimMask, QueryTriggerInteraction.Ignore))
                 target = hit.point;
 
             var p = Settings.For(Settings.CurrentStrike);
-            var strike = Strike.Call(Settings.CurrentStrike, target, dir2, head.position);
+            var strike = Strike.Call(Settings.CurrentStrike, target, facing, head.position);
             _readyAt = strike.EndTime + Mathf.Max(0f, p.Cooldown.Value);
             Notify("Shot, over", $"{StrikeProfile.For(Settings.CurrentStrike).Name} inbound {metres:0} m ahead.", NotificationType.Success, 2f);
         }
@@ -376,7 +376,7 @@ namespace RadioStrike
             Notify(title, msg, type, duration, false);
         }
 
-        internal static void Notify(string t, string m, bool bad, float s) => Notify(t, m, bad ? NotificationType.Warning : NotificationType.Information, s);
+        internal static void Notify(string title, string message, bool bad, float seconds) => Notify(title, message, bad ? NotificationType.Warning : NotificationType.Information, seconds);
 
         internal static void Notify(string title, string msg, NotificationType type,
                                     float duration, bool force)

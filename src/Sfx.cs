@@ -484,17 +484,17 @@ internal static class Sfx
         // The crossfade length is half a second at 44100 Hz. The first 22050 samples are blended
         // with the last 22050, and then the tail is dropped. As a result, the clip's end runs
         // straight into its blended start when looped, and the loop is 4.0 - 0.5 = 3.5 s long.
-        int x = 22050;
-        for (i = 0; i < x; i++)
+        int fade = 22050;
+        for (i = 0; i < fade; i++)
         {
-            float w = i / (float)x;
-            // At i = 0 the sample comes wholly from the dropped tail, and at i = x it comes wholly
+            float w = i / (float)fade;
+            // At i = 0 the sample comes wholly from the dropped tail, and at i = fade it comes wholly
             // from the head. This means the join at the loop point is continuous on both sides.
-            d[i] = d[i] * w + d[d.Length - x + i] * (1f - w);
+            d[i] = d[i] * w + d[d.Length - fade + i] * (1f - w);
         }
-        // This needs d.Length > x, which holds only because Buf(4f) gives 176400 samples. A clip
+        // This needs d.Length > fade, which holds only because Buf(4f) gives 176400 samples. A clip
         // shorter than 0.5 s would give a negative length here.
-        var loop = new float[d.Length - x];
+        var loop = new float[d.Length - fade];
         Array.Copy(d, loop, loop.Length);
         return ToClip("RS_JetRoar", loop);
     }

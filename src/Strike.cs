@@ -110,9 +110,9 @@ internal sealed class Strike
         // added on top. For example, a 3 s fall with a 4 s clip gives a first round at 4.1 s.
         float time = (incClip != null ? Mathf.Max(profile.FallTime, incClip.length) : profile.FallTime) + 0.1f;
         if (profile.IsNuke && Settings.JetFlyby.Value)
-            time += 4.2f;
+            time += Jet.Lead;
         if (type == StrikeType.PrecisionBomb && Settings.BomberFlyby.Value)
-            time += 9.4f;
+            time += Bomber.Lead;
         for (int i = 0; i < rounds; i++)
         {
             Vector3 at;
@@ -150,8 +150,8 @@ internal sealed class Strike
         float fall = incClip != null ? Mathf.Max(profile.FallTime, incClip.length) : profile.FallTime;
         // A receiver works out the flyby from the times alone: it needs Times[0] to exceed the
         // fall by the flyby lead, with 0.05 s of slack for float error.
-        bool flyby = profile.IsNuke && plan.Times.Length > 0 && plan.Times[0] - fall >= 4.2f - 0.05f;
-        bool bomber = plan.Type == StrikeType.PrecisionBomb && plan.Times.Length > 0 && plan.Times[0] - fall >= 9.4f - 0.05f;
+        bool flyby = profile.IsNuke && plan.Times.Length > 0 && plan.Times[0] - fall >= Jet.Lead - 0.05f;
+        bool bomber = plan.Type == StrikeType.PrecisionBomb && plan.Times.Length > 0 && plan.Times[0] - fall >= Bomber.Lead - 0.05f;
         for (int i = 0; i < plan.Impacts.Length; i++)
         {
             Vector3 impact = plan.Impacts[i];
@@ -164,9 +164,9 @@ internal sealed class Strike
                 toward = plan.Aim.sqrMagnitude > 0.001f ? plan.Aim : Vector3.forward;
             // Launch point: behind the impact along the line of fire, placed for a jet or bomber drop where there is one.
             Vector3 launch = flyby
-                ? impact - toward * 130f + Vector3.up * 85f
+                ? impact - toward * Jet.ReleaseBack + Vector3.up * Jet.ReleaseHeight
                 : bomber
-                    ? impact - toward * 560f + Vector3.up * 230f
+                    ? impact - toward * Bomber.ReleaseBack + Vector3.up * Bomber.ReleaseHeight
                     : impact - toward * 45f + Vector3.up * 160f;
             strike._rounds.Add(new Round
             {
@@ -208,13 +208,13 @@ internal sealed class Strike
         if (plan.Type == StrikeType.Artillery || plan.Type == StrikeType.Mortar)
         {
             Transform head = BoneLib.Player.Head;
-            Vector3 guns = head != null ? head.position : plan.Caller;
+            Vector3 listener = head != null ? head.position : plan.Caller;
             Vector3 towardGuns = -(plan.Target - plan.Caller).WithY(0f);
             AudioClip sound = plan.Type == StrikeType.Mortar ? CustomSounds.Get("mortarlaunch") : null;
             if (sound != null)
-                Sfx.GunsFiring(sound, guns, towardGuns);
+                Sfx.GunsFiring(sound, listener, towardGuns);
             else
-                Sfx.DistantGuns(guns, towardGuns);
+                Sfx.DistantGuns(listener, towardGuns);
         }
         return strike;
     }
@@ -409,7 +409,7 @@ internal sealed class Strike
                 SmokeCloud.Seep(go, p, radius, P);
             }
         }
-        bool atmosphere = _profile.IsNuke
+        bool spawned = _profile.IsNuke
             ? Effects.SpawnNuke(p, _size, P, Smoke)
             : Effects.SpawnExplosion(_profile.Effect, p, boom != null, 1f, 1f, P, Smoke, 3f);
         if (boom != null)
@@ -423,7 +423,7 @@ internal sealed class Strike
         }
 
         // No effect spawned: a simple fallback explosion.
-        if (!atmosphere)
+        if (!spawned)
         {
             Fx.Explosion(p, Mathf.Min(radius, 14f));
             if (boom == null)
@@ -443,7 +443,7 @@ internal sealed class Strike
         catch { }
 
         if (Settings.DebugLogging.Value)
-            Main.Log.Msg($"{_profile.Name} hit {dist:0} m away (sound delay {dist / 343f:0.00}s), spawned={atmosphere}, dmg x{P.Damage:0.##}, radius x{P.Radius:0.##}, loud {P.Loudness:0.##}");
+            Main.Log.Msg($"{_profile.Name} hit {dist:0} m away (sound delay {dist / AirSound.SpeedOfSound:0.00}s), spawned={spawned}, dmg x{P.Damage:0.##}, radius x{P.Radius:0.##}, loud {P.Loudness:0.##}");
     }
 
     /// <summary>The blast sound: close to the player, one of the profile's close sounds may replace or join the default.</summary>

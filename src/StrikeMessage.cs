@@ -63,7 +63,7 @@ public class StrikeNetData : INetSerializable
     /// </summary>
     internal static StrikeNetData From(StrikePlan p)
     {
-        StrikeParams X = p.Params ?? StrikeParams.From(p.Type);
+        StrikeParams prm = p.Params ?? StrikeParams.From(p.Type);
         return new StrikeNetData
         {
             Type = (byte)p.Type,
@@ -73,16 +73,16 @@ public class StrikeNetData : INetSerializable
             NukeSize = p.NukeSize,
             Impacts = p.Impacts,
             Times = p.Times,
-            Damage = X.Damage,
-            Force = X.Force,
-            Radius = X.Radius,
-            Loudness = X.Loudness,
-            SoundRange = X.SoundRange,
-            Debris = X.Debris,
-            SmokeAmount = X.SmokeAmount,
-            SmokeSeconds = X.SmokeSeconds,
-            SmokeDuration = X.SmokeDuration,
-            GroundSmoke = X.GroundSmoke,
+            Damage = prm.Damage,
+            Force = prm.Force,
+            Radius = prm.Radius,
+            Loudness = prm.Loudness,
+            SoundRange = prm.SoundRange,
+            Debris = prm.Debris,
+            SmokeAmount = prm.SmokeAmount,
+            SmokeSeconds = prm.SmokeSeconds,
+            SmokeDuration = prm.SmokeDuration,
+            GroundSmoke = prm.GroundSmoke,
         };
     }
 
