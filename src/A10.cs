@@ -90,14 +90,14 @@ namespace RadioStrike
             catch (System.Exception ex) { Main.Log.Warning("A-10: " + ex.Message); return false; }
         }
 
-        public static void Remote(byte sender, Vector3 target, Vector3 dir, float f)
+        public static void Remote(byte sender, Vector3 target, Vector3 dir, float seed)
         {
             // Dropped once two runs are already flying here, which caps the load from other
             // players' calls.
             if (!Settings.Enabled.Value || Runs.Count > 1) return;
             dir.y = 0;
             dir = dir.sqrMagnitude > 0.001f ? dir.normalized : Vector3.forward;
-            Start(target, dir, Mathf.RoundToInt(f));
+            Start(target, dir, Mathf.RoundToInt(seed));
             Radio.Notify("A-10", Net.PlayerName(sender) + " called in an A-10 gun run.", NotificationType.Information, 2.5f);
         }
 
@@ -147,7 +147,7 @@ namespace RadioStrike
             {
                 var rr = r;
                 r.Air = new AirSound((float t, out Vector3 v) => Path(rr, t, out v), 0f, r.T0,
-                    Sfx.JetRoarClip(), 0.35f, 343f, false);
+                    Sfx.JetRoarClip(), 0.35f, AirSound.SpeedOfSound, false);
             }
             catch { }
             Place(r, 0f);

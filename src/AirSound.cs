@@ -35,7 +35,7 @@ namespace RadioStrike
         /// <param name="tMin">Global time at which the path starts; the source is placed there.</param>
         /// <param name="release">Release time in seconds.</param>
         public AirSound(PathFn path, float tMin, float release, AudioClip loop,
-                        float loopVolume, float soundSpeed = 343f, bool background = false, bool estimateCaps = true)
+                        float loopVolume, float soundSpeed = SpeedOfSound, bool background = false, bool estimateCaps = true)
         {
             _background = background;
 

@@ -82,12 +82,12 @@ namespace RadioStrike
             double[] f = { 70.8, 71.3, 71.9, 72.4, 70.5, 72.9, 71.6, 72.1,
                            70.2, 73.2, 71.1, 72.6 };
             var ph  = new double[f.Length];
-            var dep = new double[f.Length];
+            var driftPhase = new double[f.Length];
             for (int i = 0; i < f.Length; i++)
             {
                 // Random start phases and drift phases keep the partials from lining up at t = 0.
                 ph[i]  = r.NextDouble() * 6.283;
-                dep[i] = r.NextDouble() * 6.283;
+                driftPhase[i] = r.NextDouble() * 6.283;
             }
             float n1A = 0, n1B = 0, n2A = 0, n2B = 0, murmur = 0;
             for (int i = 0; i < b.Length; i++)
@@ -98,7 +98,7 @@ namespace RadioStrike
                 {
                     // Each partial drifts in pitch by up to ±0.4% at its own rate, between about
                     // 0.21 and 0.62 Hz, so the beating never repeats exactly.
-                    double fk = f[k] * (1.0 + 0.004 * Math.Sin(t * (0.21 + k * 0.037) * 6.283 + dep[k]));
+                    double fk = f[k] * (1.0 + 0.004 * Math.Sin(t * (0.21 + k * 0.037) * 6.283 + driftPhase[k]));
                     // Phase is accumulated sample by sample rather than computed as f*t, so
                     // changing the frequency stays continuous and does not jump.
                     ph[k] += 6.283185307 * fk / Sr;

@@ -41,7 +41,7 @@ namespace RadioStrike
                 Volume  = volume,
                 MinDist = minDistance,
                 Pitch   = pitch,
-                Due     = Time.time + dist / 343f
+                Due     = Time.time + dist / AirSound.SpeedOfSound
             });
         }
 
@@ -92,7 +92,7 @@ namespace RadioStrike
 
             // farther sounds lose their highs
             go.AddComponent<AudioLowPassFilter>().cutoffFrequency =
-                Mathf.Clamp(22000f * Mathf.Pow(30f / Mathf.Max(30f, dist), 1f), 500f, 22000f);
+                Mathf.Clamp(22000f * (30f / Mathf.Max(30f, dist)), 500f, 22000f);
             src.Play();
 
             // Pitch changes playback length; the extra 0.2 s lets the tail finish before the

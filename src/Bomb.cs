@@ -176,10 +176,8 @@ internal static class Bomb
             if (_body == null) _body = BodyMesh();
             if (_fin == null) _fin = FinMesh();
             if (_cube == null) _cube = CubeMesh();
-            // Radius (0.4) doubles as a colour channel and a paint parameter here, so changing
-            // Radius also changes these materials.
-            if (_skin == null) _skin = Perf.Lite ? Missile.Paint(new Color(Radius, 0.42f, 0.38f), 0.35f, Radius, Color.black) : BombSkin.BodyMaterial();
-            if (_metal == null) _metal = Perf.Lite ? Missile.Paint(new Color(0.3f, 0.31f, 0.3f), Radius, 0.6f, Color.black) : BombSkin.PartMaterial();
+            if (_skin == null) _skin = Perf.Lite ? Missile.Paint(new Color(0.4f, 0.42f, 0.38f), 0.35f, 0.4f, Color.black) : BombSkin.BodyMaterial();
+            if (_metal == null) _metal = Perf.Lite ? Missile.Paint(new Color(0.3f, 0.31f, 0.3f), 0.4f, 0.6f, Color.black) : BombSkin.PartMaterial();
         }
         catch (System.Exception e) { if (Settings.DebugLogging.Value) Main.Log.Warning("Bomb skin failed: " + e.Message); }
     }
@@ -190,8 +188,8 @@ internal static class Bomb
         {
             Warmup();   // no-op once the caches are built
             // Dark gunmetal fallbacks if the skins could not be built.
-            if (_skin == null) _skin = Missile.Paint(new Color(0.085f, 0.09f, 0.088f), Radius, 0.3f, Color.black);
-            if (_metal == null) _metal = Missile.Paint(new Color(0.11f, 0.115f, 0.11f), 0.35f, Radius, Color.black);
+            if (_skin == null) _skin = Missile.Paint(new Color(0.085f, 0.09f, 0.088f), 0.4f, 0.3f, Color.black);
+            if (_metal == null) _metal = Missile.Paint(new Color(0.11f, 0.115f, 0.11f), 0.35f, 0.4f, Color.black);
             if (_plain == null) _plain = Missile.Paint(new Color(0.1f, 0.105f, 0.1f), 0.3f, 0.35f, Color.black);
             // _fin, _metal and _cube are not checked, so fins and plates can be left without a
             // mesh while the body still builds.
@@ -212,12 +210,12 @@ internal static class Bomb
                 // Fins sit at 45 degrees off the strakes, which are at 0, 90, 180 and 270.
                 Part(_fin, _metal, model).transform.localRotation = Quaternion.Euler(0, 0, 45f + i * 90f);
                 // Root plate under each fin.
-                Transform center = new GameObject("FinRoot").transform;
-                center.SetParent(model, false);
-                center.localRotation = Quaternion.Euler(0, 0, 45f + i * 90f);
+                Transform finRoot = new GameObject("FinRoot").transform;
+                finRoot.SetParent(model, false);
+                finRoot.localRotation = Quaternion.Euler(0, 0, 45f + i * 90f);
                 // The root plate sits at radius 0.36, below the fin's inner edge at 0.32 plus the
                 // plate's half height, so it lies against the body.
-                GameObject plate = Part(_cube, _plain ?? _metal, center);
+                GameObject plate = Part(_cube, _plain ?? _metal, finRoot);
                 plate.transform.localPosition = new Vector3(0, 0.36f, 0.496f);
                 plate.transform.localScale = new Vector3(0.11f, 0.06f, 0.5f);
             }

@@ -12,7 +12,7 @@ internal static class BombCam
     private static Vector3 _launch, _impact, _ground, _side;
     private static float _launchTime, _impactTime, _endTime;
     private static bool _cut;
-    private static Vector3 _lastBomb, _lastDir;
+    private static Vector3 _lastCamPos, _lastDir;
     private static Quaternion _lastRot = Quaternion.identity;
 
     public static bool Active => _go != null;
@@ -27,7 +27,7 @@ internal static class BombCam
             _launchTime = launchTime; _impactTime = impactTime;
             _endTime = impactTime + 3.5f;
             _cut = false;
-            _lastBomb = bomb.position;
+            _lastCamPos = bomb.position;
             // Ground station: up-range of the impact and off to a random side.
             Vector3 along = VecExt.WithY(impact - launch, 0f);
             // Below 1 m of horizontal travel there is no reliable heading, so world forward is
@@ -151,7 +151,7 @@ internal static class BombCam
     private static void Place(float now)
     {
         if (_cam == null) return;
-        var go = _go.transform;
+        var tr = _go.transform;
         if (_bomb != null && now < _impactTime)
         {
             // Ride behind and above the bomb, looking along its axis and tilted down slightly.
@@ -164,9 +164,9 @@ internal static class BombCam
             // Small Perlin wobble.
             float n  = Mathf.PerlinNoise(now * 9f, 0.3f) - 0.5f,
                 n2 = Mathf.PerlinNoise(0.7f, now * 9f) - 0.5f;
-            go.SetPositionAndRotation(pos, rot * Quaternion.Euler(n * 0.8f, n2 * 0.8f, n * 0.6f));
+            tr.SetPositionAndRotation(pos, rot * Quaternion.Euler(n * 0.8f, n2 * 0.8f, n * 0.6f));
             // Stores the unshaken pose so the post-impact hold starts from the steady view.
-            _lastBomb = pos; _lastDir = dir; _lastRot = rot;
+            _lastCamPos = pos; _lastDir = dir; _lastRot = rot;
             _cam.fieldOfView = 72f;
             return;
         }
@@ -174,7 +174,7 @@ internal static class BombCam
         float shake = Mathf.Exp(-Mathf.Max(0f, now - _impactTime) * 1.4f) * 0.35f;
         var rot2 = _lastRot * Quaternion.Euler(Random.Range(-1f, 1f) * shake * 8f,
                                                Random.Range(-1f, 1f) * shake * 8f, 0f);
-        go.SetPositionAndRotation(_lastBomb + Random.insideUnitSphere * shake, rot2);
+        tr.SetPositionAndRotation(_lastCamPos + Random.insideUnitSphere * shake, rot2);
     }
 
     public static void Stop()

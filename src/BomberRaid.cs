@@ -104,7 +104,7 @@ internal static class BomberRaid
             // The seed and the over-me flag travel in one number: seed * 2 + flag. Seeds stay
             // below 30000, so the largest value, 59999, is held exactly as a float and Remote can
             // split it back with / 2 and & 1.
-            NetEvents.Send(16, target, dir, seed * 2 + (overMe ? 1 : 0), true);
+            NetEvents.Send(NetEvents.BomberRaidRun, target, dir, seed * 2 + (overMe ? 1 : 0), true);
             Radio.Notify("Bomber Raid", overMe
                 ? "Marauders inbound behind you. They'll start dropping once they're overhead. Keep your head down!"
                 : "Marauders inbound. Bombs on the target in about 25 seconds.",
@@ -123,8 +123,8 @@ internal static class BomberRaid
         dir = dir.sqrMagnitude > 0.001f ? dir.normalized : Vector3.forward;
         // Rounding recovers the packed integer. Even means an aim-point raid and odd means an
         // over-me raid.
-        int seed = Mathf.RoundToInt(f);
-        Start(target, dir, seed / 2, (seed & 1) == 1);
+        int packed = Mathf.RoundToInt(f);
+        Start(target, dir, packed / 2, (packed & 1) == 1);
         Radio.Notify("Bomber Raid", Net.PlayerName(sender) + " called in a bomber raid.", NotificationType.Information, 2.5f);
     }
 
@@ -139,17 +139,17 @@ internal static class BomberRaid
 
         // Waves in trail, each three planes in a vee. Height clears the highest ground
         // along the whole corridor, sampled every 100 m from entry to exit.
-        float deckest = target.y;
+        float highest = target.y;
         // The loop runs from -1700 to +1500 in 100 m steps, which gives 33 samples along the 3200
         // m path.
         for (float s = -StartBack; s <= EndPast; s += 100f)
         {
             Vector3 p = target + dir * s;
-            deckest = Mathf.Max(deckest, MapScan.Height(p, target.y));
+            highest = Mathf.Max(highest, MapScan.Height(p, target.y));
         }
         // The raid flies at least 170 m above the target and at least 80 m above the highest
         // sampled point of the corridor.
-        r.Alt = Mathf.Max(target.y + 170f, deckest + 80f);
+        r.Alt = Mathf.Max(target.y + 170f, highest + 80f);
         Vector3[] waveOff = Perf.Lite
             ? new[] { new Vector3(0, 0, 0), new Vector3(-55, 14, -70), new Vector3(55, -10, -80) }
             : new[] { new Vector3(0, 0, 0), new Vector3(-55, 14, -70), new Vector3(55, -10, -80),
@@ -178,9 +178,8 @@ internal static class BomberRaid
                 // two loops pan apart as the raid passes.
                 float back = i == 0 ? 0f : -110f;
                 float side = i == 0 ? -25f : 30f;
-                var rr = r;
                 var s = new AirSound((float t, out Vector3 v) =>
-                    { v = rr.Dir * Speed; return Lead(rr, t) + rr.Dir * back + rr.Side * side; },
+                    { v = r.Dir * Speed; return Lead(r, t) + r.Dir * back + r.Side * side; },
                     0f, r.T0, AircraftSounds.BomberDrone(), Perf.Lite ? 0.75f : 0.65f, 343f, false);
                 r.Drone[i] = s;
             }
@@ -296,7 +295,7 @@ internal static class BomberRaid
             float clim = Mathf.Cos(t * 0.45f + p.Phase) * -1.2f;
             p.Go.transform.SetPositionAndRotation(pos, look * Quaternion.Euler(clim, 0f, bank));
             // props counter-rotate at ~250 RPM
-            float spin = EndPast * Time.deltaTime;
+            float spin = 1500f * Time.deltaTime;
             if (p.PropL != null) p.PropL.Rotate(0f, 0f, -spin, Space.Self);
             if (p.PropR != null) p.PropR.Rotate(0f, 0f, spin, Space.Self);
 
@@ -348,7 +347,7 @@ internal static class BomberRaid
             {
                 // The whistle length is rounded to a quarter second, so a 7.38 s fall gives 7.25.
                 float sec = Mathf.Round(Lookup(_fallTime, at.y - groundY) * 4f) / 4f;
-                Sfx.AttachWhistle(holder, sec, EndPast, 520f);
+                Sfx.AttachWhistle(holder, sec, 1500f, 520f);
                 _whistles++;
             }
             catch { }

@@ -11,7 +11,7 @@ internal static class Chute
     /// dead ones in reverse order so RemoveAt does not skip the next entry.
     /// </summary>
     private static readonly List<Pilot> Pilots = new();
-    private static Mesh _gores1, _gores2, _cube, _capsule, _sphere;
+    private static Mesh _goresEven, _goresOdd, _cube, _capsule, _sphere;
     private static Material _orange, _white, _suit, _helmet, _line, _visor;
     private static Vector3 _wind;
 
@@ -122,7 +122,7 @@ internal static class Chute
                     float bulge = k <= 0f ? 0.001f : Mathf.SmoothStep(0.15f, 1f, k) * (1f + 0.08f * Mathf.Sin(k * 9f) * (1f - k));
                     // A scale of 0.001 instead of zero keeps the transforms from becoming
                     // degenerate while the canopy is collapsed.
-                    float col = k <= 0f ? 0.001f : Mathf.SmoothStep(0.3f, 1f, k);
+                    float lineSpread = k <= 0f ? 0.001f : Mathf.SmoothStep(0.3f, 1f, k);
                     if (p.Landed >= 0f)
                     {
                         // After landing the canopy sinks, spreads and slides downwind over 2.5 s.
@@ -139,7 +139,7 @@ internal static class Chute
                     else
                     {
                         p.Canopy.localScale = new Vector3(bulge, bulge * (0.7f + 0.3f * k), bulge);
-                        p.Lines.localScale = new Vector3(col, 1f, col);
+                        p.Lines.localScale = new Vector3(lineSpread, 1f, lineSpread);
                     }
                 }
 
@@ -199,8 +199,7 @@ internal static class Chute
                 for (int e = 0; e <= 1; e++)
                 {
                     float a = (g + e) / 16f * Mathf.PI * 2f;
-                    float o = 1f;
-                    v.Add(new Vector3(Mathf.Cos(a) * rad * o, y, Mathf.Sin(a) * rad * o));
+                    v.Add(new Vector3(Mathf.Cos(a) * rad, y, Mathf.Sin(a) * rad));
                 }
                 float am = (g + 0.5f) / 16f * Mathf.PI * 2f;        // mid-gore vertex bulges outward between the seams
                 v.Add(new Vector3(Mathf.Cos(am) * rad * 1.06f, y + 0.08f * Mathf.Sin(row * Mathf.PI), Mathf.Sin(am) * rad * 1.06f));
@@ -253,8 +252,8 @@ internal static class Chute
 
     private static GameObject Build(Pilot p)
     {
-        if (_gores1 == null) _gores1 = Gores(false);
-        if (_gores2 == null) _gores2 = Gores(true);
+        if (_goresEven == null) _goresEven = Gores(false);
+        if (_goresOdd == null) _goresOdd = Gores(true);
         if (_cube == null) _cube = Prim(PrimitiveType.Cube);
         if (_capsule == null) _capsule = Prim(PrimitiveType.Capsule);
         if (_sphere == null) _sphere = Prim(PrimitiveType.Sphere);
@@ -298,8 +297,8 @@ internal static class Chute
         canopy.SetParent(rt, false);
         canopy.localPosition = new Vector3(0, 6.6f, 0);
         canopy.localScale = Vector3.one * 0.001f;                 // starts collapsed; inflation grows it from a point
-        Part("PanelsA", _gores1, _orange, canopy, Vector3.zero, Vector3.one, Quaternion.identity);
-        Part("PanelsB", _gores2, _white, canopy, Vector3.zero, Vector3.one, Quaternion.identity);
+        Part("PanelsA", _goresEven, _orange, canopy, Vector3.zero, Vector3.one, Quaternion.identity);
+        Part("PanelsB", _goresOdd, _white, canopy, Vector3.zero, Vector3.one, Quaternion.identity);
         p.Canopy = canopy;
         return root;
     }

@@ -135,8 +135,7 @@ internal static class Effects
             foreach (var c in Claims)
             {
                 if (c.Barcode != barcode) continue;
-                var dd = c.Pos - pos;
-                var d = dd.sqrMagnitude;
+                var d = (c.Pos - pos).sqrMagnitude;
                 // Picks the nearest claim of the same barcode within its match distance; comparing
                 // squared distances avoids a square root.
                 if (d < c.Match * c.Match && d < bestD) { bestD = d; best = c; }
@@ -161,8 +160,7 @@ internal static class Effects
         foreach (var a in Arrivals)
         {
             if (a.Barcode != c.Barcode || a.Go == null) continue;
-            var dd = a.Pos - c.Pos;
-            var d = dd.sqrMagnitude;
+            var d = (a.Pos - c.Pos).sqrMagnitude;
             if (d < bestD) { bestD = d; best = a; }
         }
         if (best == null) return false;
@@ -346,11 +344,7 @@ internal static class Effects
         var d = head != null ? Vector3.Distance(head.position, pos) : 0f;
         // 343 m/s: a blast 686 m away is heard 2 s later.
         var travel = d / SpeedOfSound;
-        var ps = pos;
-        var vol = volume;
-        var min = minDistance;
-        var p = pitch;
-        SoundDelay.Schedule(clip, ps, vol, min, p, travel);
+        SoundDelay.Schedule(clip, pos, volume, minDistance, pitch, travel);
     }
 
     /// <summary>The sound itself, now: see <see cref="PlayDistant"/> for the delayed version.</summary>

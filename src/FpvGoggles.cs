@@ -387,14 +387,14 @@ namespace RadioStrike
 
         /// <summary>
         /// A mono clip of sample(t, rng) at 44.1 kHz; the random source is seeded the same each
-        /// time, so a clip always sounds the same. The flag is AudioClip.Create's stream.
+        /// time, so a clip always sounds the same. stream is passed on as AudioClip.Create's stream.
         /// </summary>
-        public static AudioClip Synth(string name, float seconds, Func<float, System.Random, float> sample, bool flag)
+        public static AudioClip Synth(string name, float seconds, Func<float, System.Random, float> sample, bool stream)
         {
             var rng = new System.Random(1);
             var data = new float[Math.Max(1, (int)(seconds * Rate))];
             for (int i = 0; i < data.Length; i++) data[i] = Mathf.Clamp(sample(i / (float)Rate, rng), -1f, 1f);
-            AudioClip clip = AudioClip.Create(name, data.Length, 1, Rate, flag);
+            AudioClip clip = AudioClip.Create(name, data.Length, 1, Rate, stream);
             clip.SetData(new Il2CppStructArray<float>(data), 0);
             // Kept in static fields by the callers, so it must outlive unused-asset unloads.
             clip.hideFlags = HideFlags.DontUnloadUnusedAsset;

@@ -351,12 +351,12 @@ internal static class FpvModel
             var ordered = new List<Transform>(groups.Values);
             // Rotors end up ordered front left, front right, back right, back left, so index i of
             // 'props' always means the same corner whatever order the file listed them in.
-            ordered.Sort((a, b) => Quad(a.localPosition).CompareTo(Quad(b.localPosition)));
+            ordered.Sort((a, b) => Quadrant(a.localPosition).CompareTo(Quadrant(b.localPosition)));
             props.AddRange(ordered);
         }
         return root;
     }
 
     // Quadrant of a rotor: front left, front right, back right, back left.
-    private static int Quad(Vector3 p) => p.z >= 0f ? (p.x < 0f ? 0 : 1) : (p.x >= 0f ? 2 : 3);
+    private static int Quadrant(Vector3 p) => p.z >= 0f ? (p.x < 0f ? 0 : 1) : (p.x >= 0f ? 2 : 3);
 }

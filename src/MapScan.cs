@@ -50,9 +50,9 @@ internal static class MapScan
         Vector3 you = Player.Head.position;
 
         // A rebuild starts when there is no finished grid, or the player has moved more than
-        // SkyLimit (700 m) across the ground or more than 150 m up or down from where the live
+        // 700 m across the ground or more than 150 m up or down from where the live
         // grid was built. A scan already running is never restarted.
-        if (!_scanning && (!_valid || (you - _liveCenter).WithY(0).magnitude > SkyLimit || Mathf.Abs(you.y - _liveYou) > 150))
+        if (!_scanning && (!_valid || (you - _liveCenter).WithY(0).magnitude > 700f || Mathf.Abs(you.y - _liveYou) > 150))
         {
             Begin(you);
         }
@@ -132,8 +132,8 @@ internal static class MapScan
 
         Transform? head = Player.Head;
         Vector3 you = head != null ? head.position : _workCenter;
-        int end2 = System.Math.Min(_renderers.Length, _nextRenderer + 300);
-        while (_nextRenderer < end2)
+        int rendererEnd = System.Math.Min(_renderers.Length, _nextRenderer + 300);
+        while (_nextRenderer < rendererEnd)
         {
             // Each renderer is guarded on its own, so one bad or destroyed object costs only its
             // own entry and the pass goes on.
@@ -253,16 +253,16 @@ internal static class MapScan
 
     public static bool InMap(Vector3 p, float margin = 0f)
     {
-        if (!InMap1(p))
+        if (!InMapPoint(p))
             return false;
         // A margin of 1 or less checks only the point itself. Larger margins also need ground at
         // four points that far away along x and z.
         if (margin <= 1) return true;
-        return InMap1(p + new Vector3(margin, 0, 0)) && InMap1(p - new Vector3(margin, 0, 0))
-            && InMap1(p + new Vector3(0, 0, margin)) && InMap1(p - new Vector3(0, 0, margin));
+        return InMapPoint(p + new Vector3(margin, 0, 0)) && InMapPoint(p - new Vector3(margin, 0, 0))
+            && InMapPoint(p + new Vector3(0, 0, margin)) && InMapPoint(p - new Vector3(0, 0, margin));
     }
 
-    private static bool InMap1(Vector3 p)
+    private static bool InMapPoint(Vector3 p)
     {
         // Inside the grid the grid answers. Outside the grid only the
         // physics ray can tell.

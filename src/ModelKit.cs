@@ -155,12 +155,12 @@ namespace RadioStrike
             // Vertex count; positions, normals and UVs are each stored as n entries in that order.
             int n = r.ReadInt32();
             var bmin = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
-            var bmax = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
+            var posStep = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
             var verts = new Vector3[n];
             for (int i = 0; i < n; i++)
-                verts[i] = new Vector3(bmin.x + r.ReadUInt16() * bmax.x,
-                                       bmin.y + r.ReadUInt16() * bmax.y,
-                                       bmin.z + r.ReadUInt16() * bmax.z);
+                verts[i] = new Vector3(bmin.x + r.ReadUInt16() * posStep.x,
+                                       bmin.y + r.ReadUInt16() * posStep.y,
+                                       bmin.z + r.ReadUInt16() * posStep.z);
             var normals = new Vector3[n];
             for (int i = 0; i < n; i++)
             {
@@ -170,11 +170,11 @@ namespace RadioStrike
                 normals[i] = nv.sqrMagnitude > 0.5f ? nv.normalized : Vector3.up;
             }
             var uvLo = new Vector2(r.ReadSingle(), r.ReadSingle());
-            var uvHi = new Vector2(r.ReadSingle(), r.ReadSingle());
+            var uvStep = new Vector2(r.ReadSingle(), r.ReadSingle());
             var uvs = new Vector2[n];
-            // UVs use the same offset-plus-step scheme, with uvHi as the step.
-            for (int i = 0; i < n; i++) uvs[i] = new Vector2(uvLo.x + r.ReadUInt16() * uvHi.x,
-                                                             uvLo.y + r.ReadUInt16() * uvHi.y);
+            // UVs use the same offset-plus-step scheme, with uvStep as the step.
+            for (int i = 0; i < n; i++) uvs[i] = new Vector2(uvLo.x + r.ReadUInt16() * uvStep.x,
+                                                             uvLo.y + r.ReadUInt16() * uvStep.y);
             var tris = new int[r.ReadInt32() * 3];
             // Indices are u16, so a part cannot address more than 65536 vertices.
             for (int i = 0; i < tris.Length; i++) tris[i] = r.ReadUInt16();

@@ -122,23 +122,23 @@ namespace RadioStrike
         static Mesh FinMesh()
         {
             // Thin plate: thickness along X, span along Y, chord along Z from the base.
-            float baseX = 0.012f, tipX = 0.046f, halfT = 0.0015f;
-            float x0 = 0.0f, z1 = 0.1178f;
+            float baseY = 0.012f, tipY = 0.046f, halfT = 0.0015f;
+            float z0 = 0.0f, z1 = 0.1178f;
             var prof = new Vector2[]
             {
-                new Vector2(baseX, x0),
-                new Vector2(baseX, z1),
-                new Vector2(tipX,  z1 - 0.0124f),     // outer tip cropped over the chord
-                new Vector2(tipX,  x0),
+                new Vector2(baseY, z0),
+                new Vector2(baseY, z1),
+                new Vector2(tipY,  z1 - 0.0124f),     // outer tip cropped over the chord
+                new Vector2(tipY,  z0),
             };
             var verts = new List<Vector3>();
             var tris = new List<int>();
-            foreach (float y in new[] { halfT, -halfT })                   // two flat plates
+            foreach (float x in new[] { halfT, -halfT })                   // two flat plates
             {
                 int b = verts.Count;
-                foreach (Vector2 p in prof) verts.Add(new Vector3(y, p.x, p.y));
+                foreach (Vector2 p in prof) verts.Add(new Vector3(x, p.x, p.y));
                 // The two plates are wound oppositely so each faces away from the other.
-                if (y < 0) { tris.Add(b); tris.Add(b + 1); tris.Add(b + 2); tris.Add(b); tris.Add(b + 2); tris.Add(b + 3); }
+                if (x < 0) { tris.Add(b); tris.Add(b + 1); tris.Add(b + 2); tris.Add(b); tris.Add(b + 2); tris.Add(b + 3); }
                 else       { tris.Add(b); tris.Add(b + 2); tris.Add(b + 1); tris.Add(b); tris.Add(b + 3); tris.Add(b + 2); }
             }
             for (int i = 0; i < 4; i++)                                    // thin rim joining the plates

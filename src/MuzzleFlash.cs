@@ -15,8 +15,8 @@ internal sealed class MuzzleFlash {
     static Shader _shader;
     static bool _searched;
     GameObject _root;
-    Transform _star,_side;
-    Material _starMat,_sideMat;
+    Transform _star,_cone;
+    Material _starMat,_coneMat;
     Light _light;
     float _starRoll;
 
@@ -30,15 +30,15 @@ internal sealed class MuzzleFlash {
             m._root.transform.SetParent(parent,false);
             m._root.transform.localPosition=localPos;
             m._root.transform.localRotation=Quaternion.identity;
-            m._starMat=NewMat(StarTex());m._sideMat=NewMat(FlameTex());
+            m._starMat=NewMat(StarTex());m._coneMat=NewMat(FlameTex());
             var star=new GameObject("Burst");star.transform.SetParent(m._root.transform,false);
             star.AddComponent<MeshFilter>().sharedMesh=NvgFusion.Quad(false,1f,1f);SetWhite(star.GetComponent<MeshFilter>().sharedMesh);
             var sr=star.AddComponent<MeshRenderer>();sr.sharedMaterial=m._starMat;sr.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off;sr.receiveShadows=false;
             m._star=star.transform;
             var side=new GameObject("Cone");side.transform.SetParent(m._root.transform,false);
             side.AddComponent<MeshFilter>().sharedMesh=Cross();
-            var fr=side.AddComponent<MeshRenderer>();fr.sharedMaterial=m._sideMat;fr.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off;fr.receiveShadows=false;
-            m._side=side.transform;
+            var fr=side.AddComponent<MeshRenderer>();fr.sharedMaterial=m._coneMat;fr.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off;fr.receiveShadows=false;
+            m._cone=side.transform;
             var ln=new GameObject("Light");ln.transform.SetParent(m._root.transform,false);ln.transform.localPosition=new Vector3(0f,0f,0.15f);
             m._light=ln.AddComponent<Light>();m._light.type=LightType.Point;m._light.color=new Color(1f,0.62f,0.28f);
             m._light.range=5f*size;m._light.intensity=0f;m._light.shadows=LightShadows.None;m._light.enabled=false;
@@ -56,8 +56,8 @@ internal sealed class MuzzleFlash {
         _star.localScale=new Vector3(0.34f*s,0.34f*s,1f);
         // The cone's length (z) is drawn separately from its width, and its spin about the barrel
         // is random so the crossed quads don't always sit in the same X shape.
-        _side.localScale=new Vector3(0.2f*s,0.2f*s,UnityEngine.Random.Range(0.32f,0.5f)*s);
-        _side.localRotation=Quaternion.Euler(0f,0f,UnityEngine.Random.Range(0f,90f));
+        _cone.localScale=new Vector3(0.2f*s,0.2f*s,UnityEngine.Random.Range(0.32f,0.5f)*s);
+        _cone.localRotation=Quaternion.Euler(0f,0f,UnityEngine.Random.Range(0f,90f));
         _starRoll=UnityEngine.Random.Range(0f,360f);
         // Update runs at once so the first frame already has the fresh colour, light and placement
         // rather than the state left by the previous shot. With no eye it leaves the burst's
@@ -84,7 +84,7 @@ internal sealed class MuzzleFlash {
         // ones stay white and fade through alpha. The texture pixels must be built to match (see
         // Premul).
         var c=_additive?new Color(a,a,a,1f):new Color(1f,1f,1f,a);
-        SetCol(_starMat,c);SetCol(_sideMat,c);
+        SetCol(_starMat,c);SetCol(_coneMat,c);
         float grow=1f+u*0.35f;
         var pos=_root.transform.position;
         if(haveEye){
@@ -108,7 +108,7 @@ internal sealed class MuzzleFlash {
     }
 
     public void Destroy(){
-        try{if(_star!=null)UnityEngine.Object.Destroy(_star.GetComponent<MeshFilter>().sharedMesh);if(_root!=null)UnityEngine.Object.Destroy(_root);if(_starMat!=null)UnityEngine.Object.Destroy(_starMat);if(_sideMat!=null)UnityEngine.Object.Destroy(_sideMat);}catch{}
+        try{if(_star!=null)UnityEngine.Object.Destroy(_star.GetComponent<MeshFilter>().sharedMesh);if(_root!=null)UnityEngine.Object.Destroy(_root);if(_starMat!=null)UnityEngine.Object.Destroy(_starMat);if(_coneMat!=null)UnityEngine.Object.Destroy(_coneMat);}catch{}
         _root=null;
     }
 
@@ -161,10 +161,10 @@ internal sealed class MuzzleFlash {
             // Fades in over the first 8% of life, then falls off quadratically; at u = 0.5 the
             // alpha is a quarter of the puff's peak.
             float a=p.Alpha*Mathf.Clamp01(u/0.08f)*(1f-u)*(1f-u);
-            var between=new Color(0.78f,0.77f,0.75f,a);                    // alpha-blend: colour carries the fade
+            var col=new Color(0.78f,0.77f,0.75f,a);                    // alpha-blend: colour carries the fade
             // Each puff owns its mesh, because the fade is written into the vertex colours and a
             // shared mesh would fade every puff together.
-            p.M.colors=new Il2CppStructArray<Color>(new[]{between,between,between,between});
+            p.M.colors=new Il2CppStructArray<Color>(new[]{col,col,col,col});
             var tr=p.Go.transform;tr.position=p.Pos;
             var to=epos-p.Pos;
             if(to.sqrMagnitude>0.0001f)tr.rotation=Quaternion.LookRotation(-to.normalized,Vector3.up)*Quaternion.Euler(0f,0f,p.Roll+u*40f);
@@ -263,10 +263,10 @@ internal sealed class MuzzleFlash {
         if(_starTex!=null)return _starTex;
         // A fixed seed makes every run produce the same ray layout.
         int S=128;var r=new System.Random(7);
-        int nr=5;var ang=new float[nr];var rad=new float[nr];
+        int nr=5;var rayLen=new float[nr];var rayJitter=new float[nr];
         // Each ray has a length (0.75 to 1.0 of the half-size) and a jitter of up to plus or minus
         // 0.175 of a slot from its even spacing.
-        for(int i=0;i<nr;i++){ang[i]=0.75f+(float)r.NextDouble()*0.25f;rad[i]=((float)r.NextDouble()-0.5f)*0.35f;}
+        for(int i=0;i<nr;i++){rayLen[i]=0.75f+(float)r.NextDouble()*0.25f;rayJitter[i]=((float)r.NextDouble()-0.5f)*0.35f;}
         var px=new Color[S*S];
         for(int y=0;y<S;y++)for(int x=0;x<S;x++){
             float fx=((x+0.5f)/S)*2f-1f,fy=((y+0.5f)/S)*2f-1f;
@@ -274,22 +274,22 @@ internal sealed class MuzzleFlash {
             float disc=Mathf.Clamp01(1f-rr/0.42f);disc=disc*disc*(3f-2f*disc);
             float ray=0f;
             for(int i=0;i<nr;i++){
-                float a=(i+rad[i])/nr*Mathf.PI*2f;
+                float a=(i+rayJitter[i])/nr*Mathf.PI*2f;
                 // DeltaAngle wraps to plus or minus 180°, so rays near the ±π seam of Atan2 stay
                 // continuous.
                 float d=Mathf.DeltaAngle(th*Mathf.Rad2Deg,a*Mathf.Rad2Deg)*Mathf.Deg2Rad;
-                if(rr>=ang[i])continue;
-                float range=0.62f*Mathf.Pow(1f-rr/ang[i],0.8f);
+                if(rr>=rayLen[i])continue;
+                float range=0.62f*Mathf.Pow(1f-rr/rayLen[i],0.8f);
                 float m=Mathf.Clamp01(1f-Mathf.Abs(d)/range);
-                ray=Mathf.Max(ray,Mathf.Pow(m,1.5f)*Mathf.Pow(Mathf.Clamp01(1f-rr/ang[i]),0.7f));
+                ray=Mathf.Max(ray,Mathf.Pow(m,1.5f)*Mathf.Pow(Mathf.Clamp01(1f-rr/rayLen[i]),0.7f));
             }
             float core=Mathf.Clamp01(1f-rr)*0.5f;
             // The core squared adds at most 0.25, at the centre.
-            float a2=Mathf.Clamp01(Mathf.Max(disc,ray*0.95f)+core*core);
+            float alpha=Mathf.Clamp01(Mathf.Max(disc,ray*0.95f)+core*core);
             var c=Fire(Mathf.Clamp01(disc*1.2f+ray*0.35f));
             // Premul has to run after _additive is set, so FlashShader must be called before any
             // texture is built.
-            px[y*S+x]=Premul(c,a2);
+            px[y*S+x]=Premul(c,alpha);
         }
         _starTex=Make("RadioStrike_FlashStar",S,S,px);
         return _starTex;

@@ -126,9 +126,9 @@ namespace RadioStrike
                     float r = DomeR * Mathf.Sin(phi) * (1f + 0.055f * rim * Mathf.Sin(phi / k * Mathf.PI * 0.9f + 0.2f));
                     float y = shoulderY + DomeR * Mathf.Cos(phi);
                     if (ring == Rings) y += 0.2f * rim;                    // scalloped hem
-                    var p2 = new Vector3(Mathf.Cos(th) * r, y, Mathf.Sin(th) * r);
+                    var vert = new Vector3(Mathf.Cos(th) * r, y, Mathf.Sin(th) * r);
                     int a = ring * (Seg + 1) + gor, b = a + n;
-                    v[a] = v[b] = p2;
+                    v[a] = v[b] = vert;
                     // U runs 0..8 around the dome, so the two-gore texture repeats 8 times to
                     // cover 16 gores; V is 1 at the apex and 0 at the hem.
                     uv[a] = new Vector2(gor / (float)Seg * Gores * 0.5f, 1f - q);
@@ -231,11 +231,11 @@ namespace RadioStrike
             float wob = Mathf.Sin(now * 2.1f + _seed) * open;              // breathing, only once it's open
             // Starts narrow at 6% width and 55% height and grows to full size, so deploying looks
             // like a bag inflating.
-            float s = Mathf.Lerp(0.06f, 1f, open) * (1f + 0.025f * wob);   // squashed while it opens
-            float w = Mathf.Lerp(0.55f, 1f, open) * (1f - 0.03f * wob);
+            float width = Mathf.Lerp(0.06f, 1f, open) * (1f + 0.025f * wob);   // squashed while it opens
+            float height = Mathf.Lerp(0.55f, 1f, open) * (1f - 0.03f * wob);
             Vector3 apex = load.TransformPoint(new Vector3(0f, loadTop + RiserLen, 0f));
             Root.transform.SetPositionAndRotation(apex, load.rotation);
-            Root.transform.localScale = new Vector3(s, w, s);
+            Root.transform.localScale = new Vector3(width, height, width);
             PlaceRisers(load, loadTop);
         }
 

@@ -46,10 +46,10 @@ public class RulesMessage : ModuleMessageHandler
         var data = received.ReadData<RulesData>();
         if (data == null) return;
         // A null or empty list means the local player isn't allowed.
-        var me = data.Allowed != null && Array.IndexOf(data.Allowed, FusionSync.LocalId) >= 0;
+        var allowed = data.Allowed != null && Array.IndexOf(data.Allowed, FusionSync.LocalId) >= 0;
         Net.SetHostHidesPopups(data.HidePopups);
         Net.SetHostAllowsPilots(data.Pilots);
         // Allowed is applied after the popup and pilot settings.
-        Net.SetAllowedByHost(me);
+        Net.SetAllowedByHost(allowed);
     }
 }

@@ -41,7 +41,7 @@ internal static class Rumble
         if (close <= 0.02f) return;
 
         // 18 m at 343 m/s gives a delay of about 0.052 s.
-        var delay = dist / 343f;                                               // it's sound, so it arrives the way sound does
+        var delay = dist / AirSound.SpeedOfSound;                                 // it's sound, so it arrives the way sound does
         Controllers(delay, close);
 
         var bodies = new List<Rigidbody>();

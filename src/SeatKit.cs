@@ -169,11 +169,11 @@ internal static class SeatKit
             var box = go.AddComponent<BoxCollider>();
             box.isTrigger = true;
             // from just above the floor to above the seat, a little narrower than the seat and a little deeper
-            var t = -heightAboveFloor + 0.02f;
+            var bottom = -heightAboveFloor + 0.02f;
             var top = 0.35f;
-            // With heightAboveFloor 0.4: t = -0.38, the height is 0.73 and the center y is -0.015.
-            box.center = new Vector3(0f, (t + top) * 0.5f, 0.06f);
-            box.size = new Vector3(width * 0.85f, top - t, depth + 0.12f);
+            // With heightAboveFloor 0.4: bottom = -0.38, the height is 0.73 and the center y is -0.015.
+            box.center = new Vector3(0f, (bottom + top) * 0.5f, 0.06f);
+            box.size = new Vector3(width * 0.85f, top - bottom, depth + 0.12f);
 
             var seat = go.AddComponent<Seat>();
             seat.seatRb = rb;

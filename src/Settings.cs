@@ -186,15 +186,15 @@ namespace RadioStrike
             // Registered in this order, with Artillery first, because For falls back to Artillery.
             // Every strike type that can be selected should be added here, or it silently uses
             // Artillery's tuning.
-            AddType(StrikeType.Artillery, rounds: true, r: 8, spread: 12f, interval: 0.5f, closeRange: 4f, maxRange: 400f, loud: 1.0f, soundRange: 12f, cooldown: 5f);
-            AddType(StrikeType.Mortar, rounds: true, r: 5, spread: 7f, interval: 0.8f, closeRange: 3f, maxRange: 300f, loud: 1.0f, soundRange: 10f, cooldown: 4f);
-            // Single-shot types use rounds: false with r 1 and zero spread and interval. Rounds,
-            // Spread and Interval entries are still created for them so that every type has the
-            // same set of keys.
-            AddType(StrikeType.PrecisionBomb, rounds: false, r: 1, spread: 0f, interval: 0f, closeRange: 4f, maxRange: 800f, loud: 2f, soundRange: 200f, cooldown: 10f);
-            AddType(StrikeType.MiniMissile, rounds: false, r: 1, spread: 0f, interval: 0f, closeRange: 4f, maxRange: 800f, loud: 2f, soundRange: 120f, cooldown: 10f);
-            AddType(StrikeType.A10GunRun, rounds: false, r: 1, spread: 0f, interval: 0f, closeRange: 4f, maxRange: 1500f, loud: 1.0f, soundRange: 12f, cooldown: 8f);
-            AddType(StrikeType.BomberRaid, rounds: false, r: 1, spread: 0f, interval: 0f, closeRange: 4f, maxRange: 1500f, loud: 1.3f, soundRange: 40f, cooldown: 30f);
+            AddType(StrikeType.Artillery, rounds: true, roundCount: 8, spread: 12f, interval: 0.5f, closeRange: 4f, maxRange: 400f, loud: 1.0f, soundRange: 12f, cooldown: 5f);
+            AddType(StrikeType.Mortar, rounds: true, roundCount: 5, spread: 7f, interval: 0.8f, closeRange: 3f, maxRange: 300f, loud: 1.0f, soundRange: 10f, cooldown: 4f);
+            // Single-shot types use rounds: false with roundCount 1 and zero spread and interval.
+            // Rounds, Spread and Interval entries are still created for them so that every type has
+            // the same set of keys.
+            AddType(StrikeType.PrecisionBomb, rounds: false, roundCount: 1, spread: 0f, interval: 0f, closeRange: 4f, maxRange: 800f, loud: 2f, soundRange: 200f, cooldown: 10f);
+            AddType(StrikeType.MiniMissile, rounds: false, roundCount: 1, spread: 0f, interval: 0f, closeRange: 4f, maxRange: 800f, loud: 2f, soundRange: 120f, cooldown: 10f);
+            AddType(StrikeType.A10GunRun, rounds: false, roundCount: 1, spread: 0f, interval: 0f, closeRange: 4f, maxRange: 1500f, loud: 1.0f, soundRange: 12f, cooldown: 8f);
+            AddType(StrikeType.BomberRaid, rounds: false, roundCount: 1, spread: 0f, interval: 0f, closeRange: 4f, maxRange: 1500f, loud: 1.3f, soundRange: 40f, cooldown: 30f);
         }
 
         /// <summary>
@@ -203,7 +203,7 @@ namespace RadioStrike
         /// Loudness, SoundRange and Cooldown take their default from the arguments; the multipliers
         /// default to 1 and MinRange defaults to 0 (no limit).
         /// </summary>
-        private static void AddType(StrikeType t, bool rounds, int r, float spread, float interval, float closeRange, float maxRange, float loud, float soundRange, float cooldown)
+        private static void AddType(StrikeType t, bool rounds, int roundCount, float spread, float interval, float closeRange, float maxRange, float loud, float soundRange, float cooldown)
         {
             // The Mini Missile keeps the "MicroNuke" prefix for its per-type entry identifiers, so
             // its tuning values stay under the same saved keys; renaming it would start everyone
@@ -217,7 +217,7 @@ namespace RadioStrike
             {
                 HasRounds = rounds,
                 CloseRange = _cat.CreateEntry(id + "_CloseSoundRange", closeRange, fullName + ": within this distance you hear the rocky close-up explosion, further away the plain one"),
-                Rounds = _cat.CreateEntry(id + "_Rounds", r, fullName + ": shells per fire mission"),
+                Rounds = _cat.CreateEntry(id + "_Rounds", roundCount, fullName + ": shells per fire mission"),
                 Spread = _cat.CreateEntry(id + "_Spread", spread, fullName + ": metres of scatter around the target"),
                 Interval = _cat.CreateEntry(id + "_Interval", interval, fullName + ": seconds between rounds"),
                 Damage = _cat.CreateEntry(id + "_Damage", 1.0f, fullName + ": damage (multiplier)"),

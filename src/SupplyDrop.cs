@@ -110,15 +110,15 @@ namespace RadioStrike
             return null;
         }
 
-        /// <summary>A = spot, B = heading, F = the plane's height: the caller's map scan may differ
+        /// <summary>A = spot, B = heading, F = planeAlt, the plane's height: the caller's map scan may differ
         /// from ours, and the same height keeps the crate landing at the same moment.</summary>
-        public static void RemoteRun(Vector3 a, Vector3 b, float f)
+        public static void RemoteRun(Vector3 spot, Vector3 heading, float planeAlt)
         {
             // Caps the load other machines' calls can put on this one, like BomberRaid.Remote.
             if (Drops.Count > 3) return;
             // A NaN fails both tests too.
-            float alt = f > a.y + 30f && f < a.y + 1000f ? f : a.y + DropHeight;
-            Start(a, b, alt, false);
+            float alt = planeAlt > spot.y + 30f && planeAlt < spot.y + 1000f ? planeAlt : spot.y + DropHeight;
+            Start(spot, heading, alt, false);
             Radio.Notify("Supply Drop", "A supply drop is inbound.", NotificationType.Information, 2f);
         }
 

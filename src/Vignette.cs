@@ -108,7 +108,7 @@ namespace RadioStrike
                 var shader = Shader.Find("Sprites/Default");
                 if (shader == null) return false;
                 var mat = new Material(shader);
-                ((Object)mat).hideFlags = HideFlags.DontUnloadUnusedAsset;
+                mat.hideFlags = HideFlags.DontUnloadUnusedAsset;
                 // Queue 4000 draws it after transparent geometry, on top of the scene.
                 mat.renderQueue = 4000;
                 _mat = mat;
@@ -188,7 +188,7 @@ namespace RadioStrike
             // A fixed 2-unit box stands in for the recalculated one, so the 0.22 m dome is culled
             // by a larger volume.
             m.bounds = new Bounds(Vector3.zero, Vector3.one * 2f);
-            ((Object)m).hideFlags = HideFlags.DontUnloadUnusedAsset;
+            m.hideFlags = HideFlags.DontUnloadUnusedAsset;
             return m;
         }
 
