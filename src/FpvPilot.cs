@@ -993,8 +993,8 @@ namespace RadioStrike
                     _thermalReq = Pad.ThermalPressed;
                     // The sticks swap hands between the two flight modes.
                     Vector2 padLeft = Shape(Pad.Left), padRight = Shape(Pad.Right);
-                    // In acro the physical left stick turns and pitches, in level mode it is the
-                    // throttle and yaw side.
+                    // In acro the physical left stick is the throttle and yaw side, in level mode it
+                    // is the roll and pitch side.
                     if (_acro) { ls = padLeft; rs = padRight; } else { rs = padLeft; ls = padRight; }
                     turbo = Pad.RT;
                     trig = Pad.Boom ? 1f : 0f;

@@ -233,31 +233,31 @@ internal static class Missile
     // The flame: a double-sided pointed cone trailing back from the nozzle, length 1.
     private static Mesh FlameMesh()
     {
-        List<Vector3> list = new List<Vector3>();
-        List<int> list2 = new List<int>();
+        List<Vector3> verts = new List<Vector3>();
+        List<int> tris = new List<int>();
         float baseRadius = 0.111999996f;
         float length = 1f;
         // The apex lies at z = −1, behind the nozzle, so scaling Z on the transform stretches the
         // flame length directly.
-        list.Add(new Vector3(0f, 0f, -length));
+        verts.Add(new Vector3(0f, 0f, -length));
         for (int i = 0; i <= Sides; i++)
         {
             float angle = i / (float)Sides * (float)Math.PI * 2f;
             // Base radius 0.112 is 70% of Radius, so the flame sits inside the nozzle.
-            list.Add(new Vector3(Mathf.Cos(angle) * baseRadius, Mathf.Sin(angle) * baseRadius, 0f));
+            verts.Add(new Vector3(Mathf.Cos(angle) * baseRadius, Mathf.Sin(angle) * baseRadius, 0f));
         }
         for (int j = 0; j < Sides; j++)
         {
             // Each fan triangle is added twice with opposite winding, so the cone renders from
             // inside and outside without a two-sided shader.
-            list2.Add(0);
-            list2.Add(j + 1);
-            list2.Add(j + 2);
-            list2.Add(0);
-            list2.Add(j + 2);
-            list2.Add(j + 1);
+            tris.Add(0);
+            tris.Add(j + 1);
+            tris.Add(j + 2);
+            tris.Add(0);
+            tris.Add(j + 2);
+            tris.Add(j + 1);
         }
-        return Build(list, list2, "RadioStrike_MissileFlame");
+        return Build(verts, tris, "RadioStrike_MissileFlame");
     }
 
     // Turns vertex and triangle lists into a mesh with generated UVs, normals, tangents and bounds.

@@ -12,7 +12,7 @@ namespace RadioStrike
         /// </summary>
         public const byte SupplyRun = 1;
         public const byte GunshipLz = 2;       // A=position, marked with smoke
-        public const byte GunshipShot = 3;     // A=muzzle, B=hit
+        public const byte GunshipShot = 3;     // A=muzzle, B=velocity
         public const byte GunshipAim = 4;      // A=direction, Sender=shooter
         public const byte RcState = 5;         // A=pos, B=euler, F=speed 0..1, Sender=driver
         public const byte RcBoom = 6;
